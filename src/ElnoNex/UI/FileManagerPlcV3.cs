@@ -1,0 +1,20 @@
+using ElnoNex.TExtension;
+using System.Windows;
+
+namespace ElnoNex.UI
+{
+    public enum FMFileAction
+    {
+        READ_FROM_PLC, // ReadFromPLC
+        WRITE_TO_PLC, // WriteToPLC
+        DELETE_FROM_PLC, // DeleteFromPLC
+    }
+
+    public enum FMState
+    {
+        NO_DEVICE,
+        OK,
+        CANCELED, // UserCancel
+        ENQUEUE_ERROR,
+    }
+}

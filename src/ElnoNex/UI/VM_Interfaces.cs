@@ -1,0 +1,10 @@
+using ElnoNex.TExtension;
+
+namespace ElnoNex.UI
+{
+    public interface IHaveTUpdaterList
+    {
+        void AddToTUpdaterList(TUpdater tUpdater);
+        void RemoveFromTUpdaterList(TUpdater tUpdater);
+    }
+}

@@ -1,0 +1,6 @@
+using System.Windows.Forms;
+
+namespace ElnoNex
+{
+    public delegate void PaintEvent(PaintEventArgs e);
+}

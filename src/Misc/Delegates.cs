@@ -1,0 +1,10 @@
+namespace UTILS
+{
+    public delegate bool BoolAction();
+
+    public struct ActionData
+    {
+        public BoolAction action;
+        public string text;
+    }
+}
