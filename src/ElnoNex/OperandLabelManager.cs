@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Windows.Input;
-using UTILS = SQ.Utils;
+using UTILS;
 
 namespace ElnoNex {
 public class OperandLabelManager : ICanDoBin {

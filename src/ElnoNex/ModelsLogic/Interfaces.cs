@@ -22,14 +22,6 @@ namespace ElnoNex
         void Lock();
     }
 
-    internal interface IConnectToStandardNodes
-    {
-        IReadOnlyList<StandardNode> ConnectedToSNInput { get; } // stick to first sn in list in panel
-        IReadOnlyList<StandardNode> ConnectedToSNOutput { get; }
-        int NumberOfConnectedToSNInput { get; }
-        int NumberOfConnectedToSNOutput { get; }
-    }
-
     internal interface IConnectToVirtualNodes
     {
         VirtualNode Input { get; }

@@ -1,4 +1,4 @@
-using PLC_MnemonicProgram;
+using static ElnoNex.PLC_MnemonicProgram;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,5 @@
 using static ElnoNex.Ladder;
-using static ElnoNex.MultiBlock;
+using static ElnoNex.Block;
 using System;
 using System.Collections.Generic;
 using System.Linq;

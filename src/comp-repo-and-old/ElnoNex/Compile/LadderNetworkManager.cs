@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using LLibrary;
-using CPULibrary;
 using UTILS;
 
 namespace ElnoNex
