@@ -7,7 +7,7 @@ namespace ElnoNex
 {
   public class PLC_MPLineToken
   {
-    public enum Type { EMPTY, INS_TYPE, OPERAND, COMMENT, invalid };
+    public enum Type { EMPTY, INS_TYPE, OPERAND, COMMENT, invalid, UNDEFINED = EMPTY };
 
     public Type Type_ { get; protected set; }
     public string TokenText_ { get; protected set; }

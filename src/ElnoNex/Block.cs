@@ -34,6 +34,11 @@ namespace ElnoNex
             WIRE = 12,
             END = 13,
             invalid = 14, // also used as maximum
+
+            NONE = EMPTY,
+            INVALID = EMPTY,
+            TWO_IN_COILS = invalid,
+            BLOCK_TYPE_COUNT = invalid,
         }
 
         public enum BlockMBType : int
@@ -482,7 +487,7 @@ namespace ElnoNex
 			text_ = null;
         }
 
-		public string GetBlockComment(OperandLabelManager olm, string defaultComment)
+		public string GetBlockComment(OperandLabelManager olm, string defaultComment = null)
 		{
 			if (text_ != null && text_.Length > 0)
 				return text_; // probably not so common

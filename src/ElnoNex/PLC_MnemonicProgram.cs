@@ -490,7 +490,7 @@ namespace ElnoNex
 
         protected bool findLooseWires( Ladder ldr, UTILS.Range r)
         {
-            List<LadderPosition> looseWires = ldr.GetLooseWiresOnBlockRungs( r.from, r.to, considerArrowheadAsConnected: false);
+            List<LadderPosition> looseWires = ldr.GetLooseWiresOnBlockRungs( r.from, r.to, contineAfterEndInstruction: false);
             if ( looseWires == null || looseWires.Count < 1)
                 return false;
             

@@ -1133,6 +1133,12 @@ namespace UTILS
       }
     }
 
+    // the color tables are made on first use, so that Utils loads without PresentationCore (Mono)
+    public static Dictionary<string, Color> dictionaryOfColors => ColorTables.dictionaryOfColors;
+    public static Dictionary<string, Color> dictionaryOfSystemColors => ColorTables.dictionaryOfSystemColors;
+
+    private static class ColorTables
+    {
     public static readonly Dictionary<string, Color> dictionaryOfColors =
       typeof(System.Windows.Media.Colors).GetProperties().ToDictionary(pi => pi.Name, 
       co => (Color) co.GetValue(null), StringComparer.InvariantCultureIgnoreCase);
@@ -1141,6 +1147,7 @@ namespace UTILS
       typeof(System.Windows.SystemColors).GetProperties().Where(pi => pi.PropertyType == typeof(Color)).ToDictionary(
         pi => pi.Name, co => (Color) co.GetValue(default(Color), BindingFlags.GetProperty, null, null, null),
         StringComparer.InvariantCultureIgnoreCase);
+    }
 
     public static Color? GetColor(this string str)
     {

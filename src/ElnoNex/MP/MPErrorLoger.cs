@@ -80,6 +80,18 @@ namespace ElnoNex
             return sb.ToString();
         }
 
+        public void AddError(SourceReferencePosition errorPosition, RetCode errorCode)
+        {
+            AddError(errorPosition, errorCode, null);
+        }
+
+        public void AddError(SourceReferencePosition errorPosition, RetCode errorCode, object refObject, params object[] moreRefObjects)
+        {
+            var refObjects = new List<object>(moreRefObjects.Length + 1) { refObject };
+            refObjects.AddRange(moreRefObjects);
+            AddError(errorPosition, errorCode, refObjects.ToArray());
+        }
+
         public void AddError(SourceReferencePosition errorPosition, RetCode errorCode, object refObject)
         {
             if (errorList_ == null)

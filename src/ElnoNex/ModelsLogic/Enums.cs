@@ -43,6 +43,7 @@ namespace ElnoNex
         STRICT = 0, // if OPERAND is null => return RetCode.INV_BIN_DATA
         NORMAL = 1, // IcPseudo.Type.ONLY default check
         NO_CHECK = 2,
+        SELECTION = NO_CHECK, // blocks of a selection have no rows yet
     }
 
     public enum MSG : int

@@ -11,10 +11,10 @@ namespace UTILS
         public int from;
         public int to;
 
-        public Range(int rangeFrom, int rangeTo)
+        public Range(int from, int to)
         {
-            from = rangeFrom;
-            to = rangeTo;
+            this.from = from;
+            this.to = to;
         }
         public Range GetSubRange(int newFrom, int newLength)
         {
@@ -71,8 +71,10 @@ namespace UTILS
         public bool AreFromAndToEqual => from == to;
         public int Middle => (int)(((long)from + to) / 2);        
         public bool IsValueInRange(int value) => value >= from && value <= to;
-        public void SetLength(int newLength, bool keepFrom = true)
+        public void SetLength(int newLength, bool keepFrom = true, bool setToIfMinus = false)
         {
+            if (newLength < 0 && !setToIfMinus)
+                return;
             if (keepFrom)
                 to = newLength + from - 1;
             else

@@ -7,7 +7,7 @@ using UTILS;
 
 namespace ElnoNex {
     public abstract class Rung : ICanPrepareToDie, ICanBeSelected, ICanDoBin {
-        public enum RungType { BLOCK, COMMENT, invalid}
+        public enum RungType { BLOCK, COMMENT, invalid, TYPE_MAX_NOT_A_TYPE = invalid }
         protected bool selected_;
         protected int row_ = -1; //only informational, do not change it unless you really know what you are doing
         protected RungType rungType_ = RungType.invalid;

@@ -28,7 +28,7 @@ namespace ElnoNex
 
 		public enum OpType : byte
 		{
-			NOP = 0, N, C, M, T, X, Y, CM, CR, DM, TM, invalid
+			NOP = 0, N, C, M, T, X, Y, CM, CR, DM, TM, invalid, OPTYPE_LIMIT = invalid
 		}
 
 		#endregion [Public structs and enums]
@@ -356,7 +356,7 @@ namespace ElnoNex
 
 		public static int GetIdx(OpType opt, int value, bool checkWithIdxMax = true)
 		{
-			if (IsNotInInterval<OpType>(opt, OpType.N, OpType.TM))
+			if (Utils.IsNotInInterval<OpType>(opt, OpType.N, OpType.TM))
 				return -1;
 			if (opInfo_[(int)opt].isAMG16)
 			{
@@ -372,7 +372,7 @@ namespace ElnoNex
 
 		public static int GetMaxIdx(OpType opt)
 		{
-			return IsNotInInterval<OpType>(opt, OpType.N, OpType.TM) ? -1 : maxIdx_[(int)opt];
+			return Utils.IsNotInInterval<OpType>(opt, OpType.N, OpType.TM) ? -1 : maxIdx_[(int)opt];
 		}
 
 		public static void DoOperationOnOperandsOfOPT(OpType opt, DoOperationOnOperand doOperationOnOperand, params object[] p)
@@ -454,7 +454,7 @@ namespace ElnoNex
 		{
 			ViewFormat viewFormat = GetViewFormatForOp(op, dictViewFormatUser);
 			if (viewFormat == ViewFormat.DEFAULT)
-				viewFormat = IsInInterval<ViewFormat>(defaultVF, ViewFormat.DECIMAL, ViewFormat.SPECIAL) ? defaultVF : ViewFormat.DECIMAL;
+				viewFormat = Utils.IsInInterval<ViewFormat>(defaultVF, ViewFormat.DECIMAL, ViewFormat.SPECIAL) ? defaultVF : ViewFormat.DECIMAL;
 			switch (viewFormat)
 			{
 				default:
@@ -462,12 +462,12 @@ namespace ElnoNex
 				case ViewFormat.DECIMAL:
 					break;
 				case ViewFormat.HEX:
-					return string.Format("0x{0}", value.ToString((op?.IsLong_ == true || IsNotInInterval(value, 0, 0xFFFF)) ? "X8" : "X4"));
+					return string.Format("0x{0}", value.ToString((op?.IsLong_ == true || Utils.IsNotInInterval(value, 0, 0xFFFF)) ? "X8" : "X4"));
 				case ViewFormat.CHAR:
 					return string.Format("\"{0}\"", PLC_DisplayCharOperations.ToSmartPLC_DisplayCodeString(value)?.FromSmartPLC_DiplayCodeToString(insertESCchar));
 				case ViewFormat.IP:
 					if (op == null || op.IsLong_)
-						return ToDotSeparatedByteValuesString(value, false);
+						return Utils.ToDotSeparatedByteValuesString(value, false);
 					return ((op.Value_ % 2) == 0) ? string.Format(".{0}", value.ToDotSeparatedByteValuesString(true)) : string.Format("{0}.", value.ToDotSeparatedByteValuesString(true));
 				case ViewFormat.SPECIAL:
 					if (op != null && op.Type_ == OpType.TM)
@@ -631,7 +631,7 @@ namespace ElnoNex
 
 		public PLC_Operand GetTimerCounterHackOperand(PLC_Instruction.InsType inst, int idx, bool doValidate)
 		{
-			if (inst <= PLC_Instruction.InsType.NOP && inst >= PLC_Instruction.InsType.invalid)
+			if (inst <= PLC_Instruction.InsType.NOP || inst >= PLC_Instruction.InsType.invalid)
 				return null;
 			if (doValidate && PLC_Instruction.ValidateOperand(inst, this, idx) != PLC_Instruction.PLCInsRetCode.OK)
 				return null;
@@ -768,7 +768,7 @@ namespace ElnoNex
 					string s = r;
 					for (int i = 0; i < s.Length; i++)
 					{
-						if (IsNotInInterval(s[i], ' ', (Char)0x7F))
+						if (Utils.IsNotInInterval(s[i], ' ', (Char)0x7F))
 							return GetTypeValueString();
 					}
 				}

@@ -53,12 +53,12 @@ namespace ElnoNex
             return p1.ir != p2.ir || p1.ic != p2.ic;
         }
 
-        public static explicit operator LadderPosition(int i)
+        public static implicit operator LadderPosition(int i)
         {
             return new LadderPosition { ir = i / 10, ic = i % 10 };
         }
 
-        public static explicit operator int(LadderPosition p)
+        public static implicit operator int(LadderPosition p)
         {
             return p.ir * 10 + p.ic;
         }

@@ -20,7 +20,8 @@ namespace ElnoNex
 		private static Language activeLanguage_ = Language.Default;
 		private static CultureInfo culture_ = CultureInfo.CurrentCulture;
 
-		public static UIColorScheme CSUser { get; private set; } = GetUserColorScheme();
+		private static UIColorScheme csUser_;
+		public static UIColorScheme CSUser => csUser_ ?? (csUser_ = GetUserColorScheme()); // made on first use: SettingManager loads without WPF (Mono)
 
 
 
