@@ -689,7 +689,7 @@ namespace ElnoNex {
 		/// <summary>
 		/// 英日対応表示テキスト
 		/// </summary>
-		public EnJpText EJT { get; } = null;
+		public EnJpText EJT { get; }
 	}
 
 	/// <summary>

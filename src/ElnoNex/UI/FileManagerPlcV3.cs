@@ -1,4 +1,4 @@
-using ElnoNex.TExtension;
+using static ElnoNex.UI.TExtension;
 using System.Windows;
 
 namespace ElnoNex.UI

@@ -4,8 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
-using PLCData = PLC.PLCController.PLCData;
-using RequestForNewDataValue = PLC.PLCController.RequestForNewDataValue;
+using UTILS;
 
 namespace ElnoNex.UI
 {

@@ -7,7 +7,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using static ElnoNex.UTILS;
+using UTILS;
 
 namespace ElnoNex.UI
 {

@@ -1,4 +1,4 @@
-using ElnoNex.TExtension;
+using static ElnoNex.UI.TExtension;
 
 namespace ElnoNex.UI
 {

@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using ElnoNex;
-using TExtension;
+using static ElnoNex.UI.TExtension;
 
 namespace ElnoNex.UI
 {

@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Controls;
-using TExtension;
+using static ElnoNex.UI.TExtension;
 
 namespace ElnoNex.UI
 {

@@ -19,7 +19,7 @@ namespace ElnoNex.UI
         {
             private object targetObject_    = null;     // object模倣にnullは【不可】
             private object targetProperty_  = null;     // DependencyProperty or PropertyInfo
-            private EnJpText enjpText_      = null;
+            private EnJpText enjpText_;
 
             public TUpdater(object targetObject, object targetProperty, EnJpText enjpText)
             {

@@ -1,4 +1,4 @@
-using ElnoNex.UTILS;
+using UTILS;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -9,9 +9,9 @@ using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Input;
 using ElnoNex.UI;
-using ElnoNex.UTILS;
+using UTILS;
 using System.IO;
-using ElnoNex.PLC;
+using static ElnoNex.PLC;
 
 namespace ElnoNex.UI
 {

@@ -1,5 +1,3 @@
-using PLC_Device;
-using PLCData;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.Eventing.Reader;
@@ -456,7 +454,7 @@ namespace ElnoNex.UI
 			}
 		}
 
-		protected override void NewPLCData(PLCData.PLCData pd)
+		protected override void NewPLCData(PLCData pd)
 		{
 			Register[] regs16 = this.aRegs16_;
 			PLC_Operand.OpType opType = this.RequestedOpType;

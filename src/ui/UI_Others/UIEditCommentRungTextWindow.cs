@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using PLC_Instruction;
+using static ElnoNex.PLC_Instruction;
 using UTILS;
 
 namespace ElnoNex.UI

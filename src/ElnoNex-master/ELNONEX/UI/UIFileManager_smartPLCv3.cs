@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
-using static ElnoNex.UTILS;
+using UTILS;
 
 namespace ElnoNex.UI
 {

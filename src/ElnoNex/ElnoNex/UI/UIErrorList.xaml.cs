@@ -1,5 +1,5 @@
 using ElnoNex;
-using MPErrorLoger;
+using static ElnoNex.MPErrorLoger;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

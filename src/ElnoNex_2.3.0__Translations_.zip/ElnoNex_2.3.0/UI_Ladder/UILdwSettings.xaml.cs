@@ -1,4 +1,4 @@
-using ElnoNex.UTILS;
+using UTILS;
 using System;
 using System.ComponentModel;
 using System.Globalization;

@@ -2,7 +2,7 @@ using System.Collections.ObjectModel;
 using System.Reflection;
 using System.Windows.Input;
 using ElnoNex.UI;
-using PLC_Instruction;
+using static ElnoNex.PLC_Instruction;
 using UTILS;
 
 namespace ElnoNex.UI

@@ -1,7 +1,7 @@
 #define STOPWATCH
 
-using ElnoNex.PLC;
-using ElnoNex.UTILS;
+using static ElnoNex.PLC;
+using UTILS;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
