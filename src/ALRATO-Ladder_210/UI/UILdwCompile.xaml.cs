@@ -126,7 +126,7 @@ namespace ElnoNex.UI
 			{
 				uifm_?.setColorScheme(ColorScheme);
 				uifm_?.setParentWindow(this);
-				if(uifm_?.ReadFileFormSmartPLCv3("program.txt", new VMFM.VMFMFileTransferCallback(ReadFileForCheck_finished), null) != true)
+				if(uifm_?.ReadFileFormSmartPLCv3("program.txt", new VMFMFileTransferCallback(ReadFileForCheck_finished), null) != true)
 				{
 					fti_written_ = null; warn_file_transfered_but_not_checked(dd, fti?.Name);
 				}
@@ -180,7 +180,7 @@ namespace ElnoNex.UI
 					MessageBoxImage.None
 				);
 
-				if(Settings.Default.IsAutoResetAfterProgramCopy && retCode == RetCode.OK)
+				if(Properties.Settings.Default.IsAutoResetAfterProgramCopy && retCode == RetCode.OK)
 				{
 					if("program.txt".Equals(fti?.Name)) DeviceManager.ResetDevice();
 				}
@@ -249,7 +249,7 @@ namespace ElnoNex.UI
 							{
 								uifm_?.setColorScheme(ColorScheme);
 								uifm_?.setParentWindow(this);
-								retCode = (uifm_?.getVMFM().WriteFileToSmartPLCv3(bin, "program.txt", new VMFM.VMFMFileTransferCallback(WriteDataToCB_LPC54606_finished)) == true) ? RetCode.OK : RetCode.FM_CB_BADSTATE;
+								retCode = (uifm_?.getVMFM().WriteFileToSmartPLCv3(bin, "program.txt", new VMFMFileTransferCallback(WriteDataToCB_LPC54606_finished)) == true) ? RetCode.OK : RetCode.FM_CB_BADSTATE;
 							}
 						}
 						
@@ -285,7 +285,7 @@ namespace ElnoNex.UI
 			FileManager.FilePath fpNew;
 
 			retCode = FileManager.RenameToBackupIfExists(fpSave, out fpNew);
-			if((retCode != RetCode.OK) && (retCode != RetCode.BadState))
+			if((retCode != RetCode.OK) && (retCode != RetCode.OK_FALSE))
 			{
 				DeviceManager.LogError(
 					dd,
@@ -318,7 +318,7 @@ namespace ElnoNex.UI
 					msg
 				);
 
-				if(Settings.Default.IsAutoResetAfterProgramCopy)
+				if(Properties.Settings.Default.IsAutoResetAfterProgramCopy)
 				{
 					DeviceManager.ResetDevice();
 				}
@@ -361,7 +361,7 @@ namespace ElnoNex.UI
 			{
 				btnSaveAs.Visibility = Visibility.Visible;
 				Show();
-				if(mp_.IsProgramValid && Commands.SaveToDevice.CanExecute(this, this) && Settings.Default.IsAutoCopyToPLCIfValid)
+				if(mp_.IsProgramValid && Commands.SaveToDevice.CanExecute(this, this) && Properties.Settings.Default.IsAutoCopyToPLCIfValid)
 				{
 					Commands.SaveToDevice.Execute(this, this);
 				}

@@ -245,7 +245,9 @@ namespace ElnoNex
         FM_DELETE_FAILED = -71,
         FM_CREATE_FAILED = -72,
         FM_OPEN_FAILED = -73,
-        FM_OPERATION_CANCELED = -74
+        FM_OPERATION_CANCELED = -74,
+        BadState = 2,
+        FM_CB_BADSTATE = -75,
     }
 
     public enum SetMode : byte

@@ -159,9 +159,9 @@ namespace ElnoNex.UI
                 if (mp_ == null) return;
 
                 var fpFile = FileManager.FilePath.New(null, "program", ".txt");
-                RetCode retC = FileManager.GetFilePath(enumFileDialog: true, filePath: ref fpFile,
-                    user: null, description: EnumToString.GetText(MSG.MNEMONIC_PROGRAM));
-                if (retC == RetCode.NO_PATH_GIVEN) return;
+                RetCode retC = FileManager.GetFilePath(isSave: true, filePath: ref fpFile,
+                    title: null, formatName: EnumToString.GetText(MSG.MNEMONIC_PROGRAM));
+                if (retC == RetCode.OK_FALSE) return;
 
                 if (retC != RetCode.OK)
                 {
@@ -258,7 +258,7 @@ namespace ElnoNex.UI
                 return ldr.GetAllRungIdxFromBRIdx(brIdx);
             });
             mp_ = PLC_MnemonicProgram.CompileFromLadder(ldr,
-                new PLC_MnemonicProgram.MPSettings(projectName_, convBRIdx2RIdx: convBRIdx2RIdx));
+                new PLC_MnemonicProgram.MPSettings(projectName_, convertBRtoAR: convBRIdx2RIdx));
             CompileResultOperations();
         }
         protected void CompileMPText(IReadOnlyList<string> mpText)
