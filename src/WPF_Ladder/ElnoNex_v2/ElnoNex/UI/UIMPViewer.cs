@@ -56,10 +56,10 @@ namespace ElnoNex.UI {
 		}
 
 		protected override Size MeasureOverride(Size availableSize) {
-			Size res = base.MeasureOverride(availableSize);
+			Size res = base.MeasureOverride(availableSize); // logical size of the text
 			sbHorizontal_.Measure(availableSize);
 			sbVertical_.Measure(availableSize);
-			return res;
+			return new Size(Math.Min(res.Width, availableSize.Width), Math.Min(res.Height, availableSize.Height)); // the rest is reached by the scroll bars
 		}
 
 		protected override Size ArrangeOverride(Size finalSize) {
@@ -67,6 +67,7 @@ namespace ElnoNex.UI {
 			double w = GetVerticalBarWidth();
 			sbHorizontal_.Arrange(new Rect(0, Math.Max(0, finalSize.Height - h), Math.Max(0, finalSize.Width - w), h));
 			sbVertical_.Arrange(new Rect(Math.Max(0, finalSize.Width - w), 0, w, Math.Max(0, finalSize.Height - h)));
+			UpdateScrollBars(finalSize);
 			return finalSize;
 		}
 
@@ -77,7 +78,6 @@ namespace ElnoNex.UI {
 			dc.PushTransform(new TranslateTransform(-sbHorizontal_.Value, 0)); // line numbers stay in place: GetHorizontalBarOffset()
 			base.OnRender(dc);
 			dc.Pop();
-			UpdateScrollBars();
 		}
 
 		protected virtual void CopySelectedText_noLock() {
@@ -113,11 +113,12 @@ namespace ElnoNex.UI {
 
 		protected override void OnMouseDown(MouseButtonEventArgs e) {
 			base.OnMouseDown(e);
-			if (e.ChangedButton != MouseButton.Left || NoTextRowsOrRenderLines()) {
-				return;
+			Point p = e.GetPosition(this);
+			if (e.ChangedButton != MouseButton.Left || NoTextRowsOrRenderLines() || p.X >= RenderSize.Width - GetVerticalBarWidth() || p.Y >= RenderSize.Height - GetHorizontalBarHeight()) {
+				return; // scroll bars
 			}
 			lock (padlock_) {
-				TextPosition tp = GetTextPositionFromPoint(e.GetPosition(this));
+				TextPosition tp = GetTextPositionFromPoint(p);
 				if ((Keyboard.Modifiers & ModifierKeys.Shift) != 0) {
 					SelectionIndexes_ = new TextSelectionIndexes(Caret_, tp);
 				} else {
@@ -212,7 +213,7 @@ namespace ElnoNex.UI {
 				if (x < sbHorizontal_.Value) {
 					sbHorizontal_.Value = x;
 				} else if (x + charWidth > sbHorizontal_.Value + visibleWidth) {
-					UpdateScrollBars();
+					UpdateScrollBars(RenderSize);
 					sbHorizontal_.Value = Math.Min(x + charWidth - visibleWidth, sbHorizontal_.Maximum);
 				}
 			}
@@ -241,15 +242,15 @@ namespace ElnoNex.UI {
 			return new SHTextRow(Utils.GetLine1(mpTextUTF16_[rowIdx], MaxLengthOfOneLine_), Dimensions, ColorScheme, Settings);
 		}
 
-		protected void UpdateScrollBars() {
+		protected void UpdateScrollBars(Size renderSize) {
 			int count = mpTextUTF16_?.Count ?? 0;
-			int visibleLines = Math.Max(1, (int)Math.Floor((RenderSize.Height - GetHorizontalBarHeight()) / Dimensions.DynamicRungLineHeight));
+			int visibleLines = Math.Max(1, (int)Math.Floor((renderSize.Height - GetHorizontalBarHeight()) / Dimensions.DynamicRungLineHeight));
 			sbVertical_.Maximum = Math.Max(0, count - visibleLines);
 			sbVertical_.ViewportSize = visibleLines;
 			sbVertical_.LargeChange = visibleLines;
 			sbVertical_.Value = Utils.Limit(viewIndexes_.IsValid ? viewIndexes_.from : 0, 0, (int)sbVertical_.Maximum);
 
-			double visibleWidth = Math.Max(0, RenderSize.Width - GetVerticalBarWidth());
+			double visibleWidth = Math.Max(0, renderSize.Width - GetVerticalBarWidth());
 			sbHorizontal_.Maximum = Math.Max(0, size_.Width - visibleWidth);
 			sbHorizontal_.ViewportSize = visibleWidth;
 			sbHorizontal_.LargeChange = Math.Max(1, visibleWidth / 2);
