@@ -221,5 +221,29 @@ namespace ElnoNex.Properties {
                 this["BlockSideLength"] = value;
             }
         }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("10")]
+        public int NumOfRungsInNewFile {
+            get {
+                return ((int)(this["NumOfRungsInNewFile"]));
+            }
+            set {
+                this["NumOfRungsInNewFile"] = value;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("-1")]
+        public int RungWithEND {
+            get {
+                return ((int)(this["RungWithEND"]));
+            }
+            set {
+                this["RungWithEND"] = value;
+            }
+        }
     }
 }

@@ -218,8 +218,8 @@ namespace ElnoNex
             return retCode;
         }
 
-        public static RetCode GetFilePath(bool isSave, ref FilePath filePath,
-                                          string title = null, string formatName = "FS Ladder")
+        public static RetCode GetFilePath(bool enumFileDialog, ref FilePath filePath,
+                                          string user = null, string description = "FS Ladder")
         {
             lastException_ = null;
 
@@ -230,15 +230,15 @@ namespace ElnoNex
 
             try
             {
-                if (isSave)
+                if (enumFileDialog)
                 {
                     var dialog = new SaveFileDialog();
                     dialog.InitialDirectory = filePath.FolderPath;
                     dialog.DefaultExt = filePath.Extension;
                     dialog.FileName = filePath.FileNameWithoutExtension;
-                    dialog.Filter = string.Format("{0} (*{1})|*{1}|{2}|*", formatName, filePath.Extension, "All Files");
+                    dialog.Filter = string.Format("{0} (*{1})|*{1}|{2}|*", description, filePath.Extension, "All Files");
                     dialog.FilterIndex = 0;
-                    dialog.Title = (string.IsNullOrEmpty(title) ? Commands.SaveAs.Text : title);
+                    dialog.Title = (string.IsNullOrEmpty(user) ? Commands.SaveAs.Text : user);
                     dialog.AddExtension = true;
                     dialog.ValidateNames = true;
                     dialog.RestoreDirectory = true;
@@ -260,8 +260,8 @@ namespace ElnoNex
                     var dialog = new OpenFileDialog();
                     dialog.InitialDirectory = filePath.FolderPath;
                     dialog.DefaultExt = filePath.Extension;
-                    dialog.Filter = string.Format("{0} (*{1})|*{1}", formatName, filePath.Extension);
-                    dialog.Title = (string.IsNullOrEmpty(title) ? Commands.Open.Text : title);
+                    dialog.Filter = string.Format("{0} (*{1})|*{1}", description, filePath.Extension);
+                    dialog.Title = (string.IsNullOrEmpty(user) ? Commands.Open.Text : user);
                     dialog.CheckFileExists = true;
                     dialog.CheckPathExists = true;
                     dialog.ValidateNames = true;
@@ -344,7 +344,7 @@ namespace ElnoNex
 
             private FilePath() { }
 
-            public static FilePath New(string folder, string fileNameWithoutExtension, string extension)
+            public static FilePath New(string folder, string fileNameWithoutExtension, string extension = null)
             {
                 FilePath filePath = new FilePath();
                 try

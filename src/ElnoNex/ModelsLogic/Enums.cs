@@ -245,7 +245,14 @@ namespace ElnoNex
         FM_DELETE_FAILED = -71,
         FM_CREATE_FAILED = -72,
         FM_OPEN_FAILED = -73,
-        FM_OPERATION_CANCELED = -74
+        FM_OPERATION_CANCELED = -74,
+        BadState = OK_FALSE,
+        FM_CB_BADSTATE = -75,
+        Cancel = OK_FALSE,
+        ERR_DOMAIN = -76,
+        FM_DEL_FILE_FAILED = -77,
+        OK_X = OK_FALSE,
+        NO_PATH_GIVEN = OK_FALSE
     }
 
     public enum SetMode : byte

@@ -251,7 +251,7 @@ namespace ElnoNex
             }
 
             res.sel_.apc = sel.apc;                                      // ACH45773
-            res.MoveSelectCursorToPosition(sel.psc, true, false);        // ACH45773
+            res.MoveSelectCursorToPosition(sel.psc, sel.isModeRungs, false); // ACH45773
             if (!res.sel_.HeaderEquals(sel)) { return null; }            // ACH50547
             index = ioi;
 
