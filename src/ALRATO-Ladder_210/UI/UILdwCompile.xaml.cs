@@ -285,7 +285,7 @@ namespace ElnoNex.UI
 			FileManager.FilePath fpNew;
 
 			retCode = FileManager.RenameToBackupIfExists(fpSave, out fpNew);
-			if((retCode != RetCode.OK) && (retCode != RetCode.OK_FALSE))
+			if((retCode != RetCode.OK) && (retCode != RetCode.BadState))
 			{
 				DeviceManager.LogError(
 					dd,

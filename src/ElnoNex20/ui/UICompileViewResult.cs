@@ -159,9 +159,9 @@ namespace ElnoNex.UI
                 if (mp_ == null) return;
 
                 var fpFile = FileManager.FilePath.New(null, "program", ".txt");
-                RetCode retC = FileManager.GetFilePath(isSave: true, filePath: ref fpFile,
-                    title: null, formatName: EnumToString.GetText(MSG.MNEMONIC_PROGRAM));
-                if (retC == RetCode.OK_FALSE) return;
+                RetCode retC = FileManager.GetFilePath(enumFileDialog: true, filePath: ref fpFile,
+                    user: null, description: EnumToString.GetText(MSG.MNEMONIC_PROGRAM));
+                if (retC == RetCode.NO_PATH_GIVEN) return;
 
                 if (retC != RetCode.OK)
                 {
