@@ -53,14 +53,42 @@ namespace ElnoNex.Tests
         }
 
         [Fact]
-        public void TextErrorRowIsTheRowShownInTheViewer()
+        public void SavedProgramTxtHoldsTheProgramText()
         {
-            // UIdwMPEditor Compile -> UILdwCompile(mpText, projectName) -> UICompileViewResult.CompileMPText
-            var mp = PLC_MnemonicProgram.CompileFromUTF16TextLines(new[] { "// demo", "LD X0", "", "FOO Y0", "OUT Y0", "END" },
-                new PLC_MnemonicProgram.MPSettings("demo"));
+            var mp = CompileLadder(NewLadder(), "demo");
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "compileui-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(dir);
+            try
+            {
+                // UICompileViewResult.Save after the file dialog
+                var fpFile = FileManager.FilePath.New(dir, "program", ".txt");
+                Assert.Equal(RetCode.OK, FileManager.Save(fpFile, mp.SaveMPtoBinStreamForceInvalid));
+
+                // the lines UICompileViewResult shows, each ended by a line break
+                string shown = string.Concat(mp.MPLines_.Select(l => l.TextUTF16 + System.Environment.NewLine));
+                Assert.Equal(System.Text.Encoding.UTF8.GetBytes(shown), System.IO.File.ReadAllBytes(System.IO.Path.Combine(dir, "program.txt")));
+                Assert.StartsWith("//demo" + System.Environment.NewLine, shown);
+            }
+            finally { System.IO.Directory.Delete(dir, true); }
+        }
+
+        [Fact]
+        public void EditedMnemonicTextCompilesWithErrorsOnTheirLines()
+        {
+            // UIdwMPEditor edits the project's MPEditor; Compile -> UILdwCompile(mpe.MPTextUTF16_, projectName) -> UICompileViewResult.CompileMPText
+            var mpe = new MPEditor(new[] { "LD X0", "OUT Y0", "END" });
+            mpe.SetCaret(new TextPosition(1, 0));
+            Assert.True(mpe.InsertMultiLineText("FOO Y0"));
+            Assert.True(mpe.InsertLineBreak());
+            var mp = PLC_MnemonicProgram.CompileFromUTF16TextLines(mpe.MPData_, new PLC_MnemonicProgram.MPSettings("demo"));
             var err = Assert.Single(mp.ErrorList_);
             Assert.Equal(SourceReferencePosition.SourceReferencePositionType.TEXT, err.Position.Type);
-            Assert.Equal("//FOO Y0", mp.MPLines_[err.Position.Row].TextUTF16);
+            Assert.Equal(1, err.Position.Row);
+            Assert.Equal("//FOO Y0", mp.MPLines_[err.Position.Row].TextUTF16); // the line UIErrorList moves the viewer's caret to
+
+            Assert.True(mpe.Undo());
+            Assert.True(mpe.Undo());
+            Assert.False(PLC_MnemonicProgram.CompileFromUTF16TextLines(mpe.MPData_, new PLC_MnemonicProgram.MPSettings("demo")).HasErrors);
         }
     }
 }
