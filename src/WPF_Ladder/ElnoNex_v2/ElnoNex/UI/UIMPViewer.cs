@@ -81,6 +81,9 @@ namespace ElnoNex.UI {
 		}
 
 		protected virtual void CopySelectedText_noLock() {
+			if (SelectionIndexes_ == null) { // nothing selected yet
+				return;
+			}
 			string text = GetNormalizedUTF16TextOfSelection();
 			if (text == null) {
 				return;
