@@ -10,6 +10,7 @@ using Xunit;
 namespace ElnoNex.Tests
 {
     // The project commands and the editing model as the command handlers and the ladder UI call them (no dialogs).
+    [Collection("ProjectManager")]  // ProjectManager.AP is static
     public class ProjectTests : IDisposable
     {
         readonly string dir_ = Path.Combine(Path.GetTempPath(), "elnonex_" + Guid.NewGuid().ToString("N"));

@@ -246,13 +246,13 @@ namespace ElnoNex
         FM_CREATE_FAILED = -72,
         FM_OPEN_FAILED = -73,
         FM_OPERATION_CANCELED = -74,
-        BadState = OK_FALSE,
+        BadState = OK_FALSE, // no error, nothing done (RenameToBackupIfExists: no file to back up)
         FM_CB_BADSTATE = -75,
-        Cancel = OK_FALSE,
+        Cancel = OK_FALSE, // FileManager.GetFilePath: dialog cancelled
         ERR_DOMAIN = -76,
         FM_DEL_FILE_FAILED = -77,
-        OK_X = OK_FALSE,
-        NO_PATH_GIVEN = OK_FALSE
+        OK_X = OK_FALSE, // no error, nothing done (as BadState)
+        NO_PATH_GIVEN = OK_FALSE, // FileManager.GetFilePath: dialog cancelled
     }
 
     public enum SetMode : byte

@@ -229,7 +229,7 @@ namespace ElnoNex
             return GetFailMessage(retCode).GetText(lang);
         }
 
-        // image None: chosen from retCode
+        // the message and, for a failure, what failed; image None: chosen from retCode
         public static MessageBoxResult InformUserAboutFailureOrSuccess(string title, RetCode retCode, string msg = null,
                                                                         MessageBoxButton button = MessageBoxButton.OK,
                                                                         MessageBoxImage image = MessageBoxImage.None)
@@ -238,9 +238,9 @@ namespace ElnoNex
                 image = retCode == RetCode.OK ? MessageBoxImage.Information
                       : retCode == RetCode.OK_FALSE ? MessageBoxImage.Warning : MessageBoxImage.Error;
 
-            string text = retCode == RetCode.OK ? msg
-                        : string.IsNullOrEmpty(msg) ? GetFailMessage(retCode).Text
-                        : msg + Environment.NewLine + GetFailMessage(retCode).Text;
+            string failMsg = retCode < RetCode.OK_FALSE ? GetFailMessage(retCode).Text : null;
+            string text = string.IsNullOrEmpty(msg) ? failMsg
+                        : failMsg == null ? msg : msg + Environment.NewLine + failMsg;
 
             return MessageBox.Show(text ?? "", title ?? "", button, image);
         }
