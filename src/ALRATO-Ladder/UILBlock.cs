@@ -110,7 +110,7 @@ namespace ElnoNex.UI
                                                             ColorScheme);
 
             bool bIsRungUnused = ldrrend.RungIdxOfEND < 0 ? true : (Row <= ldrrend.RungIdxOfEND);
-            (LadderPosition apc, LadderPosition psc) = ld?.Selection_ ?? (new LadderPosition(-1, -1), new LadderPosition(-1, -1));
+            (LadderPosition apc, LadderPosition psc) = ld?.Selection_ is LadderSelection ls ? (ls.apc, ls.psc) : (new LadderPosition(-1, -1), new LadderPosition(-1, -1));
 
             ldrrend.RenderBlock(dc, blk, bIsRungUnused, true, apc, psc, null);
         }

@@ -165,7 +165,7 @@ namespace ElnoNex.UI
 
             LadderPosition lPos = blk.Pos_;
             bool isON = GetIsON(blk, pd);
-            bool isPLCError = pd != null && pd.ErrorCode != PLCData.ErrorCodes.noError;
+            bool isPLCError = pd != null && pd.ErrorCode != PLCErrorCode.OK;
 
             DrawSettings ds = GetDrawSettings(apc, psc, 
                     lPos, 

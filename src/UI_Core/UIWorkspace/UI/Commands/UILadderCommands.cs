@@ -32,22 +32,19 @@ namespace ElnoNex.UI
 
 		public static readonly CMDWithLadderIns CommandInsContactNO;
 		public static readonly CMDWithLadderIns CommandInsContactNC;
-		public static readonly CMDWithLadderIns CommandInsContactNOEdgeFall;
-		public static readonly CMDWithLadderIns CommandInsContactNCEdgeFall;
 		public static readonly CMDWithLadderIns CommandInsContactNOEdgeRaise;
 		public static readonly CMDWithLadderIns CommandInsContactNCEdgeRaise;
-		public static readonly CMDWithLadderIns CommandInsContactNOOutputRelay;
-		public static readonly CMDWithLadderIns CommandInsContactNCOutputRelay;
+		public static readonly CMDWithLadderIns CommandInsContactNOEdgeFall;
+		public static readonly CMDWithLadderIns CommandInsContactNCEdgeFall;
 		public static readonly CMDWithLadderIns CommandInsCounter;
 		public static readonly CMDWithLadderIns CommandInsTimerTMR;
 		public static readonly CMDWithLadderIns CommandInsTimerTMH;
 		public static readonly CMDWithLadderIns CommandInsTimerTMS;
 		public static readonly CMDWithLadderIns CommandInsTimerTMI;
-		public static readonly CMDWithLadderIns CommandInsPLS;
-		public static readonly CMDWithLadderIns CommandInsJOG;
-		public static readonly CMDWithLadderIns CommandInsEND;
-		public static readonly CMDWithLadderIns CommandInsDIFD;
+		public static readonly CMDWithLadderIns CommandInsContactNOOutputRelay;
+		public static readonly CMDWithLadderIns CommandInsContactNCOutputRelay;
 		public static readonly CMDWithLadderIns CommandInsDIFU;
+		public static readonly CMDWithLadderIns CommandInsDIFD;
 		public static readonly CMDWithLadderIns CommandInsKEEP;
 		public static readonly CMDWithLadderIns CommandInsSET;
 		public static readonly CMDWithLadderIns CommandInsRES;
@@ -61,6 +58,9 @@ namespace ElnoNex.UI
 		public static readonly CMDWithLadderIns CommandInsSUB;
 		public static readonly CMDWithLadderIns CommandInsMUL;
 		public static readonly CMDWithLadderIns CommandInsDIV;
+		public static readonly CMDWithLadderIns CommandInsPLS;
+		public static readonly CMDWithLadderIns CommandInsJOG;
+		public static readonly CMDWithLadderIns CommandInsEND;
 
 		public static readonly RoutedUICommand HiddenCommandEdit;
 
@@ -115,60 +115,60 @@ namespace ElnoNex.UI
 				typeof(UILadderCommands), new InputGestureCollection() { new KeyGesture(Key.Tab,ModifierKeys.None,"Tab") });
 
 			CommandInsContactNO = new CMDWithLadderIns(
-				InsType.Contact_NO, "/ImagesAndIcons/icon32x32_BLK_contactNO.png",
+				InsType.LD, "/ImagesAndIcons/icon32x32_BLK_contactNO.png",
 				"CommandInsContactNO", new KeyShortcutCollection() { new KeyShortcut(Key.A, false, false, false) },
 				typeof(UILadderCommands));
 			CommandInsContactNC = new CMDWithLadderIns(
-				InsType.Contact_NC, "/ImagesAndIcons/icon32x32_BLK_contactNC.png",
+				InsType.LDB, "/ImagesAndIcons/icon32x32_BLK_contactNC.png",
 				"CommandInsContactNC", new KeyShortcutCollection() { new KeyShortcut(Key.A, true, false, false), new KeyShortcut(Key.B, false, false, false) },
 				typeof(UILadderCommands));
 
 			CommandInsContactNOEdgeFall = new CMDWithLadderIns(
-				InsType.Contact_NO_EdgeFall, "/ImagesAndIcons/icon32x32_BLK_contactNOEdgeDown.png",
+				InsType.LDF, "/ImagesAndIcons/icon32x32_BLK_contactNOEdgeDown.png",
 				"CommandInsContactNOEdgeFall", new KeyShortcutCollection() { new KeyShortcut(Key.F, false, false, false) },
 				typeof(UILadderCommands));
 			CommandInsContactNCEdgeFall = new CMDWithLadderIns(
-				InsType.Contact_NC_EdgeFall, "/ImagesAndIcons/icon32x32_BLK_contactNCEdgeDown.png",
+				InsType.LDFB, "/ImagesAndIcons/icon32x32_BLK_contactNCEdgeDown.png",
 				"CommandInsContactNCEdgeFall", new KeyShortcutCollection() { new KeyShortcut(Key.F, true, false, false) },
 				typeof(UILadderCommands));
 
 			CommandInsContactNOEdgeRaise = new CMDWithLadderIns(
-				InsType.Contact_NO_EdgeRaise, "/ImagesAndIcons/icon32x32_BLK_contactNOEdgeUp.png", "CommandInsContactNOEdgeRaise",
+				InsType.LDP, "/ImagesAndIcons/icon32x32_BLK_contactNOEdgeUp.png", "CommandInsContactNOEdgeRaise",
 				new KeyShortcutCollection() { new KeyShortcut(Key.P, false, false, false) },
 				typeof(UILadderCommands));
 			CommandInsContactNCEdgeRaise = new CMDWithLadderIns(
-				InsType.Contact_NC_EdgeRaise, "/ImagesAndIcons/icon32x32_BLK_contactNCEdgeUp.png", "CommandInsContactNCEdgeRaise",
+				InsType.LDPB, "/ImagesAndIcons/icon32x32_BLK_contactNCEdgeUp.png", "CommandInsContactNCEdgeRaise",
 				new KeyShortcutCollection() { new KeyShortcut(Key.P, true, false, false) },
 				typeof(UILadderCommands));
 
 			CommandInsContactNOOutputRelay = new CMDWithLadderIns(
-				InsType.OutputRelay_NO, "/ImagesAndIcons/icon32x32_BLK_coil.png",
+				InsType.OUT, "/ImagesAndIcons/icon32x32_BLK_coil.png",
 				"CommandInsContactNOOutputRelay", new KeyShortcutCollection() { new KeyShortcut(Key.O, false, false, false) },
 				typeof(UILadderCommands));
 			CommandInsContactNCOutputRelay = new CMDWithLadderIns(
-				InsType.OutputRelay_NC, "/ImagesAndIcons/icon32x32_BLK_coilBar.png",
+				InsType.OUB, "/ImagesAndIcons/icon32x32_BLK_coilBar.png",
 				"CommandInsContactNCOutputRelay", new KeyShortcutCollection() { new KeyShortcut(Key.O, true, false, false) },
 				typeof(UILadderCommands));
 
 			CommandInsCounter = new CMDWithLadderIns(
-				InsType.Counter, "/ImagesAndIcons/icon32x32_BLK_counter.png",
+				InsType.CNT, "/ImagesAndIcons/icon32x32_BLK_counter.png",
 				"CommandInsCounter", new KeyShortcutCollection() { new KeyShortcut(Key.C, false, false, false) },
 				typeof(UILadderCommands));
 
 			CommandInsTimerTMR = new CMDWithLadderIns(
-				InsType.TimerTMR, "/ImagesAndIcons/icon32x32_BLK_TimerTMR.png",
+				InsType.TMR, "/ImagesAndIcons/icon32x32_BLK_TimerTMR.png",
 				"CommandInsTimerTMR", new KeyShortcutCollection() { new KeyShortcut(Key.T, false, false, false) },
 				typeof(UILadderCommands));
 			CommandInsTimerTMH = new CMDWithLadderIns(
-				InsType.TimerTMH, "/ImagesAndIcons/icon32x32_BLK_TimerTMH.png",
+				InsType.TMH, "/ImagesAndIcons/icon32x32_BLK_TimerTMH.png",
 				"CommandInsTimerTMH", new KeyShortcutCollection() { new KeyShortcut(Key.T, true, false, false) },
 				typeof(UILadderCommands));
 			CommandInsTimerTMS = new CMDWithLadderIns(
-				InsType.TimerTMS, "/ImagesAndIcons/icon32x32_BLK_TimerTMS.png",
+				InsType.TMS, "/ImagesAndIcons/icon32x32_BLK_TimerTMS.png",
 				"CommandInsTimerTMS", new KeyShortcutCollection() { new KeyShortcut(Key.T, false, true, false) },
 				typeof(UILadderCommands));
 			CommandInsTimerTMI = new CMDWithLadderIns(
-				InsType.TimerTMI, "/ImagesAndIcons/icon32x32_BLK_TimerTMI.png",
+				InsType.TMI, "/ImagesAndIcons/icon32x32_BLK_TimerTMI.png",
 				"CommandInsTimerTMI", new KeyShortcutCollection() { new KeyShortcut(Key.T, true, true, false) },
 				typeof(UILadderCommands));
 
