@@ -907,6 +907,7 @@ namespace ElnoNex.UI
             }
 
             MakePositionVisible(pos);
+            InvalidateView();
             UpdateLayout();
             UILdwInsPalette palette = new UILdwInsPalette(blk.Ins_, requested, allInsMode, ProjectData.olm, GetScreenRect(pos, Dimensions.BlockSize));
             palette.Owner = Window.GetWindow(this);
