@@ -221,5 +221,41 @@ namespace ElnoNex.Properties {
                 this["BlockSideLength"] = value;
             }
         }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string SmartPLCSerialPort {
+            get {
+                return ((string)(this["SmartPLCSerialPort"]));
+            }
+            set {
+                this["SmartPLCSerialPort"] = value;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string SmartPLCDiskFolder {
+            get {
+                return ((string)(this["SmartPLCDiskFolder"]));
+            }
+            set {
+                this["SmartPLCDiskFolder"] = value;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string SmartPLCDeviceID {
+            get {
+                return ((string)(this["SmartPLCDeviceID"]));
+            }
+            set {
+                this["SmartPLCDeviceID"] = value;
+            }
+        }
     }
 }

@@ -413,6 +413,8 @@ namespace UTILS
       return sb.ToString();
     }
 
+    public static string GetLine1(this string str) => GetLine1(str, -1);
+
     /// <summary>
     /// pokud string obsahuje zakonceni radky, odreze pozdeji casti, tim padem pokud mu nepridas max delku radku do druheho parametru, vrati prvni radek stringu
     /// </summary>

@@ -81,7 +81,7 @@ namespace ElnoNex {
             if (Utils.IsNotInInterval(bc, 8, 512)) {   // As it is in NewDFA
                 return true;
             }
-            if (fCode == DataFrameFunctionCode.READ_PLC_INFO) {
+            if (fCode == DataFrameFunctionCode.FIRMWARE) {
                 return bc < 24;
 
             } else if (fCode == DataFrameFunctionCode.SCAN_NUMBER_AND_PULSES) {

@@ -5,8 +5,8 @@ using System.IO.Ports;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using ClassLibraryCS2013Ver3_5_g.Utils;
-using UTILS = ClassLibraryCS2013Ver3_5_g.Utils;
+using UTILS;
+using SerialPort = ElnoNex.DFCSerialPort;   // System.IO.Ports.SerialPort on Windows, a POSIX terminal on Mono
 
 namespace ElnoNex
 {
@@ -386,8 +386,8 @@ namespace ElnoNex
         {
           string id = $" (0x{ex.HResult:X8})";
           mainMessage = new EnJpText(
-            EnumToString.GetText(RetCode.IO_EXCEPTION, Language.EN) + id,
-            EnumToString.GetText(RetCode.IO_EXCEPTION, Language.JP) + id);
+            EnumToString.GetText(RetCode.IO_EXCEPTION, Language.English) + id,
+            EnumToString.GetText(RetCode.IO_EXCEPTION, Language.Japanese) + id);
           string msg = ex.Message;
           if (!string.IsNullOrWhiteSpace(msg))
           {

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System;
 using System.IO.Ports;
 using System.Linq;
-using DataConnectors;
-using USAGEPROFILES;
 
 namespace ElnoNex
 {
@@ -89,7 +87,7 @@ namespace ElnoNex
             if (DFA.IsNotValidBC(dfa.FunctionCode, dfa.ByteCount, dfq.NumOfReqValues))
             {
                 if (dfa.ByteCount != DataFrameCommunicationInfo.DFA_MIN_LENGTH_IN_BYTES ||
-                    dfa.ErrorCode == PLC_InstructionErrorCode.FCEC_NoError)
+                    dfa.ErrorCode == PLCErrorCode.OK)
                     return null;
             }
 
