@@ -34,11 +34,6 @@ namespace ElnoNex
             WIRE = 12,
             END = 13,
             invalid = 14, // also used as maximum
-
-            NONE = EMPTY,
-            INVALID = EMPTY,
-            TWO_IN_COILS = invalid,
-            BLOCK_TYPE_COUNT = invalid,
         }
 
         public enum BlockMBType : int

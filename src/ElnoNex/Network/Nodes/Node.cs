@@ -17,7 +17,7 @@ namespace ElnoNex
                 return NodeType.NONE;
 
             var blkType = blk.BlockType_;
-            if (blkType <= Block.BlockType.EMPTY || blkType >= Block.BlockType.BLOCK_TYPE_COUNT)
+            if (blkType <= Block.BlockType.EMPTY || blkType >= Block.BlockType.invalid)
                 return NodeType.NONE;
 
             if (blkType == Block.BlockType.WIRE)

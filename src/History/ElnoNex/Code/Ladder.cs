@@ -1223,7 +1223,7 @@ namespace ElnoNex
             if (ins == null || !ins.IsValid_) { return RetCode.INV_PARAM; }
 
             Block.BlockType blkTypWanted = PLC_Instruction.insInfo_[(int)ins.Type_].blkt;
-            if (blkTypWanted >= Block.BlockType.TWO_IN_COILS)  // ACH51148.10 WIRE ->TWO_IN_COILS
+            if (blkTypWanted >= Block.BlockType.invalid)  // ACH51148.10 WIRE ->TWO_IN_COILS
             { return RetCode.INV_PARAM; }
 
             if (!(Block.blockInfo_[(int)blkTypWanted].vCols).IsValueInRange(col))
@@ -1374,7 +1374,7 @@ namespace ElnoNex
                         }
                         else if (sm == SetMode.RESET)
                         {
-                            if (blk.BlockType_ != Block.BlockType.NONE)
+                            if (blk.BlockType_ != Block.BlockType.EMPTY)
                             {
                                 blk.doEmpty(true, false);
                             }

@@ -867,7 +867,7 @@ namespace ElnoNex {
 					continue;
 				// Check default blocks
 				var blkType = blk.BlockType_;
-				if (blkType <= Block.BlockType.INVALID || blkType > Block.BlockType.END)
+				if (blkType <= Block.BlockType.EMPTY || blkType > Block.BlockType.END)
 					continue;
 				if (blkType == Block.BlockType.MB && blk.BlockMBType_ == Block.BlockMBType.SPACER)
 					continue;
