@@ -730,6 +730,9 @@ namespace ElnoNex
 			return (intersect.IsValid);
 		}
 
+		// default label of the operand in the active project (the operand label editor shows Key.DefaultLabel)
+		public string DefaultLabel => ProjectManager.AP?.olm?.GetDefaultOperandLabel(this);
+
 		public string GetTypeValueString()
 		{
 			return GetOpName(opt_) + value_.ToString() + (isLong_ ? "L" : "");

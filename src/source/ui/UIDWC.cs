@@ -35,7 +35,7 @@ namespace ElnoNex.UI
       }
     }
 
-    public static List<IReadOnlyFilterItem<PLC_Operand.OpType>> PrepareOpFilterItems(bool withoutOpTypeNumber)
+    public static List<IReadOnlyFilterItem<PLC_Operand.OpType>> PrepareOpFilterItems(bool withoutOpTypeNumber = false)
     {
       List<IReadOnlyFilterItem<PLC_Operand.OpType>> filterStateList = new List<IReadOnlyFilterItem<PLC_Operand.OpType>>();
       List<PLC_Operand.OpType> operTypesListFromMask = PLC_Operand.GetOperTypesListFromMask(uint.MaxValue);

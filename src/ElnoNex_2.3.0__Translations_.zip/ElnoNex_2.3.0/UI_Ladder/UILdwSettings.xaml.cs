@@ -31,6 +31,7 @@ namespace ElnoNex.UI
 
             title_ = new EnJpText("FS Ladder - Settings", "FS Ladder - 設定");
             Title = title_.Text;
+            DataContext = Properties.Settings.Default; // the rungs of a new file and the compile options bind to their settings
 
             DWC.SetCbLanguage_ItemSource(cbLanguage);
 

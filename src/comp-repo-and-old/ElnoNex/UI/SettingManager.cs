@@ -148,7 +148,7 @@ namespace ElnoNex
 			Settings.Default.csTypeMPE = (Byte)CSTypeMPE;
 			Settings.Default.fontFamilyMPE = FontFamilySourceMPE;
 
-			Settings.Default.csUser = XamlWriter.Save(CSUser);
+			if (csUser_ != null) { SaveUserColorScheme(); } // not made yet: the setting holds it unchanged (and SaveSettings runs without WPF)
 
 			if (IsSaveWPSOnExit)
 			{
@@ -159,6 +159,8 @@ namespace ElnoNex
 				Settings.Default.Save();
 			}
 		}
+
+		static void SaveUserColorScheme() { Settings.Default.csUser = XamlWriter.Save(csUser_); }
 
 		#region Language
 
