@@ -112,6 +112,80 @@ namespace ElnoNex
 
 		#endregion GDI+ (FS Ladder)
 
+		#region WPF (ElnoNex, UIPLCDisplay)
+
+		// size of the area for the 2 or 4 characters of N, with its margins
+		public static System.Windows.Size GetSizeOfCharsOfN(bool is32bit, UI.DisplayCharSettings cs)
+		{
+			return GetSizeOfDisplay(cs, is32bit ? 4 : 2, 1);
+		}
+
+		// size of a display of rows x charsPerRow characters: a margin spaceBetweenChars left, spaceBetweenRows on top, and one after each character / row
+		public static System.Windows.Size GetSizeOfDisplay(UI.DisplayCharSettings cs, int charsPerRow, int rows)
+		{
+			if (cs == null || charsPerRow < 1 || rows < 1)
+				return new System.Windows.Size(0, 0);
+			return new System.Windows.Size(
+				cs.spaceBetweenChars + charsPerRow * (charWidth(cs) + cs.spaceBetweenChars),
+				cs.spaceBetweenRows + rows * (charHeight(cs) + cs.spaceBetweenRows));
+		}
+
+		// the 2 or 4 bytes of n as characters, the lowest byte first; topLeft: top left corner of the area (with its margins)
+		public static void DrawCHARsFromN(System.Windows.Media.DrawingContext dc, int n, bool is32bit, System.Windows.Point topLeft, UI.DisplayCharSettings cs)
+		{
+			if (dc == null || cs == null)
+				return;
+			int num = is32bit ? 4 : 2;
+			dc.DrawRectangle(cs.background, null, new System.Windows.Rect(topLeft, GetSizeOfCharsOfN(is32bit, cs)));
+			for (int i = 0; i < num; i++)
+				DrawCHAR(dc, (byte)(n >> (i * 8)), topLeft.X + cs.spaceBetweenChars + i * (charWidth(cs) + cs.spaceBetweenChars), topLeft.Y + cs.spaceBetweenRows, cs);
+		}
+
+		// text (display codes) in rows of charsPerRow characters; the places after the text show blanks; topLeft: top left dot of the first character
+		public static void DrawCHARsFromText(System.Windows.Media.DrawingContext dc, string text, int charsPerRow, int rows, System.Windows.Point topLeft, UI.DisplayCharSettings cs)
+		{
+			if (dc == null || cs == null)
+				return;
+			for (int r = 0; r < rows; r++)
+			{
+				for (int c = 0; c < charsPerRow; c++)
+				{
+					int i = r * charsPerRow + c;
+					DrawCHAR(dc, (byte)(text != null && i < text.Length ? text[i] : ' '),
+						topLeft.X + c * (charWidth(cs) + cs.spaceBetweenChars), topLeft.Y + r * (charHeight(cs) + cs.spaceBetweenRows), cs);
+				}
+			}
+		}
+
+		// one character; x, y: its top left dot
+		public static void DrawCHAR(System.Windows.Media.DrawingContext dc, byte ch, double x, double y, UI.DisplayCharSettings cs)
+		{
+			if (dc == null || cs == null)
+				return;
+			byte[] cols = getCharColumns(ch);
+			for (int c = 0; c < DOTS_X; c++)
+			{
+				for (int r = 0; r < DOTS_Y; r++)
+				{
+					dc.DrawRectangle((cols[c] & (1 << r)) != 0 ? cs.bOn : cs.bOff, null, new System.Windows.Rect(
+						x + c * (cs.dotSize.Width + cs.spaceBetweenDotsX), y + r * (cs.dotSize.Height + cs.spaceBetweenDotsY),
+						cs.dotSize.Width, cs.dotSize.Height));
+				}
+			}
+		}
+
+		private static double charWidth(UI.DisplayCharSettings cs)
+		{
+			return DOTS_X * cs.dotSize.Width + (DOTS_X - 1) * cs.spaceBetweenDotsX;
+		}
+
+		private static double charHeight(UI.DisplayCharSettings cs)
+		{
+			return DOTS_Y * cs.dotSize.Height + (DOTS_Y - 1) * cs.spaceBetweenDotsY;
+		}
+
+		#endregion WPF (ElnoNex, UIPLCDisplay)
+
 		private static byte[] NewFont()
 		{
 			var f = new byte[font20to7F_A0toFF.Length / 2];
