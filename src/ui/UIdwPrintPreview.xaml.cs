@@ -388,6 +388,68 @@ namespace ElnoNex.UI
 			Close();
 		}
 
+		private void CommandPrint_Executed(object sender, ExecutedRoutedEventArgs e)
+		{
+			XpsDocumentWriter writer = null;
+			lock(padlockDWProgress_)
+				if(xpsWritter_ != null || ldp_ == null)
+					return;
+
+			try
+			{
+				printDialog_.PrintQueue.CurrentJobSettings.Description = printTitle_.Text;
+				writer = System.Printing.PrintQueue.CreateXpsDocumentWriter(printDialog_.PrintQueue);
+				writer.WritingProgressChanged += XPSDocumentWriter_WritingProgressChanged_Async;
+				writer.WritingCompleted += XPSDocumentWriter_WritingCompleted_Async;
+				writer.WritingCancelled += XPSDocumentWriter_WritingCancelled;
+
+				lock(padlockDWProgress_)
+				{
+					xpsWritter_ = writer;
+					dwProgress_ = new UIdwProgress(writer.CancelAsync, printTitle_);
+					dwProgress_.ColorScheme = ColorScheme;
+					dwProgress_.Owner = this;
+					dwProgress_.ShowInTaskbar = false;
+					dwProgress_.ProgressMessage = string.Format("0/{0}", ldp_.PageCount);
+				}
+
+				writer.WriteAsync(ldp_, printDialog_.PrintTicket);
+			}
+			catch(Exception ex)
+			{
+				XPSDocumentWriterEnd(writer);
+				MessageBox.Show(EnumToString.GetText(MSG.PRINTING_ERROR) + Environment.NewLine + Environment.NewLine + ex.Message
+					, printTitle_.Text, MessageBoxButton.OK, MessageBoxImage.Hand);
+				return;
+			}
+
+			UIdwProgress dw;
+			lock(padlockDWProgress_)
+				dw = dwProgress_;
+			if(dw != null && !dw.IsClosed)
+				dw.ShowDialog();   // closed by XPSDocumentWriterEnd, or by its Cancel after writer.CancelAsync()
+		}
+
+		// the writer has finished, failed or been cancelled: it is released and the progress box is closed
+		protected void XPSDocumentWriterEnd(XpsDocumentWriter writer)
+		{
+			if(writer != null)
+			{
+				writer.WritingProgressChanged -= XPSDocumentWriter_WritingProgressChanged_Async;
+				writer.WritingCompleted -= XPSDocumentWriter_WritingCompleted_Async;
+				writer.WritingCancelled -= XPSDocumentWriter_WritingCancelled;
+			}
+
+			lock(padlockDWProgress_)
+			{
+				if(writer == xpsWritter_)
+					xpsWritter_ = null;
+				if(dwProgress_ != null && !dwProgress_.IsClosed)
+					dwProgress_.Close();
+				dwProgress_ = null;
+			}
+		}
+
 		private void CommandZoom1_Executed(object sender, ExecutedRoutedEventArgs e)
 		{
 			Zoom = 1;

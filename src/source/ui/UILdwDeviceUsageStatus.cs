@@ -228,6 +228,10 @@ namespace ElnoNex.UI
         dgDeviceUsageStatus.CurrentCell = dgDeviceUsageStatus.SelectedCells[0];
         dgDeviceUsageStatus.Tag = dgDeviceUsageStatus.SelectedCells[0];
       }
+
+      // 選択セルのオペランドの使用情報 → [使用回数], [使用箇所]
+      gbUseInfo.DataContext = dgDeviceUsageStatus.Tag is DataGridCellInfo ci && ci.Column?.Header is string colName
+        ? (ci.Item as DataRowView)?.Row[colName] as OperandUseInfo : null;
     }
 
     private void ListBoxItem_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -461,7 +465,7 @@ namespace ElnoNex.UI
 
         if (block != null)
         {
-          if (block.IsMultiBlock_ && block.BlockMBType_ != MultiBlock.MBType.STAND_ALONE && block.MB_.Head_ != null)
+          if (block.IsMultiBlock_ && block.BlockMBType_ != Block.BlockMBType.SPACER && block.MB_.Head_ != null)
             block = block.MB_.Head_;
 
           foreach (OperandUseInfo.BlockAndOpIdx o in lbOPUsage.Items)
