@@ -67,6 +67,17 @@ namespace ElnoNex.Tests
         }
 
         [Fact]
+        public void InstructionTextKeepsDisplayCharacters()
+        {
+            // a WinForms cell keeps {name, op1, op2, op3} as text and reads it back through GetNewInstruction
+            var ins = PLC_Instruction.GetNewInstruction(new[] { "MOV", "#\"ｱA\"", "DM0" });
+            Assert.True(ins.IsValid_);
+            Assert.Equal(0x41B1, ins.Oper1_.Value_);
+            Assert.Equal(ins, PLC_Instruction.GetNewInstruction(new[] { ins.InsName(), ins.Oper1_.ToString(), ins.Oper2_.ToString() }));
+            Assert.Equal(InsType.invalid, PLC_Instruction.GetNewInstruction(new[] { "FOO", "X0" }).Type_);
+        }
+
+        [Fact]
         public void InstructionMemoryDecodesToTheSameProgram()
         {
             // LD X0 / AND M1 / OUT Y0 / MOV #100000 DM10L / END as the firmware stores them

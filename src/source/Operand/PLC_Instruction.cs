@@ -168,7 +168,7 @@ namespace ElnoNex
 			{
 				if (ops.Count >= 3)
 					return null;
-				PLC_Operand op = PLC_Operand.GetNewOperand(tok);
+				PLC_Operand op = PLC_Operand.GetNewOperand(PLC_DisplayCharOperations.ToSmartPLC_DiplayCodeStringFromOperandString(tok, false));
 				if (op == null)
 					return null;
 				ops.Add(op);
@@ -184,7 +184,7 @@ namespace ElnoNex
 			for (int i = 0; i < ops.Length; i++)
 			{
 				string s = strIns != null && i + 1 < strIns.Length ? strIns[i + 1] : null;
-				ops[i] = string.IsNullOrEmpty(s) ? null : PLC_Operand.GetNewOperand(s);
+				ops[i] = string.IsNullOrEmpty(s) ? null : PLC_Operand.GetNewOperand(PLC_DisplayCharOperations.ToSmartPLC_DiplayCodeStringFromOperandString(s, false));
 			}
 			return new PLC_Instruction(it, ops);
 		}
