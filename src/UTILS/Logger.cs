@@ -30,6 +30,13 @@ namespace UTILS
         public Logger()
         {
             logList_ = new List<LOG_CLASS>();
+            try { EnableCollectionSynchronization(); }
+            catch (System.IO.FileNotFoundException) { }   // no WPF (Mono): no views to synchronize with
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void EnableCollectionSynchronization()
+        {
             BindingOperations.EnableCollectionSynchronization(logList_, lock_);
         }
 

@@ -247,7 +247,7 @@ namespace ElnoNex
                return;
             }
             scanTimer_ = new Timer(_ => UpdateDeviceList(), null, Timeout.Infinite, Timeout.Infinite);
-            pollTimer_ = new Timer(_ => PollSelectedDevice(), null, PollPeriodMs, PollPeriodMs);
+            pollTimer_ = new Timer(PollTick, null, PollPeriodMs, Timeout.Infinite);
          }
          LogInfo(null, MSG.DM_STARTED.GetEnJpText());
          UpdateDeviceList();
@@ -295,10 +295,22 @@ namespace ElnoNex
          RaiseStaticPropertyChanged(nameof(SelectedDevice));
       }
 
+      private static void PollTick(object state)
+      {
+         try
+         {
+            PollSelectedDevice();
+         }
+         finally
+         {
+            pollTimer_.Change(PollPeriodMs, Timeout.Infinite);   // one tick at a time, even while DFC is busy connecting
+         }
+      }
+
       private static void PollSelectedDevice()
       {
          DeviceData dd = selectedDevice_;
-         if (dd == null || DFCom.Device != dd || !DFCom.IsConnected)
+         if (dd == null || DFCom.Device != dd || DFCom.ComState != DFC.ComTaskCommunicationState.CONNECTED)
          {
             return;
          }
