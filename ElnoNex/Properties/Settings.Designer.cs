@@ -224,6 +224,30 @@ namespace ElnoNex.Properties {
 
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("10")]
+        public int NumOfRungsInNewFile {
+            get {
+                return ((int)(this["NumOfRungsInNewFile"]));
+            }
+            set {
+                this["NumOfRungsInNewFile"] = value;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("-1")]
+        public int RungWithEND {
+            get {
+                return ((int)(this["RungWithEND"]));
+            }
+            set {
+                this["RungWithEND"] = value;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("")]
         public string SmartPLCSerialPort {
             get {
