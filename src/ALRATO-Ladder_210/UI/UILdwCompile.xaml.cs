@@ -249,7 +249,7 @@ namespace ElnoNex.UI
 							{
 								uifm_?.setColorScheme(ColorScheme);
 								uifm_?.setParentWindow(this);
-								retCode = (uifm_?.getVMFM().WriteFileToSmartPLCv3(bin, "program.txt", new VMFMFileTransferCallback(WriteDataToCB_LPC54606_finished)) == true) ? RetCode.OK : RetCode.FM_CB_BADSTATE;
+								retCode = (uifm_?.getVMFM().WriteFileToSmartPLCv3(bin, "program.txt", new VMFMFileTransferCallback(WriteDataToCB_LPC54606_finished), null) == true) ? RetCode.OK : RetCode.FM_CB_BADSTATE;
 							}
 						}
 						
