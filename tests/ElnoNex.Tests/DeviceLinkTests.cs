@@ -65,6 +65,7 @@ namespace ElnoNex.Tests
         }
     }
 
+    [Collection("ProjectManager")]  // Settings.Default is static (WindowsTests reloads and resets it)
     public class DeviceLinkTests : IClassFixture<SmartPlcLink>
     {
         const string CB_ID = "F170TEST0001";    // CB_LPC54606 board: 500 kbaud, files by FC10-12
@@ -184,6 +185,71 @@ namespace ElnoNex.Tests
             PLC_MnemonicProgram mp = ProgramFromDevice();
             Assert.False(mp.HasErrors, mp.GetErrorsInString());
             Assert.True(PLC_MnemonicProgram.CompareFunctionWise(mp, Compile(File.ReadAllLines(Path.Combine(link_.Store, "program.txt")))));
+        }
+
+        static (RetCode, FileTransferInfo) Transfer(Func<VMFMFileTransferCallback, bool> start)
+        {
+            var done = new TaskCompletionSource<(RetCode, FileTransferInfo)>();
+            Assert.True(start((dd, fti, rc) => done.TrySetResult((rc, fti))));
+            return Await(done.Task);
+        }
+
+        static IReadOnlyList<DirItem> ListRoot(VMFileManager_smartPLCv3 fm)
+        {
+            var done = new TaskCompletionSource<RetCode>();
+            Assert.True(fm.ReadDirFormSmartPLCv3("/", (dd, dcti, rc) => done.TrySetResult(rc)));
+            Assert.Equal(RetCode.OK, Await(done.Task));
+            return fm.Root;
+        }
+
+        [Fact]
+        public void ProgramIsWrittenByFileWriteCheckedAndTheDeviceReset()
+        {
+            DeviceData dd = Connect(CB_ID);
+            PLC_MnemonicProgram mp = Compile(SmartPlcLink.Program.Take(8).Concat(new[] { "LD M3", "OUT Y3", "END" }));
+            byte[] bin;
+            using (var ms = new MemoryStream())
+            {
+                Assert.Equal(RetCode.OK, mp.SaveMPtoBinStreamForceInvalid(ms));
+                bin = ms.ToArray();
+            }
+
+            using (var fm = new VMFileManager_smartPLCv3())
+            {
+                WaitFor(() => fm.State == FMState.OK);
+                Assert.Equal(RetCode.OK, Transfer(cb => fm.WriteFileToSmartPLCv3(bin, "program.txt", cb, null)).Item1);
+                var (rc, fti) = Transfer(cb => fm.ReadFileFormSmartPLCv3("program.txt", cb, null));   // the read-back check
+                Assert.Equal(RetCode.OK, rc);
+                Assert.Equal(bin, fti.Data);
+            }
+
+            DeviceManager.ResetDevice();
+            WaitFor(() => dd.MonitorStatus == DeviceMonitorStatus.DEVICE_MONITOR_OK);
+            Assert.True(PLC_MnemonicProgram.CompareFunctionWise(mp, ProgramFromDevice()));
+        }
+
+        [Fact]
+        public void FileManagerListsDownloadsUploadsAndDeletes()
+        {
+            Connect(CB_ID);
+            string pcFile = Path.Combine(link_.Dir, "notes.txt");
+            File.WriteAllText(pcFile, string.Join("\n", Enumerable.Range(0, 100).Select(i => "line " + i)));   // several blocks of 245 / 498 bytes
+            using (var fm = new VMFileManager_smartPLCv3())
+            {
+                WaitFor(() => fm.State == FMState.OK);
+                Assert.Equal(RetCode.OK, Transfer(cb => fm.WriteFileToSmartPLCv3(pcFile, "notes.txt", cb)).Item1);
+                Assert.Equal(File.ReadAllBytes(pcFile), File.ReadAllBytes(Path.Combine(link_.Store, "notes.txt")));
+                Assert.Contains(ListRoot(fm), i => i.Name == "notes.txt" && i.Type == DFQ.DirItemDataType.DT_FILE);
+
+                var (rc, fti) = Transfer(cb => fm.ReadFileFormSmartPLCv3("notes.txt", cb, null));
+                Assert.Equal(RetCode.OK, rc);
+                Assert.Equal(File.ReadAllBytes(pcFile), fti.Data);
+
+                Assert.Equal(RetCode.OK, Transfer(cb => fm.DeteteFileFromSmartPLCv3("notes.txt", cb)).Item1);
+                Assert.DoesNotContain(ListRoot(fm), i => i.Name == "notes.txt");
+                Assert.Equal(RetCode.FM_DEL_FILE_FAILED, Transfer(cb => fm.DeteteFileFromSmartPLCv3("notes.txt", cb)).Item1);
+                Assert.Equal(RetCode.FM_OPEN_FAILED, Transfer(cb => fm.ReadFileFormSmartPLCv3("notes.txt", cb, null)).Item1);
+            }
         }
 
         [Fact]

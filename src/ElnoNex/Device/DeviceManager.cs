@@ -73,7 +73,7 @@ namespace ElnoNex
       private static volatile DeviceData selectedDevice_ = null;
       private static Timer scanTimer_ = null;
       private static Timer pollTimer_ = null;
-      private static int scanning_ = 0;
+      private static readonly object scanLock_ = new object();
       private static DateTime lastFirmwareRequest_ = DateTime.MinValue;
       private static uint lastScanNumber_ = 0;
       private static ulong lastMicroSeconds_ = 0;
@@ -92,11 +92,7 @@ namespace ElnoNex
       /// <summary>デバイスを検出し直す。一覧が変わればDeviceList_Updated</summary>
       public static void UpdateDeviceList()
       {
-         if (Interlocked.Exchange(ref scanning_, 1) != 0)
-         {
-            return;
-         }
-         try
+         lock (scanLock_)
          {
             List<DeviceData> found = new List<DeviceData>();
             if (IsWindows)
@@ -120,10 +116,6 @@ namespace ElnoNex
             {
                DeviceList_Updated?.Invoke();
             }
-         }
-         finally
-         {
-            Interlocked.Exchange(ref scanning_, 0);
          }
       }
 
@@ -246,12 +238,24 @@ namespace ElnoNex
             {
                return;
             }
-            scanTimer_ = new Timer(_ => UpdateDeviceList(), null, Timeout.Infinite, Timeout.Infinite);
+            scanTimer_ = new Timer(ScanTick, null, Timeout.Infinite, Timeout.Infinite);
             pollTimer_ = new Timer(PollTick, null, PollPeriodMs, Timeout.Infinite);
          }
          LogInfo(null, MSG.DM_STARTED.GetEnJpText());
          UpdateDeviceList();
-         scanTimer_.Change(ScanPeriodMs, ScanPeriodMs);
+         scanTimer_.Change(ScanPeriodMs, Timeout.Infinite);
+      }
+
+      private static void ScanTick(object state)
+      {
+         try
+         {
+            UpdateDeviceList();
+         }
+         finally
+         {
+            scanTimer_.Change(ScanPeriodMs, Timeout.Infinite);
+         }
       }
 
       private static void SelectDevice(DeviceData dd)

@@ -16,5 +16,6 @@ namespace ElnoNex.UI
         OK,
         CANCELED, // UserCancel
         ENQUEUE_ERROR,
+        IDLE = NO_DEVICE, // without a device no operation can be in progress
     }
 }
