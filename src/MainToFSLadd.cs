@@ -7,7 +7,7 @@ namespace ElnoNex
 {
     public enum Prog
     {
-        OR, AND, ORL, ANL, LD, MPS, ANLORL, MRD, MPP, NONE
+        OR, AND, ORL, ANL, LD, MPS, ANLORL, MRD, MPP, NONE, LDA
     }
 
     public enum Relay

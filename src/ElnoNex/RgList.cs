@@ -196,7 +196,7 @@ namespace ElnoNex
 
 		string tailAnl(int tail) {
 			RelayGroup rgTl = base[tail];
-			bool crt = rgTl.cont(Prog.MPS) ? rgTl.cntRly_ == 1
+			bool crt = rgTl.cont(Prog.MPS) ? rgTl.cntRly_ <= 1
 						: this.Where(r=> outFrom_ <= IndexOf(r) && IndexOf(r) <= tail).Sum(r=>r.cntRly_) <= 1;
 			bool add = rgTl.state_.Count() >= 1 && (rgTl.state_[0] == Prog.ORL && rgTl.cont(Prog.ANL));
 			outFrom_ = tail + 1;

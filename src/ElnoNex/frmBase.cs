@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Linq;
 using System.IO;
 using System.ComponentModel;
+using UTILS;
 
 namespace ElnoNex
 {

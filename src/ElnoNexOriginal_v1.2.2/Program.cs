@@ -7,7 +7,7 @@ using System.Windows.Forms;
 namespace ElnoNex
 {
 	[Serializable]
-	public struct SerializeOperandCommentName
+	public struct SerializeOperandCommentName : PLC_Operand.ICommentName
 	{
 		public SerializeOperandCommentName(PLC_Operand op, string name)
 		{
@@ -24,6 +24,10 @@ namespace ElnoNex
 		public PLC_Operand getOperand()
 		{
 			return new PLC_Operand(optype_, value_, isLong_);
+		}
+		public string getOpCommName()
+		{
+			return opCommName_;
 		}
 	}
 

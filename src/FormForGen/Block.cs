@@ -13,6 +13,7 @@ namespace ElnoNex
         child1,
         unlinked,
         divided,
+        ancestor = parent,
     }
 
     public enum Bias
@@ -25,6 +26,8 @@ namespace ElnoNex
         lower,
         rightUpper,
         rightLower,
+        up = upper,
+        down = lower,
     }
 
     public enum Line

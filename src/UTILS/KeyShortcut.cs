@@ -17,7 +17,20 @@ namespace UTILS
             countHashCode();
         }
 
+        // the v1 program (Windows Forms keys); Mono has no KeyInterop.KeyFromVirtualKey, so the key is taken by its name
+        public KeyShortcut(System.Windows.Forms.Keys key, bool shift, bool alt, bool ctrl)
+            : this(System.Enum.TryParse((key & System.Windows.Forms.Keys.KeyCode).ToString(), out Key k) ? k : Key.None, shift, alt, ctrl)
+        {
+        }
+
         // ?--CLASS_METHODS!---
+        public static KeyShortcut getShortcut(System.Windows.Forms.Keys keyData)
+        {
+            return new KeyShortcut(keyData & System.Windows.Forms.Keys.KeyCode,
+                (keyData & System.Windows.Forms.Keys.Shift) != 0,
+                (keyData & System.Windows.Forms.Keys.Alt) != 0,
+                (keyData & System.Windows.Forms.Keys.Control) != 0);
+        }
         public static KeyShortcut getShortcut(KeyEventArgs kea)
         {
             KeyboardDevice kd = kea.KeyboardDevice;
@@ -49,6 +62,12 @@ namespace UTILS
                 if (key_ != ks.key_) { return false; }
                 return true;
             }
+            return equalsKeyEventArgs(obj);
+        }
+        // kept apart from Equals: KeyEventArgs is WPF (PresentationCore), which is loaded only when this runs
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private bool equalsKeyEventArgs(object obj)
+        {
             KeyEventArgs kArgs = obj as KeyEventArgs;
             if (null != kArgs)
             {

@@ -194,6 +194,48 @@ namespace ElnoNex
 			return (token != null && nameToType_.TryGetValue(token, out InsType it)) ? it : InsType.invalid;
 		}
 
+		// hot key of the v1 program -> instruction (the keys of the v2 instruction commands, UILadderCommands)
+		public static InsType GetInsType(KeyShortcut ks)
+		{
+			if (ks == null)
+				return InsType.invalid;
+			if (hotKeys_ == null)
+				hotKeys_ = new Dictionary<KeyShortcut, InsType> {
+					{ new KeyShortcut(System.Windows.Input.Key.A, false, false, false), InsType.LD },
+					{ new KeyShortcut(System.Windows.Input.Key.A, true, false, false), InsType.LDB },
+					{ new KeyShortcut(System.Windows.Input.Key.B, false, false, false), InsType.LDB },
+					{ new KeyShortcut(System.Windows.Input.Key.F, false, false, false), InsType.LDF },
+					{ new KeyShortcut(System.Windows.Input.Key.P, false, false, false), InsType.LDP },
+					{ new KeyShortcut(System.Windows.Input.Key.O, false, false, false), InsType.OUT },
+					{ new KeyShortcut(System.Windows.Input.Key.O, true, false, false), InsType.OUB },
+					{ new KeyShortcut(System.Windows.Input.Key.C, false, false, false), InsType.CNT },
+					{ new KeyShortcut(System.Windows.Input.Key.T, false, false, false), InsType.TMR },
+					{ new KeyShortcut(System.Windows.Input.Key.T, true, false, false), InsType.TMH },
+					{ new KeyShortcut(System.Windows.Input.Key.T, false, true, false), InsType.TMS },
+					{ new KeyShortcut(System.Windows.Input.Key.T, true, true, false), InsType.TMI },
+					{ new KeyShortcut(System.Windows.Input.Key.P, false, true, false), InsType.PLS },
+					{ new KeyShortcut(System.Windows.Input.Key.J, false, true, false), InsType.JOG },
+					{ new KeyShortcut(System.Windows.Input.Key.E, false, false, false), InsType.END },
+					{ new KeyShortcut(System.Windows.Input.Key.D, false, false, false), InsType.DIFD },
+					{ new KeyShortcut(System.Windows.Input.Key.U, false, false, false), InsType.DIFU },
+					{ new KeyShortcut(System.Windows.Input.Key.K, false, false, false), InsType.KEEP },
+					{ new KeyShortcut(System.Windows.Input.Key.S, false, false, false), InsType.SET },
+					{ new KeyShortcut(System.Windows.Input.Key.R, false, false, false), InsType.RES },
+					{ new KeyShortcut(System.Windows.Input.Key.L, true, true, false), InsType.LDA },
+					{ new KeyShortcut(System.Windows.Input.Key.S, true, true, false), InsType.STA },
+					{ new KeyShortcut(System.Windows.Input.Key.M, true, true, false), InsType.MOV },
+					{ new KeyShortcut(System.Windows.Input.Key.C, false, true, false), InsType.CMP },
+					{ new KeyShortcut(System.Windows.Input.Key.I, false, true, false), InsType.INC },
+					{ new KeyShortcut(System.Windows.Input.Key.D, false, true, false), InsType.DEC },
+					{ new KeyShortcut(System.Windows.Input.Key.A, false, true, false), InsType.ADD },
+					{ new KeyShortcut(System.Windows.Input.Key.S, false, true, false), InsType.SUB },
+					{ new KeyShortcut(System.Windows.Input.Key.M, false, true, false), InsType.MUL },
+					{ new KeyShortcut(System.Windows.Input.Key.D, true, true, false), InsType.DIV },
+				};
+			return hotKeys_.TryGetValue(ks, out InsType it) ? it : InsType.invalid;
+		}
+		private static Dictionary<KeyShortcut, InsType> hotKeys_;
+
 		public static InsType GetInsComplementType(InsType it)
 		{
 			foreach (var pair in complementPairs_)
@@ -419,6 +461,20 @@ namespace ElnoNex
 
 		public int NumOfOperands() { return NumOfOperands_; }
 		public string InsName() { return InsName_; }
+
+		// text shown on a v1 ladder cell: the comment name of the first operand (C / T for counters and timers), else the given comment
+		public string GetBlockComment(string defaultComment)
+		{
+			if (!IsValid_ || NumOfOperands_ < 1 || ops_[0] == null)
+				return defaultComment;
+			PLC_Operand op = ops_[0].Copy();
+			if (GroupCounterTimer_.Contains(type_))
+				op.Type_ = type_ == InsType.CNT ? PLC_Operand.OpType.C : PLC_Operand.OpType.T;
+			else if (NumOfOperands_ > 1)
+				return defaultComment;
+			string label = PLC_Operand.GetOpCommentName(op);
+			return string.IsNullOrEmpty(label) ? defaultComment : label;
+		}
 
 		public IReadOnlyList<PLC_Operand> GetOperands()
 		{

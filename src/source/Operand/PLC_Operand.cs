@@ -571,16 +571,19 @@ namespace ElnoNex
 		public OpType Type_
 		{
 			get { return opt_; }
+			set { opt_ = value; }
 		}
 
 		public int Value_
 		{
 			get { return value_; }
+			set { value_ = value; }
 		}
 
 		public bool IsLong_
 		{
 			get { return isLong_; }
+			set { isLong_ = value; }
 		}
 
 		public bool IsFromChars_
@@ -797,5 +800,82 @@ namespace ElnoNex
 		}
 
 		#endregion [Public methods]
+
+		#region [Operand comment names of the v1 program: the labels of one OperandLabelManager]
+
+		public class OpCommentNameChangedEventArgs : EventArgs
+		{
+			public PLC_Operand op_ { get; set; }
+			public string newCommentName_ { get; set; }
+
+			public OpCommentNameChangedEventArgs(PLC_Operand op, string newCommentName)
+			{
+				op_ = op;
+				newCommentName_ = newCommentName;
+			}
+		}
+
+		// a saved comment name (the .fsb file's SerializeOperandCommentName)
+		public interface ICommentName
+		{
+			PLC_Operand getOperand();
+			string getOpCommName();
+		}
+
+		public static event EventHandler OpCommentNameChanged;
+
+		private static OperandLabelManager opCommentNames_;
+
+		private static OperandLabelManager OpCommentNames_
+		{
+			get
+			{
+				if (opCommentNames_ == null)
+				{
+					opCommentNames_ = new OperandLabelManager();
+					Init();
+				}
+				return opCommentNames_;
+			}
+		}
+
+		public static string GetOpCommentName(PLC_Operand op)
+		{
+			return OpCommentNames_.GetOpLabel(op);
+		}
+
+		public static void SetOpCommentName(PLC_Operand op, string commentName, bool doNotify)
+		{
+			if (op == null || !OpCommentNames_.SetOpLabel(op, commentName, false) || !doNotify)
+				return;
+			OpCommentNameChanged?.Invoke(typeof(PLC_Operand), new OpCommentNameChangedEventArgs(op, commentName));
+		}
+
+		public static IEnumerable<KeyValuePair<PLC_Operand, string>> GetOpCommentNames()
+		{
+			return OpCommentNames_.GetOpLabels();
+		}
+
+		public static void resetOpCommentName()
+		{
+			OpCommentNames_.resetOpLabels();
+		}
+
+		public static void inportOpCommentName<T>(T[] commentNames) where T : ICommentName
+		{
+			if (commentNames == null)
+				return;
+			foreach (T cn in commentNames)
+				SetOpCommentName(cn.getOperand(), cn.getOpCommName(), false);
+		}
+
+		// re-localise the default comment names after a language switch of the program
+		public static void Init()
+		{
+			OpCommentNames_.SetLanguageOfDefaultLabels(
+				System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "ja" ? Language.Japanese : Language.English);
+		}
+
+		#endregion [Operand comment names of the v1 program: the labels of one OperandLabelManager]
 	}
 }
