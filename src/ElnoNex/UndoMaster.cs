@@ -62,9 +62,23 @@ namespace ElnoNex
             return true;
         }
 
+        /// <summary>
+        /// 選択中のブロックの上に（targetがあればその上に）コメント行を入れて選択する。そのあとfrmBaseが編集する。
+        /// </summary>
         public bool ActionInsertCommentRow(string comment, Block target)
         {
-            return record();
+            if (target == null)
+                target = Block.getLastBlock("");
+            if (target == null || !record())
+                return false;
+            CommentRow cr = target.insertRowComment(comment, "", null);
+            if (cr == null)
+            {
+                hasPending_ = false;
+                return false;
+            }
+            cr.doSelect(true, true);
+            return true;
         }
 
         public bool ActionEditCommentRow(ref CommentRow cr)

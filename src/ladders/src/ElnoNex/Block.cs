@@ -81,6 +81,7 @@ namespace ElnoNex
         {
             frm_ = frm;
             initMaxRow();
+            CommentRow.cntRow_.Clear();
             spread(APPEND_ROWS, true);
         }
 
@@ -914,7 +915,7 @@ namespace ElnoNex
                 g.DrawLines(pen_, Funx.linkedRelay(Bias.center, s, Bias.left));
                 g.DrawLines(pen_, Funx.linkedRelay(Bias.center, s, Bias.right));
             }
-            g.DrawString(linked_.getStrIn(linked_.parentAbove_), blockFont_, blockBlackBrush_, p.X + 2, (s >> 1) - blockFont_.Height - 1);
+            g.DrawString(linked_.getStrIn(linked_.parentAbove_), blockFont_, blockBlackBrush_, p.X + 2, (s >> 1) + 2);
         }
 
         private void drawOperands(Graphics g, int s)
