@@ -221,5 +221,65 @@ namespace ElnoNex.Properties {
                 this["BlockSideLength"] = value;
             }
         }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("10")]
+        public int NumOfRungsInNewFile {
+            get {
+                return ((int)(this["NumOfRungsInNewFile"]));
+            }
+            set {
+                this["NumOfRungsInNewFile"] = value;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("-1")]
+        public int RungWithEND {
+            get {
+                return ((int)(this["RungWithEND"]));
+            }
+            set {
+                this["RungWithEND"] = value;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string SmartPLCSerialPort {
+            get {
+                return ((string)(this["SmartPLCSerialPort"]));
+            }
+            set {
+                this["SmartPLCSerialPort"] = value;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string SmartPLCDiskFolder {
+            get {
+                return ((string)(this["SmartPLCDiskFolder"]));
+            }
+            set {
+                this["SmartPLCDiskFolder"] = value;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string SmartPLCDeviceID {
+            get {
+                return ((string)(this["SmartPLCDeviceID"]));
+            }
+            set {
+                this["SmartPLCDeviceID"] = value;
+            }
+        }
     }
 }
