@@ -123,9 +123,16 @@ namespace ElnoNex
         {
             public void PaintControl(Control c, Graphics g)
             {
+                // カーソル（選択中のブロック）は印刷しない
+                Block block = c as Block;
+                bool selected = block != null && block.isSelected_;
+                if (selected)
+                    block.isSelected_ = false;
                 PaintEventArgs pea = new PaintEventArgs(g, new Rectangle(Point.Empty, c.Size));
                 InvokePaintBackground(c, pea);
                 InvokePaint(c, pea);
+                if (selected)
+                    block.isSelected_ = true;
             }
         }
     }

@@ -1410,7 +1410,7 @@ namespace ElnoNex
                             if (opCommentChangedArgs.op_.Value_ != ins.Oper1_.Value_)
                                 continue;
                         }
-                        else if (!(ins.NumOfOperands() == 1 && ins.Oper1_ == opCommentChangedArgs.op_))
+                        else if (!(ins.NumOfOperands() == 1 && PLC_Operand.Equals(ins.Oper1_, opCommentChangedArgs.op_)))
                             continue;
                         blk.Comment_ = opCommentChangedArgs.newCommentName_;
                         if (blk == lastBlock)
