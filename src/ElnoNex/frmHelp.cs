@@ -86,13 +86,14 @@ namespace ElnoNex
                 assemblyAttribute<AssemblyCompanyAttribute>(a => a.Company);
         }
 
-        // 閉じる操作では隠すだけ（frmBaseが同じインスタンスを再表示する）
+        // 閉じる操作では隠すだけ（frmBaseが同じインスタンスを再表示する）。キー入力はfrmBaseに戻す
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
             if (e.CloseReason == CloseReason.UserClosing)
             {
                 e.Cancel = true;
                 Hide();
+                Owner?.Focus();
             }
             base.OnFormClosing(e);
         }

@@ -9,6 +9,7 @@ using IT = ElnoNex.PLC_Instruction.InsType;
 namespace ElnoNex
 {
     // 命令の入力（モーダル）：allInsMode = true はリレーパレット（命令を選ぶ）、false は指定された命令のオペランドだけを入力する
+    // （editExisting：ブロックにある命令の編集。どちらでもinsのオペランドを表示し、第1オペランドから入力する）
     // オペランドは入力のたびに検査し、エラーがあればOKできない。符号のコメント名はその場で編集できる（OKで書き込む）
     // 表示文字を使える命令では、第1オペランドのN値を表示器の文字で示し、文字表から入力できる
     public class frmInstrOperands : MLForm
@@ -23,7 +24,6 @@ namespace ElnoNex
             new EnJpText("Basic", "基本"), new EnJpText("Output", "出力"), new EnJpText("Operation", "演算"), new EnJpText("Special", "特殊") };
 
         private bool allInsMode_;
-        private bool editExisting_;
         private IT type_;
         private PLC_Instruction ins_;
         private PLC_Operand[] labelOps_ = new PLC_Operand[3];
@@ -51,7 +51,6 @@ namespace ElnoNex
         public frmInstrOperands(PLC_Instruction ins, bool allInsMode, bool editExisting)
         {
             allInsMode_ = allInsMode;
-            editExisting_ = editExisting;
             type_ = ins == null ? IT.invalid : ins.Type_;
             if (allInsMode_ && !palette_.Any(g => g.Contains(type_)))
                 type_ = IT.LD;
@@ -196,9 +195,7 @@ namespace ElnoNex
         protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
-            if (allInsMode_ && !editExisting_)
-                comboBoxIns.Select();
-            else if (textBoxOperands[0].Visible)
+            if (textBoxOperands[0].Visible)
                 textBoxOperands[0].Select();
             else
                 buttonOK.Select();
