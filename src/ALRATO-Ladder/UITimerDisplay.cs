@@ -278,7 +278,7 @@ namespace ElnoNex.UI
             lock(padlock_)
             {
                 bool wasPLCError = isPLCError_;
-                isPLCError_ = (pd != null) ? ((PLC_PDU_ErrorCodes)(pd.ErrorCode) != PLC_PDU_ErrorCodes.noError) : true;
+                isPLCError_ = (pd != null) ? (pd.ErrorCode != PLCErrorCode.OK) : true;
 
                 aTValuesInMS_ = han?.Length == ndRows_ ? han : null;
 

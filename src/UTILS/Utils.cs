@@ -20,6 +20,9 @@ namespace UTILS
   {
     public enum ResolutionUnits : byte { none = 1, dpi, dpcm };
 
+    // record separator: between the English and the Japanese text of an EnJpText string
+    public const char charRS = '\u001E';
+
     public static Rect VirtualScreenRect_ { get { return new Rect(SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenTop, SystemParameters.VirtualScreenWidth, SystemParameters.VirtualScreenHeight); } }
 
     public static Matrix getTransformToDeviceMatrix(Visual visual = null)
@@ -1032,6 +1035,23 @@ namespace UTILS
         sb.Append("0123456789ABCDEF"[(binData[i]) & 0x0F]);
       }
       return sb.ToString();
+    }
+
+    // the same items (Equals) in the same order; both null: true. count >= 0: only the first count items
+    public static bool EqualItemsInSameOrder<T>(this IReadOnlyList<T> a, IReadOnlyList<T> b, int count = -1)
+    {
+      if (ReferenceEquals(a, b)) return true;
+      if (a == null || b == null) return false;
+      if (count < 0)
+      {
+        if (a.Count != b.Count) return false;
+        count = a.Count;
+      }
+      else if (a.Count < count || b.Count < count) return false;
+      EqualityComparer<T> ec = EqualityComparer<T>.Default;
+      for (int i = 0; i < count; i++)
+        if (!ec.Equals(a[i], b[i])) return false;
+      return true;
     }
 
     public static T Limit<T>(this T val, T min, T max) where T : IComparable

@@ -542,7 +542,7 @@ namespace ElnoNex.UI
                     }
                 }
             }
-            SetBitDataListAndAMG_LOCK(arrBD, opr, pd == null || pd.ErrorCode != PLCData.ERROR_CODE.OK);
+            SetBitDataListAndAMG_LOCK(arrBD, opr, pd == null || pd.ErrorCode != PLCErrorCode.OK);
         }
 
         /// <summary>

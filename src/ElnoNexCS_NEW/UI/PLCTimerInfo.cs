@@ -29,7 +29,7 @@ namespace ElnoNex.UI
             }
 
             TimerInstruction    = timerInstruction;
-            OperandT            = new PLC_Operand(PLC_Operand.OpType.T, timerNumber, forceLongLabel_:false, forceCalculatedLabel_:false);
+            OperandT            = new PLC_Operand(PLC_Operand.OpType.T, timerNumber, false, false);
             Text                = timerInstruction?.ToString();
             TimerNumber         = timerNumber;
         }

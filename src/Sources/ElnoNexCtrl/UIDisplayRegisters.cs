@@ -475,7 +475,7 @@ namespace ElnoNex.UI
 			lock (padlock_)
 			{
 				bool prevSCErr = this.isPLCError_;
-				this.isPLCError_ = pd == null || (pd.ErrorCode != ErrorCode.NOERROR);
+				this.isPLCError_ = pd == null || (pd.ErrorCode != PLCErrorCode.OK);
 				if (nval16?.Length == this.ndRows_)
 				{
 					this.aReg16Values_ = nval16;

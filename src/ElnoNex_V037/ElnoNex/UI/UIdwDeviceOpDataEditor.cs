@@ -91,7 +91,7 @@ namespace ElnoNex.UI
         {
             cs??=UIColorSchemes.Default; dim??=UILDimensions.Default; set??=UILSettings.Default;
 
-            this.SetCurrentValue(UIElement.UseLayoutRoundingProperty,false);
+            this.SetCurrentValue(FrameworkElement.UseLayoutRoundingProperty,false);
             this.SetCurrentValue(FrameworkElement.WidthProperty,workPlace.Width);
             this.SetCurrentValue(FrameworkElement.HeightProperty,workPlace.Height);
             
@@ -297,7 +297,7 @@ namespace ElnoNex.UI
         }
         protected void SetTextFromDataValue()
         {
-            tbEditor.Text=DataValue==null?"":PLC_Operand.GetFromatedValueString(op_,(int)DataValue,ActualViewFormat); tbEditor.SelectAll();
+            tbEditor.Text=DataValue==null?"":PLC_Operand.GetFromatedValueString(op_,(int)DataValue,ActualViewFormat,true,null); tbEditor.SelectAll();
         }
         #endregion ..InterpretedTextExpression
 
