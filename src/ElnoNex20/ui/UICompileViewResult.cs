@@ -258,7 +258,7 @@ namespace ElnoNex.UI
                 return ldr.GetAllRungIdxFromBRIdx(brIdx);
             });
             mp_ = PLC_MnemonicProgram.CompileFromLadder(ldr,
-                new PLC_MnemonicProgram.MPSettings(projectName_, convBRIdx2RIdx: convBRIdx2RIdx));
+                new PLC_MnemonicProgram.MPSettings(projectName_, convertBRtoAR: convBRIdx2RIdx));
             CompileResultOperations();
         }
         protected void CompileMPText(IReadOnlyList<string> mpText)
