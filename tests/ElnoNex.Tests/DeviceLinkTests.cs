@@ -59,6 +59,7 @@ namespace ElnoNex.Tests
         public void Dispose()
         {
             DeviceManager.SelectedDevice = null;
+            Properties.Settings.Default.SmartPLCSerialPort = Properties.Settings.Default.SmartPLCDiskFolder = "";
             StopStub();
             try { socat_.Kill(); } catch (InvalidOperationException) { }
             Directory.Delete(Dir, true);
@@ -74,7 +75,7 @@ namespace ElnoNex.Tests
 
         public DeviceLinkTests(SmartPlcLink link) { link_ = link; }
 
-        public static void WaitFor(Func<bool> condition, int ms = 8000, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
+        internal static void WaitFor(Func<bool> condition, int ms = 8000, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
         {
             var sw = Stopwatch.StartNew();
             while (!condition())

@@ -392,6 +392,7 @@ namespace ElnoNex
             us = (us << 8) | data[4 + i];
          }
 
+         string scanTime = dd.MonitorAverageScanTimeText;
          if (lastMicroSeconds_ != 0 && scan > lastScanNumber_ && us > lastMicroSeconds_)
          {
             dd.MonitorAverageScanTimeInMicroSeconds = (uint)((us - lastMicroSeconds_) / (scan - lastScanNumber_));
@@ -400,7 +401,10 @@ namespace ElnoNex
          lastMicroSeconds_ = us;
          dd.MonitorScanNumber = scan;
          dd.MonitorMicroSecondsFromStart = us;
-         RaiseStaticPropertyChanged(nameof(SelectedDevice));
+         if (scanTime != dd.MonitorAverageScanTimeText)
+         {
+            RaiseStaticPropertyChanged(nameof(SelectedDevice));   // DeviceData has no change events: its views are bound again
+         }
       }
 
       private static void DFCom_RxTxIndicationEvent(object sender, DFC.RxTxIndicationEventArgs e)
