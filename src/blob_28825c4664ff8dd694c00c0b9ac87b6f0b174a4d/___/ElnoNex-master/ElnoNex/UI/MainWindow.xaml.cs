@@ -155,6 +155,13 @@ namespace ElnoNex.UI
             CommandPrintPreview_CanExecute);
             this.CommandBindings.Add(cmddb);
             this.CommandBindings.AddRange(uiDM.CommandBindings);
+            // the key table of mw_PreviewKeyDown: the key gestures of the commands bound here
+            // (no text: WindowHelp lists these commands from the bindings already)
+            foreach (CommandBinding cb in this.CommandBindings)
+                foreach (InputGesture ig in (cb.Command as RoutedCommand)?.InputGestures ?? new InputGestureCollection())
+                    if (ig is KeyGesture kg)
+                        shortcuts_[new KeyShortcut(kg.Key, kg.Modifiers.HasFlag(ModifierKeys.Shift), kg.Modifiers.HasFlag(ModifierKeys.Alt), kg.Modifiers.HasFlag(ModifierKeys.Control))]
+                            = new ActionData() { action = () => { var cmd = (RoutedCommand)cb.Command; if (!cmd.CanExecute(null, this)) return false; cmd.Execute(null, this); return true; } };
             SettingManager.CSTypeLadder_Changed
                 += new SettingManager.ValueChanged(SettingManager_CSTypeLadder_Changed);
             SettingManager.BlockSideLength_Changed
