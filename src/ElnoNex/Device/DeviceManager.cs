@@ -260,7 +260,10 @@ namespace ElnoNex
 
       private static void SelectDevice(DeviceData dd)
       {
-         StartDeviceMonitoring();
+         if (dd != null)
+         {
+            StartDeviceMonitoring();
+         }
          DeviceData old = selectedDevice_;
          if (dd == old && (dd == null || DFCom.Device == dd && DFCom.IsConnected))
          {
