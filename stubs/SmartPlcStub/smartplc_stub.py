@@ -430,7 +430,8 @@ def main():
     print('stub ready: port %s, store %s, firmware %s, program error %d' % (args.port, plc.store, args.firmware, plc.error), flush=True)
 
     buf = b''
-    while True:
+    parent = os.getppid()
+    while os.getppid() == parent:                        # ends with the process that started it
         try:
             r, _, _ = select.select([fd], [], [], 0.005)
         except InterruptedError:
