@@ -79,7 +79,6 @@ namespace ElnoNex.UI
             get { return monitorPLCData_; }
             set
             {
-                if (ReferenceEquals(monitorPLCData_, value)) return;
                 monitorPLCData_ = value;
                 NewPLCData(value);
             }

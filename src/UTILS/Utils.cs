@@ -416,12 +416,10 @@ namespace UTILS
       return sb.ToString();
     }
 
-    public static string GetLine1(this string str) => GetLine1(str, -1);
-
     /// <summary>
     /// pokud string obsahuje zakonceni radky, odreze pozdeji casti, tim padem pokud mu nepridas max delku radku do druheho parametru, vrati prvni radek stringu
     /// </summary>
-    public static string GetLine1(this string str, int maxLen)
+    public static string GetLine1(this string str, int maxLen = -1)
     {
       if (str == null) return null;
 

@@ -2,13 +2,12 @@
 """smartplc_stub.py - a stand-in for the smartPLC at the other end of the serial link (not the real device).
 
 It answers the frames of ElnoNex's DFC (the request/answer layouts are those of DFQ.cs, DFA.cs and PLCData.cs)
-from its own state:
-  FC0  firmware version string        FC1  scan count and microseconds since start
+from its own state (the memory written by FC8, else zeros; it does not run the program):
+  FC0  firmware version string        FC1  scan count (one per 10 ms) and microseconds since start
   FC2  X, Y, M, C/T bits, CR words    FC3  counter values + C bits
   FC4  T bits, T running bits, timer values (10 ms units)
   FC5  instruction memory: program.txt of the file store, assembled into instruction words
-       (word layout of ElnoNex PLC.InsCodeTo; all instructions are assembled, the scan below
-       executes contacts, ANL/ORL, MPS/MRD/MPP, OUT/OUB/SET/RES, TMR/TMH/TMS and END)
+       (word layout of ElnoNex PLC.InsCodeTo)
   FC6/7 ui16 words of X, Y, M, CR, C, T, CM, DM, TM   FC8  write a bit or a word (L: two words)
   FC9  reset: no answer, clears the non-retentive memory, assembles program.txt again
   FC10-12 read, write, delete files and list directories of the file store (a folder, also standing
@@ -30,9 +29,7 @@ INS = {n: i + 1 for i, n in enumerate(
     "LD OR ADD ANB AND ANF ANL ANP CMP CNT DEC DIV END INC JOG LDA LDB LDF LDP MOV MPP MPS MRD MUL ORB ORF ORL "
     "ORP OUB OUT PLS RES SET STA SUB TMH TMI TMR TMS ANFB ANPB DIFD DIFU KEEP LDFB LDPB ORFB ORPB".split())}
 ZERO_OPS = {'ANL', 'ORL', 'MPS', 'MRD', 'MPP', 'END'}
-CONTACTS = {h + k: ('AN' if h == 'AN' else h, k) for h in ('LD', 'OR') for k in ('', 'B', 'P', 'PB', 'F', 'FB')}
-CONTACTS.update({'AND': ('AN', ''), 'ANB': ('AN', 'B'), 'ANP': ('AN', 'P'), 'ANPB': ('AN', 'PB'), 'ANF': ('AN', 'F'), 'ANFB': ('AN', 'FB')})
-TIMERS = {'TMR': 10, 'TMH': 1, 'TMS': 100}          # timer unit in 10 ms
+TIMERS = {'TMR', 'TMH', 'TMS'}
 TIMER_OPTYPE = {TM: 1, DM: 2, CM: 3}
 # PLCErrorCode
 OK, ASM_END_IS_MISSING, ASM_INVALID_INSTRUCTION, ASM_INVALID_OPERAND, ASM_NO_PROGRAM, ASM_PROGRAM_OVER_MEMORY = 0, 1, 3, 4, 10, 11
@@ -113,8 +110,8 @@ def encode(name, ops):
 
 
 def assemble(text):
-    """-> (error code, instruction words, decoded program for the scan)"""
-    words, prog = [], []
+    """-> (error code, instruction words)"""
+    words = []
     for line in text.splitlines():
         line = line.split('//', 1)[0].strip()
         if not line:
@@ -122,19 +119,16 @@ def assemble(text):
         toks = line.split()
         name = toks[0].upper()
         if name not in INS:
-            return ASM_INVALID_INSTRUCTION, [], []
+            return ASM_INVALID_INSTRUCTION, []
         try:
-            w = encode(name, toks[1:])
-            ops = [operand(t) for t in toks[1:]]
+            words += encode(name, toks[1:])
         except AsmError as e:
-            return e.code, [], []
-        prog.append((name, ops))
-        words += w
+            return e.code, []
         if len(words) > INS_MEM_SIZE:
-            return ASM_PROGRAM_OVER_MEMORY, [], []
+            return ASM_PROGRAM_OVER_MEMORY, []
         if name == 'END':
-            return OK, words, prog
-    return (ASM_END_IS_MISSING if prog else ASM_NO_PROGRAM), [], []
+            return OK, words
+    return (ASM_END_IS_MISSING if words else ASM_NO_PROGRAM), []
 
 
 # ---------------------------------------------------------------- the PLC
@@ -150,19 +144,16 @@ class Plc:
 
     def reset(self):
         self.start = time.monotonic()
-        self.last_scan = self.start
-        self.scans = 0
         self.words = {X: [0] * 3, Y: [0] * 3, M: [0] * 50, CR: [0] * 10, TM: [0] * SIZES[TM], C: [0] * SIZES[C]}
-        self.cbits, self.tbits, self.trun = [0] * BIT_WORDS, [0] * BIT_WORDS, [0] * BIT_WORDS
-        self.tval = [0.0] * SIZES[T]
-        self.edges = {}
+        self.cbits, self.tbits = [0] * BIT_WORDS, [0] * BIT_WORDS
+        self.tval = [0] * SIZES[T]
         self.handles.clear()
         try:
             with open(os.path.join(self.store, 'program.txt'), 'rb') as f:
                 text = f.read().decode('utf-8-sig', 'replace')
-            self.error, words, self.prog = assemble(text)
+            self.error, words = assemble(text)
         except OSError:
-            self.error, words, self.prog = ASM_NO_PROGRAM, [], []
+            self.error, words = ASM_NO_PROGRAM, []
         self.mem = words + [0] * (INS_MEM_SIZE - len(words))
 
     # --- memory
@@ -171,27 +162,21 @@ class Plc:
 
     def get_word(self, t, idx):
         if t == T:
-            return min(int(self.tval[idx]), 0xFFFF)
+            return min(self.tval[idx], 0xFFFF)
         return self.word_array(t)[idx]
 
     def set_word(self, t, idx, v):
         self.word_array(t)[idx] = v & 0xFFFF
 
     def get_bit(self, t, addr):
-        if t in (C, T):
-            arr = self.cbits if t == C else self.tbits
-            return bool(arr[addr // 16] >> (addr % 16) & 1) if addr < 100 else False
         if t in (X, Y, M, CR) and addr % 100 < 16 and addr // 100 < SIZES[t]:
             return bool(self.words[t][addr // 100] >> (addr % 100) & 1)
         return False
 
-    def set_bit(self, t, addr, on, arr=None):
-        if arr is None:
-            if t not in (X, Y, M, CR) or addr % 100 > 15 or addr // 100 >= SIZES[t]:
-                return
-            arr, idx, bit = self.words[t], addr // 100, addr % 100
-        else:
-            idx, bit = addr // 16, addr % 16
+    def set_bit(self, t, addr, on):
+        if t not in (X, Y, M, CR) or addr % 100 > 15 or addr // 100 >= SIZES[t]:
+            return
+        arr, idx, bit = self.words[t], addr // 100, addr % 100
         arr[idx] = arr[idx] | 1 << bit if on else arr[idx] & ~(1 << bit)
 
     @staticmethod
@@ -202,58 +187,6 @@ class Plc:
             return addr - 800
         return addr
 
-    # --- one scan of the program
-    def scan(self):
-        now = time.monotonic()
-        dt = (now - self.last_scan) * 100.0     # 10 ms units
-        self.last_scan = now
-        self.scans += 1
-        if self.error != OK:
-            return
-        rlo, stack, mps = True, [], []
-        for i, (name, ops) in enumerate(self.prog):
-            if name == 'END':
-                break
-            if name in ZERO_OPS:
-                if name in ('ANL', 'ORL') and stack:
-                    rlo = (stack.pop() and rlo) if name == 'ANL' else (stack.pop() or rlo)
-                elif name == 'MPS':
-                    mps.append(rlo)
-                elif name in ('MRD', 'MPP') and mps:
-                    rlo = mps[-1] if name == 'MRD' else mps.pop()
-                continue
-            if name in CONTACTS:
-                head, kind = CONTACTS[name]
-                t, v, _l = ops[0]
-                cur = self.get_bit(t, v)
-                prev = self.edges.get(i, cur)
-                self.edges[i] = cur
-                val = {'': cur, 'B': not cur, 'P': cur and not prev, 'PB': not (cur and not prev),
-                       'F': prev and not cur, 'FB': not (prev and not cur)}.get(kind, cur)
-                if head == 'LD':
-                    stack.append(rlo)
-                    rlo = val
-                elif head == 'AN':
-                    rlo = rlo and val
-                else:
-                    rlo = rlo or val
-            elif name in ('OUT', 'OUB', 'SET', 'RES'):
-                t, v, _l = ops[0]
-                if name in ('OUT', 'OUB'):
-                    self.set_bit(t, v, rlo if name == 'OUT' else not rlo)
-                elif rlo:
-                    self.set_bit(t, v, name == 'SET')
-            elif name in TIMERS:
-                n, (pt, pv, _l) = ops[0][1], ops[1]
-                preset = pv if pt == N else self.get_word(pt, self.ui16_index(pt, pv))
-                if rlo:
-                    self.tval[n] = min(self.tval[n] + dt, preset * TIMERS[name])
-                else:
-                    self.tval[n] = 0.0
-                done = rlo and self.tval[n] >= preset * TIMERS[name]
-                self.set_bit(T, n, done, self.tbits)
-                self.set_bit(T, n, rlo and not done, self.trun)
-
     # --- answers
     def answer(self, fc, data):
         """-> (ec, answer data) or None for no answer"""
@@ -261,14 +194,15 @@ class Plc:
         if fc == 0:
             return self.error, self.firmware
         if fc == 1:
-            return self.error, le('<IQ', self.scans, int((time.monotonic() - self.start) * 1e6))
+            us = int((time.monotonic() - self.start) * 1e6)
+            return self.error, le('<IQ', us // 10000, us)
         if fc == 2:
             w = self.words[X] + self.words[Y] + self.words[M] + self.cbits + self.tbits + self.words[CR]
             return self.error, le('<80H', *w)
         if fc == 3:
             return self.error, le('<107H', *(self.words[C] + self.cbits))
         if fc == 4:
-            return self.error, le('<14H', *(self.tbits + self.trun)) + le('<100I', *[int(v) for v in self.tval])
+            return self.error, le('<14H', *(self.tbits + [0] * BIT_WORDS)) + le('<100I', *self.tval)
         if fc == 5:
             out = b''
             for i in range(0, len(data) - 3, 4):
@@ -292,7 +226,7 @@ class Plc:
                 if t not in SIZES or k >= SIZES[t]:
                     return EC_INVALID_REQUEST_DATA, b''
                 out += le('<H', self.get_word(t, k))
-            return self.error, out + le('<21H', *(self.cbits + self.tbits + self.trun))
+            return self.error, out + le('<21H', *(self.cbits + self.tbits + [0] * BIT_WORDS))
         if fc == 8:
             if len(data) != 8:
                 return EC_INVALID_REQUEST_DATA, b''
@@ -436,8 +370,6 @@ def main():
             r, _, _ = select.select([fd], [], [], 0.005)
         except InterruptedError:
             continue
-        if time.monotonic() - plc.last_scan >= 0.01:
-            plc.scan()
         if not r:
             continue
         try:

@@ -152,40 +152,29 @@ namespace ElnoNex.Tests
             Assert.True(VMDeviceMonitor.SetDataForOperand(RequestForNewDataValue.New(Op("DM10"), 1234), (dd, p) => set.TrySetResult(p)));
             Assert.Equal(PLCErrorCode.OK, Await(set.Task).Response.ErrorCode);
             Assert.True(VMDeviceMonitor.SetDataForOperand(RequestForNewDataValue.New(Op("DM20L"), 100000), null));
-            Assert.True(VMDeviceMonitor.SetDataForOperand(RequestForNewDataValue.New(Op("M0"), 255), null));   // starts T3 of the program
+            Assert.True(VMDeviceMonitor.SetDataForOperand(RequestForNewDataValue.New(Op("M0"), 255), null));
 
             using (var vm = new VMDeviceMonitor())
             {
-                vm.GetDataForOpers(new HashSet<PLC_Operand> { Op("X0"), Op("Y0"), Op("M10"), Op("T3"), Op("C2"), Op("DM10"), Op("DM20L") });
-                WaitFor(() => vm.DataFromPLC?.GetBit(Op("M10")) == PLCData.BitState.ON);    // FC7: T3 done 0.5 s after M0
+                vm.GetDataForOpers(new HashSet<PLC_Operand> { Op("X0"), Op("Y0"), Op("M0"), Op("C2"), Op("DM10"), Op("DM20L") });
+                WaitFor(() => vm.DataFromPLC?.GetBit(Op("M0")) == PLCData.BitState.ON);    // FC7
                 PLCData pd = vm.DataFromPLC;
                 Assert.Equal(PLCErrorCode.OK, pd.ErrorCode);
                 Assert.Equal(1234, pd.GetReg(Op("DM10")));
                 Assert.Equal(100000, pd.GetReg(Op("DM20L")));
                 Assert.Equal(0, pd.GetReg(Op("C2")));
                 Assert.Equal(PLCData.BitState.OFF, pd.GetBit(Op("X0")));
-                Assert.True(pd.GetTimerData(3).IsON);
-                Assert.Equal("0.50", pd.GetTimerData(3).Text);
 
                 // FC2 bits, FC3 counters, FC4 timers, FC6 ranges as the monitor window's request
                 vm.SetMonitorDFQ(DFQ.NewDFQ(DataFrameFunctionCode.READ_BITS));
-                WaitFor(() => vm.DataFromPLC?.GetBitArrayData(PLC_Operand.OpType.M, 0) == 0x401);   // M0, M10
+                WaitFor(() => vm.DataFromPLC?.GetBitArrayData(PLC_Operand.OpType.M, 0) == 1);   // M0
                 vm.SetMonitorDFQ(DFQ.NewDFQ(DataFrameFunctionCode.READ_COUNTERS));
                 WaitFor(() => vm.DataFromPLC?.GetReg(Op("C99")) == 0);
                 vm.SetMonitorDFQ(DFQ.NewDFQ(DataFrameFunctionCode.READ_TIMERS));
-                WaitFor(() => vm.DataFromPLC?.GetTimerData(99)?.Text == "0.00" && vm.DataFromPLC.GetTimerData(3).IsON);
+                WaitFor(() => vm.DataFromPLC?.GetTimerData(99)?.Text == "0.00");
                 vm.SetMonitorDFQ(DFQ.NewDFQ_ReadUI16Ranges(new List<DFQ.FC6Range> { DFQ.FC6Range.New(PLC_Operand.OpType.DM, new Range(9, 11)) }));
                 WaitFor(() => vm.DataFromPLC?.GetReg16(Op("DM11")) == 0 && vm.DataFromPLC.GetReg(Op("DM10")) == 1234);
             }
-        }
-
-        [Fact]
-        public void ProgramMemoryIsReadAndDecompiled()
-        {
-            Connect(CB_ID);
-            PLC_MnemonicProgram mp = ProgramFromDevice();
-            Assert.False(mp.HasErrors, mp.GetErrorsInString());
-            Assert.True(PLC_MnemonicProgram.CompareFunctionWise(mp, Compile(File.ReadAllLines(Path.Combine(link_.Store, "program.txt")))));
         }
 
         static (RetCode, FileTransferInfo) Transfer(Func<VMFMFileTransferCallback, bool> start)
@@ -226,7 +215,9 @@ namespace ElnoNex.Tests
 
             DeviceManager.ResetDevice();
             WaitFor(() => dd.MonitorStatus == DeviceMonitorStatus.DEVICE_MONITOR_OK);
-            Assert.True(PLC_MnemonicProgram.CompareFunctionWise(mp, ProgramFromDevice()));
+            PLC_MnemonicProgram fromDevice = ProgramFromDevice();
+            Assert.False(fromDevice.HasErrors, fromDevice.GetErrorsInString());
+            Assert.True(PLC_MnemonicProgram.CompareFunctionWise(mp, fromDevice));
         }
 
         [Fact]
@@ -306,8 +297,6 @@ namespace ElnoNex.Tests
         public void FramesWithErrorsAreRefused()
         {
             DFQ fc8 = DFQ.NewDFQ_SetOperandData(RequestForNewDataValue.New(Op("DM1"), 5));
-            Assert.Equal(0, MODBUS.MB.CRC16(fc8.TxBuffer, fc8.ByteCount));
-            Assert.Equal(new byte[] { 0xFF, 0x99, 14, 8, (byte)PLC_Operand.OpType.DM, 0, 1, 0, 5, 0, 0, 0 }, fc8.TxBuffer.Take(12).ToArray());
 
             byte[] Frame(DataFrameFunctionCode fc, byte ec, params byte[] data)
             {

@@ -169,7 +169,7 @@ namespace ElnoNex {
             data.Add((byte)op.Type_);
             data.Add((byte)(op.IsLong_ ? 1 : 0));
             AddU16(data, op.Value_);
-            AddI32(data, req.RequestedValue);
+            data.AddInt(req.RequestedValue);
             return new DFQ(DataFrameFunctionCode.SET_OPERAND_DATA, data.ToArray());
         }
 
@@ -202,7 +202,7 @@ namespace ElnoNex {
             }
             List<byte> data = new List<byte>(8);
             AddU16(data, v.fileID);
-            AddI32(data, v.fromByte);
+            data.AddInt(v.fromByte);
             AddU16(data, v.length);
             return new DFQ(DataFrameFunctionCode.READ_FILE, data.ToArray(), -1, null, null, null, fc10: v);
         }
@@ -294,7 +294,7 @@ namespace ElnoNex {
             }
             List<byte> data = new List<byte>(nameBytes.Length + 7);
             AddU16(data, close ? CLOSE_FLAG : 0);
-            AddI32(data, size);
+            data.AddInt(size);
             data.AddRange(nameBytes);
             data.Add(0);
             return IsDataTooLong(data.Count) ? null : data.ToArray();
@@ -303,13 +303,6 @@ namespace ElnoNex {
         private static void AddU16(List<byte> data, int v) {
             data.Add((byte)v);
             data.Add((byte)(v >> 8));
-        }
-
-        private static void AddI32(List<byte> data, int v) {
-            data.Add((byte)v);
-            data.Add((byte)(v >> 8));
-            data.Add((byte)(v >> 16));
-            data.Add((byte)(v >> 24));
         }
 
         // ------------- request values

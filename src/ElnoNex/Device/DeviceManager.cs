@@ -35,11 +35,11 @@ namespace ElnoNex
       /// <summary>選択したデバイスからFWバージョンを受信した</summary>
       public static event Action FirmwareReceived;
 
-      public const string SettingsDeviceIDDefault = "SETTINGS";
+      private const string SettingsDeviceIDDefault = "SETTINGS";
       /// <summary>FC1(スキャン番号)のポーリング周期</summary>
-      public const int PollPeriodMs = 250;
+      private const int PollPeriodMs = 250;
       /// <summary>デバイス検出の周期</summary>
-      public const int ScanPeriodMs = 3000;
+      private const int ScanPeriodMs = 3000;
 
       public static object Padlock { get; } = new object();
 
@@ -90,7 +90,7 @@ namespace ElnoNex
       }
 
       /// <summary>デバイスを検出し直す。一覧が変わればDeviceList_Updated</summary>
-      public static void UpdateDeviceList()
+      internal static void UpdateDeviceList()
       {
          lock (scanLock_)
          {

@@ -131,11 +131,8 @@ namespace ElnoNex
         {
             if (op == null || op.Type_ <= PLC_Operand.OpType.N || op.Type_ >= PLC_Operand.OpType.invalid)
                 return -1;
-            if (PLC_Operand.opInfo_[(byte)op.Type_].isAMG16)
-                return op.Value_ / 100;
-            if (op.Type_ == PLC_Operand.OpType.TM && op.Value_ >= PLC.TM_SPECIAL_INDEX)
-                return op.Value_ - (PLC.TM_SPECIAL_INDEX - PLC.TM_NORMAL_SIZE);
-            return op.Value_;
+            int i = PLC_Operand.GetIdx(op.Type_, op.Value_, false);
+            return i < 0 ? -1 : PLC_Operand.opInfo_[(byte)op.Type_].isAMG16 ? i / 16 : i;
         }
 
         public BitState GetBit(PLC_Operand op)
@@ -151,10 +148,11 @@ namespace ElnoNex
                 case PLC_Operand.OpType.Y:
                 case PLC_Operand.OpType.M:
                 case PLC_Operand.OpType.CR:
-                    bit = op.Value_ % 100;
-                    if (bit > 15)
+                    int i = PLC_Operand.GetIdx(op.Type_, op.Value_, false);
+                    if (i < 0)
                         return BitState.NOT_DEFINED;
-                    w = GetWord(op.Type_, op.Value_ / 100);
+                    bit = i % 16;
+                    w = GetWord(op.Type_, i / 16);
                     break;
                 case PLC_Operand.OpType.C:
                 case PLC_Operand.OpType.T:
