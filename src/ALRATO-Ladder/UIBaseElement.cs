@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
 
@@ -50,9 +49,8 @@ namespace ElnoNex.UI
         {
             dim = dim ?? UILDimensions.Default;
             set = set ?? UILSettings.Default;
-            FormattedText ft = new FormattedText(text ?? "", CultureInfo.CurrentCulture, FlowDirection.LeftToRight, set.FontMonoTypeface_,
-                                                 dim.FontSizeMnemonicProgramEditor, b, null, TextFormattingMode.Display)
-            { TextAlignment = align, MaxLineCount = 1 };
+            FormattedText ft = UIMPBase.SHTextRow.GetFormattedText(text ?? "", b, dim, set);
+            ft.TextAlignment = align;
             if (!double.IsNaN(maxWidth) && maxWidth > 0)
             {
                 ft.MaxTextWidth = maxWidth;

@@ -9,13 +9,13 @@ namespace ElnoNex.Tests
 {
     public class CompilerTests
     {
-        static PLC_Instruction Ins(string line) => PLC_Instruction.NewInstruction(line);
+        internal static PLC_Instruction Ins(string line) => PLC_Instruction.NewInstruction(line);
 
         static string[] Lines(PLC_MnemonicProgram mp) =>
             mp.SaveMPtoString().Split(new[] { "\r\n", "\n" }, System.StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim()).ToArray();
 
         // rung 0: X0 - M1 - Y0 ; rung 1: X1 | X2 (parallel) - Y1 ; rung 2: END
-        static Ladder NewLadder()
+        internal static Ladder NewLadder()
         {
             var ldr = new Ladder();
             Assert.Equal(RetCode.OK, ldr.InsertBlockRungs(0, false, out _, 4));

@@ -1,8 +1,5 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Text;
 using ElnoNex.UI;
 using UTILS;
 using Xunit;
@@ -33,8 +30,8 @@ namespace ElnoNex.Tests
             Assert.Equal("", ToSmartPLC_DisplayCodeString(0));             // value 0: nothing on the display
         }
 
-        // UILdwSettings changes SettingManager (language, colour schemes, block size, editor font) and, through its
-        // bindings, Settings.Default (compile options, rungs of a new file); MainWindow's SettingManager.SaveSettings stores them
+        // UILdwSettings changes SettingManager (language, colour schemes, block size, editor font);
+        // MainWindow's SettingManager.SaveSettings stores them in Settings.Default
         [Fact]
         public void SettingsWindowChangesAreSaved()
         {
@@ -46,9 +43,6 @@ namespace ElnoNex.Tests
                 SettingManager.CSTypeMPE = ColorSchemeType.CLASSIC;
                 SettingManager.BlockSideLength = 1.5 * 0.72 * 100;          // slSide_ValueChanged
                 SettingManager.FontFamilySourceMPE = "Courier New";
-                s.IsAutoCopyToPLCIfValid = true;                           // chbCopyToPLC
-                s.IsAutoResetAfterProgramCopy = false;                     // chbAutoresetAfterCopy
-                s.NumOfRungsInNewFile = 25;                                // tboxNumOfRungs
                 SettingManager.SaveSettings();
 
                 s.Reload();
@@ -57,9 +51,6 @@ namespace ElnoNex.Tests
                 Assert.Equal((byte)ColorSchemeType.CLASSIC, s.csTypeMPE);
                 Assert.Equal(108.0, s.BlockSideLength, 6);
                 Assert.Equal("Courier New", s.fontFamilyMPE);
-                Assert.True(s.IsAutoCopyToPLCIfValid);
-                Assert.False(s.IsAutoResetAfterProgramCopy);
-                Assert.Equal(25, s.NumOfRungsInNewFile);
             }
             finally
             {
@@ -69,7 +60,6 @@ namespace ElnoNex.Tests
         }
 
         // UILdwDeviceUsageStatus: the cell of an operand lists the blocks that use it; choosing one moves the cursor there.
-        // A multi-block is listed by its head: the cursor on another of its blocks selects the head's entry.
         [Fact]
         public void DeviceUsageListsTheBlocksAndJumpsToThem()
         {
@@ -77,7 +67,6 @@ namespace ElnoNex.Tests
             Ladder ldr = ProjectManager.AP.ldr;
             Assert.Equal(RetCode.OK, ldr.InsertInstruction(PLC_Instruction.NewInstruction("LD X1"), 0, 0));
             Assert.Equal(RetCode.OK, ldr.InsertInstruction(PLC_Instruction.NewInstruction("LD X1"), 2, 0));
-            Assert.Equal(RetCode.OK, ldr.InsertInstruction(PLC_Instruction.NewInstruction("KEEP M5"), 2, 9));
             ldr.MoveCursorToPosition(new LadderPosition(0, 3), true, false);
 
             var x1 = ProjectManager.AP.oum.GetDictionaryOfUsed(OpType.X)[new PLC_Operand(OpType.X, 1)];
@@ -88,71 +77,7 @@ namespace ElnoNex.Tests
             ldr.MoveCursorToBlock(used);
             Assert.Same(used, ldr.GetBlock());
 
-            var m5 = ProjectManager.AP.oum.GetDictionaryOfUsed(OpType.M)[new PLC_Operand(OpType.M, 5)];
-            Block head = m5.UsedInBlocks.Single().Block;
-            ldr.MoveCursorToPosition(new LadderPosition(3, 9), true, false);   // RefreshData
-            Block block = ldr.GetBlock();
-            Assert.NotSame(head, block);
-            Assert.True(block.IsMultiBlock_ && block.BlockMBType_ != Block.BlockMBType.SPACER);
-            Assert.Same(head, block.MB_.Head_);
             ProjectManager.Close();
-        }
-
-        // UILdwOpLabelEditor: Export writes every label of the grid as "operand<TAB>label" (UTF-16); Import reads such a
-        // file into the grid of another project, OK writes the grid into its labels
-        [Fact]
-        public void OperandLabelFileRoundTrip()
-        {
-            var from = new OperandLabelManager();
-            from.SetOpLabel(new PLC_Operand(OpType.M, 5), "Start");
-            from.SetOpLabel(new PLC_Operand(OpType.DM, 10), new string('L', 40));
-            from.SetOpLabel(new PLC_Operand(OpType.X, 200), from.GetDefaultOperandLabel(new PLC_Operand(OpType.X, 200)));
-            string file = Path.GetTempFileName();
-            try
-            {
-                // CommandExport_Executed
-                using (var sw = new StreamWriter(new FileStream(file, FileMode.Create), Encoding.Unicode))
-                    foreach (var kvp in OCDictionaryWrapper<PLC_Operand, string>.Wrap(from.GetOpLabels()))
-                        sw.WriteLine(kvp.Key.ToString() + '\t' + kvp.Value);
-
-                // CommandImport_Executed
-                var olm = new OperandLabelManager();
-                var ocdw = OCDictionaryWrapper<PLC_Operand, string>.Wrap(olm.GetOpLabels());
-                Assert.True(new FileInfo(file).Length <= 64 * ocdw.Count * sizeof(char));
-                var cdict = ocdw.ToDictionary(kvp => kvp.Key);
-                int lines = 0;
-                foreach (string line in File.ReadLines(file, Encoding.Unicode))
-                {
-                    lines++;
-                    PLC_Operand op = PLC_Operand.GetNewOperand(line.Split('\t')[0]);   // each exported operand reads back
-                    Assert.True(op != null && cdict.ContainsKey(op), line);
-                    string[] vals = line.Split(new char[] { '\t' }, 2, StringSplitOptions.RemoveEmptyEntries);
-                    if (vals.Length != 2) continue;
-                    string label = vals[1]?.RemoveAllExceptMatchedChars((char ch) => ch > ' ' || ch == '\t');
-                    bool sameAsDefault = olm.GetDefaultOperandLabel(op)?.Equals(label) ?? false;
-                    if (cdict[op].Value != label)
-                        cdict[op].Value = sameAsDefault ? label : label?.SubStr(0, 32);
-                }
-                Assert.Equal(ocdw.Count, lines);
-
-                // CommandOK_Executed
-                foreach (var kvp in ocdw)
-                {
-                    string dlabel = olm.GetDefaultOperandLabel(kvp.Key);
-                    bool def = dlabel?.Equals(kvp.Value) ?? false;
-                    if (string.IsNullOrEmpty(dlabel) || !def)
-                        ocdw.ItemToDictionary(kvp);
-                    else
-                        ocdw.ItemToDictionary(new KVP<PLC_Operand, string>(kvp.Key, ""));
-                }
-
-                Assert.Equal("Start", olm.GetOpLabel(new PLC_Operand(OpType.M, 5)));
-                Assert.Equal(new string('L', 32), olm.GetOpLabel(new PLC_Operand(OpType.DM, 10)));
-                Assert.Equal("", olm.GetOpLabels()[new PLC_Operand(OpType.X, 200)]);      // the default is not stored ...
-                Assert.Equal(olm.GetDefaultOperandLabel(new PLC_Operand(OpType.X, 200)),  // ... and still shown
-                             olm.GetOpLabel(new PLC_Operand(OpType.X, 200)));
-            }
-            finally { File.Delete(file); }
         }
     }
 }

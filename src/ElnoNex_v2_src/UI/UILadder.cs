@@ -138,12 +138,9 @@ namespace ElnoNex.UI
             compileTimer_ = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(300) };
             compileTimer_.Tick += CompileTimer__Tick;
 
-            Dimensions = new UILDimensions((int)SettingManager.BlockSideLength);
-
             AddCommandBindings();
 
             ProjectManager.StaticPropertyChanged += ProjectManager_StaticPropertyChanged;
-            SettingManager.BlockSideLength_Changed += SettingManager_BlockSideLength_Changed;
             OperandLabelManager.OpLabelChanged += OperandLabelManager_OpLabelChanged;
 
             ProjectData = ProjectManager.AP;
@@ -174,11 +171,6 @@ namespace ElnoNex.UI
         public HashSet<PLC_Operand> RequestedOperandData
         {
             get { return requestedOperandData_; }
-        }
-
-        public IReadOnlyList<MPErrorLoger.ErrorLog> ErrorList
-        {
-            get { return errorList_; }
         }
 
         #endregion Properties
@@ -258,11 +250,6 @@ namespace ElnoNex.UI
             StartCompile();
         }
 
-        private void SettingManager_BlockSideLength_Changed()
-        {
-            Dimensions = new UILDimensions((int)SettingManager.BlockSideLength);
-        }
-
         private void OperandLabelManager_OpLabelChanged(object sender, EventArgs e)
         {
             if (!Dispatcher.CheckAccess())
@@ -288,7 +275,6 @@ namespace ElnoNex.UI
             base.Window_Closed();
             compileTimer_.Stop();
             ProjectManager.StaticPropertyChanged -= ProjectManager_StaticPropertyChanged;
-            SettingManager.BlockSideLength_Changed -= SettingManager_BlockSideLength_Changed;
             OperandLabelManager.OpLabelChanged -= OperandLabelManager_OpLabelChanged;
             if (ladder_ != null)
                 ladder_.DataUpdated -= Ladder__DataUpdated;
@@ -837,12 +823,11 @@ namespace ElnoNex.UI
 
         private void CommandPaste_Executed(object sender, ExecutedRoutedEventArgs e)
         {
-            LadderClipboard.ClipData cd = LadderClipboard.GetClipDataFromSystemClipboard();
-            if (cd != null)
-                clip_.ClipData_ = cd;
-            if (clip_.ClipData_ == null)
+            LadderClipboard.ClipData cd = LadderClipboard.GetClipDataFromSystemClipboard() ?? clip_.ClipData_;
+            if (cd == null)
                 return;
-            EditLadder(() => clip_.Paste(), true);
+            clip_.ClipData_ = cd;
+            EditLadder(() => ladder_.PasteClipData(cd), true);
         }
 
         protected void UndoRedo(bool undo)
@@ -948,42 +933,21 @@ namespace ElnoNex.UI
 
         protected void InsertCommentRung()
         {
-            ProjectData pd = ProjectData;
-            if (!CanEdit || pd.um == null)
+            if (!CanEdit)
                 return;
 
-            // the new comment rung is recorded with its text; if the editor is cancelled, the rung is removed again
-            pd.um.RecStart();
-            RetCode ret = ladder_.InsertCommentRung(out CommentRung cr);
-            string text = null;
-            if (ret == RetCode.OK && cr != null)
-            {
-                ladder_.MoveCursorToRung(cr);
-                AfterEdit(true);
-                text = ShowCommentRungTextEditor(cr);
-                if (text != null)
-                    ret = ladder_.EditCommentRungText(text);
-            }
-
+            // the comment rung is inserted with its text only if the editor is closed with OK
+            string text = ShowCommentRungTextEditor(ladder_.Selection_.apc.ir, null);
             if (text == null)
-            {
-                bool recorded = pd.um.RecStop(null);
-                if (recorded)
-                    pd.um.Undo();
-                AfterEdit(false);
-                if (ret != RetCode.OK)
-                    ProjectManager.InformUserAboutFailureOrSuccess(Title, ret);
                 return;
-            }
-
-            pd.um.RecStop(p =>
+            EditLadder(() =>
             {
-                if (ladder_.InsertCommentRung(out CommentRung crRedo) != RetCode.OK || crRedo == null)
-                    return false;
-                ladder_.MoveCursorToRung(crRedo);
-                return ladder_.EditCommentRungText(text) == RetCode.OK;
-            });
-            AfterEdit(true);
+                RetCode ret = ladder_.InsertCommentRung(out CommentRung cr);
+                if (ret != RetCode.OK)
+                    return ret;
+                ladder_.MoveCursorToRung(cr);
+                return ladder_.EditCommentRungText(text);
+            }, true);
         }
 
         protected void EditCommentRung()
@@ -992,27 +956,27 @@ namespace ElnoNex.UI
             if (cr == null || !CanEdit)
                 return;
 
-            string text = ShowCommentRungTextEditor(cr);
+            string text = ShowCommentRungTextEditor(cr.Row_, cr.Text_);
             if (text != null && text != cr.Text_)
                 EditLadder(() => ladder_.EditCommentRungText(text), true);
         }
 
-        /// <summary>Opens the comment rung editor over the rung; the new text, or null if cancelled</summary>
-        protected string ShowCommentRungTextEditor(CommentRung cr)
+        /// <summary>Opens the comment rung editor over the rung ir with text; the new text, or null if cancelled</summary>
+        protected string ShowCommentRungTextEditor(int ir, string text)
         {
-            MakePositionVisible(new LadderPosition(cr.Row_, 0));
+            MakePositionVisible(new LadderPosition(ir, 0));
             InvalidateView();
             UpdateLayout();
 
             UILDimensions dim = Dimensions;
-            Rect r = GetScreenRect(new LadderPosition(cr.Row_, 0), new Size(dim.RungSize.Width - dim.Block0OffsetX - dim.WireSideThickness, dim.CommentRungMaxSize.Height));
+            Rect r = GetScreenRect(new LadderPosition(ir, 0), new Size(dim.RungSize.Width - dim.Block0OffsetX - dim.WireSideThickness, dim.CommentRungMaxSize.Height));
             Matrix toDevice = Utils.getTransformToDeviceMatrix(this);
             UILdwCommentRungTextEditor editor = new UILdwCommentRungTextEditor(new Rect(0, 0, r.Width / toDevice.M11, r.Height / toDevice.M22), ColorScheme, dim, Settings);
             editor.Owner = Window.GetWindow(this);
             editor.WindowStartupLocation = WindowStartupLocation.Manual;
             editor.Left = r.X / toDevice.M11;
             editor.Top = r.Y / toDevice.M22;
-            editor.Text_ = cr.Text_;
+            editor.Text_ = text;
             bool ok = editor.ShowDialog() == true;
             Focus();
             return ok ? editor.Text_ : null;

@@ -465,7 +465,7 @@ namespace ElnoNex.UI
 
         if (block != null)
         {
-          if (block.IsMultiBlock_ && block.BlockMBType_ != Block.BlockMBType.SPACER && block.MB_.Head_ != null)
+          if (block.IsMultiBlock_ && block.MB_.Head_ != null)
             block = block.MB_.Head_;
 
           foreach (OperandUseInfo.BlockAndOpIdx o in lbOPUsage.Items)

@@ -1,7 +1,6 @@
 #define STOPWATCH
 
 using static ElnoNex.PLC;
-using UTILS;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -722,7 +721,7 @@ namespace ElnoNex.UI {
 		}
 		#endregion
 
-		protected class SHTextRow {
+		protected internal class SHTextRow {
 			protected string text_;
 			protected TokenMaster.TokensInfo<PLC_MPLineToken> tokenInfo_;
 			protected FormattedText ft_;
