@@ -27,19 +27,11 @@ namespace ElnoNex
             document_.PrintPage += document_PrintPage;
         }
 
-        // 印刷ダイアログの後に印刷する。controllerを渡すとダイアログなしでそのPrintControllerで印刷する（PreviewPrintControllerで各ページを確認できる）
-        public void Print(Panel panelBlocks, PrintController controller = null)
+        // 印刷ダイアログの後に印刷する
+        public void Print(Panel panelBlocks)
         {
             panel_ = panelBlocks;
             document_.DocumentName = frmHelp.AssemblyProduct_ + " - " + frmBase.activeFileName_;
-            if (controller != null)
-            {
-                PrintController old = document_.PrintController;
-                document_.PrintController = controller;
-                try { document_.Print(); }
-                finally { document_.PrintController = old; }
-                return;
-            }
             try
             {
                 using (PrintDialog dialog = new PrintDialog() { Document = document_, UseEXDialog = true, AllowSomePages = false })

@@ -10,6 +10,7 @@ namespace ElnoNex
     /// Undo/ReDoの記録。Action～()で操作の前のラダー全体をBlockClipboardに写し、
     /// 操作のあとsetReDoPreparation()でReDoの処理と一緒に記録を確定する。
     /// DoUndo()は写したラダーに戻し、DoReDo()は同じ選択から操作をやり直す。
+    /// ラダー全体を写すので、UndoRedoDataのほかの欄（refCR, manipulatorName, isTheVerticalLine, row/col, AP～）は使わない。
     /// </summary>
     public class UndoMaster : INotifyPropertyChanged
     {
@@ -45,21 +46,14 @@ namespace ElnoNex
             return bc != null && !bc.IsEmpty_ && record();
         }
 
+        // 選択はrecord()がラダー全体と一緒に写しているので、ここで残すものはない
         public void saveMultiSelectionForUnDoOfPasteMutiselectedRows()
         {
-            if (!hasPending_)
-                return;
-            Block last = Block.getLastBlock("");
-            pending_.APlastBlockName = last == null ? null : last.Name;
-            pending_.APmultiSelectionCursorName = Block.multiSelectCursor_ == null ? null : Block.multiSelectCursor_.Name;
         }
 
         public bool ActionDeleteCommentRow(CommentRow cr, Block nextToTarget)
         {
-            if (cr == null || !record())
-                return false;
-            pending_.refCR = cr;
-            return true;
+            return cr != null && record();
         }
 
         /// <summary>
@@ -83,10 +77,7 @@ namespace ElnoNex
 
         public bool ActionEditCommentRow(ref CommentRow cr)
         {
-            if (cr == null || !record())
-                return false;
-            pending_.refCR = cr;
-            return true;
+            return cr != null && record();
         }
 
         public bool ActionInsertRow(Block block)
@@ -110,8 +101,6 @@ namespace ElnoNex
                 return false;
             Block left = block.getNext(Bias.left, 1);
             IsTheVerticalLine_ = left != null && left.isRightDown_;
-            pending_.manipulatorName = block.Name;
-            pending_.isTheVerticalLine = IsTheVerticalLine_;
             return true;
         }
 
@@ -207,11 +196,6 @@ namespace ElnoNex
             data.maxRow = Block.MAX_ROW;
             data.lastBlockName = last == null ? null : last.Name;
             data.multiSelectionCursorName = Block.multiSelectCursor_ == null ? null : Block.multiSelectCursor_.Name;
-            if (last != null)
-            {
-                data.row = last.getRow();
-                data.col = last.getCol();
-            }
             data.undo = () => restore(data);
             pending_ = data;
             hasPending_ = true;

@@ -1,14 +1,13 @@
 extern alias FSLadder;
 using System.Drawing;
 using System.Drawing.Printing;
-using System.Globalization;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using ElnoNex;
 using Xunit;
 using V1 = FSLadder::ElnoNex;
+using static ElnoNex.Tests.V1Helpers;
 
 namespace ElnoNex.Tests
 {
@@ -38,19 +37,8 @@ namespace ElnoNex.Tests
     [Collection("FSLadder")]
     public class V1FormsWindowsTests
     {
-        static T Find<T>(Control parent, string name) where T : Control => (T)parent.Controls.Find(name, true).Single();
         static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
         static PLC_Instruction Ins(string line) => PLC_Instruction.NewInstruction(line);
-
-        static V1.frmBase NewProgram()
-        {
-            Thread.CurrentThread.CurrentUICulture = Thread.CurrentThread.CurrentCulture = new CultureInfo("en");
-            PLC_Instruction.Init();
-            PLC_Operand.resetOpCommentName();
-            var frm = new V1.frmBase();
-            frm.Show();
-            return frm;
-        }
 
         [Fact]
         public void StatusOfUseListsWhereEachOperandIsUsed()
@@ -143,7 +131,14 @@ namespace ElnoNex.Tests
             {
                 frm.setInstruction(V1.Block.getBlock(0, 0), Ins("LD X0"), "");
                 var preview = new PreviewPrintController();
-                printer.Print(frm.getPanel(), preview);
+                Field<PrintDocument>(printer, "document_").PrintController = preview;
+                // the print dialog (and a message, if printing fails) is answered with its default button
+                using (var answer = new System.Windows.Forms.Timer { Interval = 50 })
+                {
+                    answer.Tick += (s, e) => Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Modal && x.Visible)?.AcceptButton?.PerformClick();
+                    answer.Start();
+                    printer.Print(frm.getPanel());
+                }
                 var pages = preview.GetPreviewPageInfo();
                 Assert.NotEmpty(pages);
                 using (var page = new Bitmap(pages[0].Image))

@@ -456,11 +456,7 @@ namespace ElnoNex
         protected Pen pen_;
         private string[] strIns_ = emptyIns();
         private LinkedBlock linked_ = new LinkedBlock();
-        private bool isRightUp_f;
-        private bool isRightDown_f;
         private bool isHorizon_;
-        private bool isSelected_f;
-        private bool isMultiSelected_f;
         private bool isLeftDrag_;
 
         public Block()
@@ -475,19 +471,19 @@ namespace ElnoNex
             DoubleClick += block_DoubleClick;
         }
 
-        public bool isRightUp_ { get { return isRightUp_f; } set { isRightUp_f = value; } }
-        public bool isRightDown_ { get { return isRightDown_f; } set { isRightDown_f = value; } }
+        public bool isRightUp_ { get; set; }
+        public bool isRightDown_ { get; set; }
         public string Comment_ { get { return comment_; } set { comment_ = value; } }
         public string[] StrIns_ { get { return strIns_; } set { strIns_ = value ?? emptyIns(); } }
         public LinkedBlock Linked_ { get { return linked_; } }
-        public bool isSelected_ { get { return isSelected_f; } set { isSelected_f = value; } }
-        public bool isMultiSelected_ { get { return isMultiSelected_f; } }
+        public bool isSelected_ { get; set; }
+        public bool isMultiSelected_ { get; private set; }
 
         public int getRow() { return row_; }
         public int getCol() { return col_; }
 
         /// <summary>
-        /// n個先の隣のブロック。左右は行をまたいで続く。コメント行からは、その下の行と上の行。
+        /// n個先の隣のブロック。右は行をまたいで続き、左は左端で終わる（null）。コメント行からは、その下の行と上の行。
         /// </summary>
         public Block getNext(Bias dir, int n = 1)
         {
@@ -503,7 +499,7 @@ namespace ElnoNex
                     if (this is CommentRow)
                         return null;
                     int idx = row_ * MAX_COL + col_ + (dir == Bias.left ? -n : n);
-                    if (idx < 0)
+                    if (idx < 0 || (dir == Bias.left && col_ < n))
                         return null;
                     return getBlock(idx / MAX_COL, idx % MAX_COL);
             }
@@ -712,21 +708,21 @@ namespace ElnoNex
                 if (r > row || (r == row && at != null && cr.Top >= at.Top))
                     ((Block)cr).rowShift(count);
             }
+            // ブロックはその位置のまま、中身を下へ写す（Redoが覚えているブロックの位置を変えない）
+            spread(MAX_ROW + count, false);
             for (int r = MAX_ROW - 1; r >= row; r--)
             {
-                foreach (Block b in grid_[r])
-                    b.rowShift(count);
+                for (int c = 0; c < MAX_COL; c++)
+                {
+                    if (r >= row + count)
+                    {
+                        grid_[r][c].setFromSB(grid_[r - count][c].getSerializeBlock());
+                        grid_[r][c].Invalidate();
+                    }
+                    else
+                        grid_[r][c].clearState();
+                }
             }
-            List<Control> added = new List<Control>();
-            for (int i = 0; i < count; i++)
-            {
-                grid_.Insert(row + i, newRow(row + i, added));
-                RowNumber rn = new RowNumber(MAX_ROW + i, 0);
-                rowNumbers_.Add(rn);
-                added.Add(rn);
-            }
-            MAX_ROW += count;
-            frm_.getPanel().Controls.AddRange(added.ToArray());
             relayout();
         }
 
@@ -1107,7 +1103,16 @@ namespace ElnoNex
         {
             Panel p = frm_.getPanel();
             List<Control> removed = new List<Control>();
-            for (int r = row; r < row + count; r++)
+            // ブロックはその位置のまま、中身を上へ写して末尾の行を取り除く
+            for (int r = row; r + count < MAX_ROW; r++)
+            {
+                for (int c = 0; c < MAX_COL; c++)
+                {
+                    grid_[r][c].setFromSB(grid_[r + count][c].getSerializeBlock());
+                    grid_[r][c].Invalidate();
+                }
+            }
+            for (int r = MAX_ROW - count; r < MAX_ROW; r++)
             {
                 foreach (Block b in grid_[r])
                 {
@@ -1126,12 +1131,7 @@ namespace ElnoNex
                 else if (r >= row && row + count >= MAX_ROW)
                     removeCommentRowControl(cr);
             }
-            grid_.RemoveRange(row, count);
-            for (int r = row; r < grid_.Count; r++)
-            {
-                foreach (Block b in grid_[r])
-                    b.rowShift(-count);
-            }
+            grid_.RemoveRange(MAX_ROW - count, count);
             for (int i = 0; i < count; i++)
             {
                 RowNumber rn = rowNumbers_[rowNumbers_.Count - 1];
@@ -1217,12 +1217,12 @@ namespace ElnoNex
             }
             foreach (Block b in old.Except(multiSelected_))
             {
-                b.isMultiSelected_f = false;
+                b.isMultiSelected_ = false;
                 b.repaint(refresh);
             }
             foreach (Block b in multiSelected_.Except(old))
             {
-                b.isMultiSelected_f = true;
+                b.isMultiSelected_ = true;
                 b.repaint(refresh);
             }
         }
