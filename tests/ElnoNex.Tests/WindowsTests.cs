@@ -77,6 +77,10 @@ namespace ElnoNex.Tests
             ldr.MoveCursorToBlock(used);
             Assert.Same(used, ldr.GetBlock());
 
+            // PrepareFilterButtons: a filter button for every operand type from C to TM
+            Assert.Equal(Enumerable.Range((int)OpType.C, OpType.TM - OpType.C + 1).Select(t => (OpType)t),
+                DWC.PrepareOpFilterItems(true).Select(f => f.Filter).OrderBy(t => t));
+
             ProjectManager.Close();
         }
     }

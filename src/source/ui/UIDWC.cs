@@ -42,7 +42,7 @@ namespace ElnoNex.UI
       Key key = Key.D0;
       foreach (var opt in operTypesListFromMask)
       {
-        if ((byte)opt > 0 && (byte)opt < (byte)PLC_Operand.OpType.M)
+        if ((byte)opt > 0 && (byte)opt < (byte)PLC_Operand.OpType.OPTYPE_LIMIT)
         {
           if (withoutOpTypeNumber && opt == PLC_Operand.OpType.N)
           {

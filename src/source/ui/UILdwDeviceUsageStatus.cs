@@ -345,7 +345,7 @@ namespace ElnoNex.UI
       dgDeviceUsageStatus.CommitEdit();
       dgDeviceUsageStatus.CommitEdit();
 
-      activeFilter = (byte)ofi.Filter > (byte)PLC_Operand.OpType.N && (byte)ofi.Filter < (byte)PLC_Operand.OpType.M ? ofi.Filter : PLC_Operand.OpType.X;
+      activeFilter = (byte)ofi.Filter > (byte)PLC_Operand.OpType.N && (byte)ofi.Filter < (byte)PLC_Operand.OpType.OPTYPE_LIMIT ? ofi.Filter : PLC_Operand.OpType.X;
 
       UpdateDataTable();
 
@@ -375,7 +375,7 @@ namespace ElnoNex.UI
 
           dt_.Columns.Add(new DataColumn("H"));
 
-          if ((byte)activeFilter <= (byte)PLC_Operand.OpType.N || (byte)activeFilter >= (byte)PLC_Operand.OpType.M)
+          if ((byte)activeFilter <= (byte)PLC_Operand.OpType.N || (byte)activeFilter >= (byte)PLC_Operand.OpType.OPTYPE_LIMIT)
             activeFilter = PLC_Operand.OpType.X;
 
           var isAMG16 = PLC_Operand.opInfo_[(byte)activeFilter].isAMG16;
