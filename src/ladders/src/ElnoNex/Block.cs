@@ -483,7 +483,7 @@ namespace ElnoNex
         public int getCol() { return col_; }
 
         /// <summary>
-        /// n個先の隣のブロック。右は行をまたいで続き、左は左端で終わる（null）。コメント行からは、その下の行と上の行。
+        /// n個先の隣のブロック。右は行をまたいで続き最後のブロックで止まる（自分）、左は左端で終わる（null）。コメント行からは、その下の行と上の行。
         /// </summary>
         public Block getNext(Bias dir, int n = 1)
         {
@@ -501,7 +501,7 @@ namespace ElnoNex
                     int idx = row_ * MAX_COL + col_ + (dir == Bias.left ? -n : n);
                     if (idx < 0 || (dir == Bias.left && col_ < n))
                         return null;
-                    return getBlock(idx / MAX_COL, idx % MAX_COL);
+                    return getBlock(idx / MAX_COL, idx % MAX_COL) ?? this;
             }
             return null;
         }
