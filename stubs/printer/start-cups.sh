@@ -2,7 +2,8 @@
 # Stand-in printer (there is no printer here). Mono's System.Drawing.Printing needs a valid CUPS printer even for
 # PrintDocument + PreviewPrintController (PageSettings.PaperSize throws InvalidPrinterException without one).
 # This starts a private cupsd (as the current user, files in $CUPS_STUB_DIR, default /tmp/fsladder-cups) with one
-# default queue "FSLadderStub" (A4/Letter, FSLadderStub.ppd) that throws the output away (file:///dev/null).
+# default queue "FSLadderStub" (A4/Letter, FSLadderStub.ppd: takes the application/postscript that Mono sends, with no
+# filter) that throws the output away (file:///dev/null).
 # Needs the packages cups-daemon and cups-client. Prints the shell lines to use it:
 #   eval "$(stubs/printer/start-cups.sh)"   # sets CUPS_SERVER and CUPS_STUB_PID for the programs started after it
 #   kill "$CUPS_STUB_PID"                    # stops it
