@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Ports;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace ElnoNex
 {
@@ -127,6 +128,7 @@ namespace ElnoNex
       private const int TIOCMBIS = 0x5416, TIOCMBIC = 0x5417, TIOCM_DTR = 0x002, TIOCM_RTS = 0x004;
       private const uint PARENB = 0x100, PARODD = 0x200, CMSPAR = 0x40000000, CSTOPB = 0x40, CLOCAL = 0x800, CREAD = 0x80;
       private const int TERMIOS_SIZE = 256, C_CFLAG_OFFSET = 8;
+      private const int POLL_SLICE_MS = 100;   // an endless read wakes this often to see whether the port was closed
 
       [StructLayout(LayoutKind.Sequential)]
       private struct PollFd
@@ -221,7 +223,10 @@ namespace ElnoNex
             throw new IOException("The port is closed.");
 
           PollFd[] pfd = { new PollFd { fd = fd, events = POLLIN } };
-          int r = poll(pfd, 1, readTimeout_);
+          int r;
+          do
+            r = poll(pfd, 1, readTimeout_ < 0 ? POLL_SLICE_MS : readTimeout_);
+          while (r == 0 && readTimeout_ < 0 && fd_ >= 0);
           if (r == 0 || (r < 0 && Marshal.GetLastWin32Error() == EINTR))
             return 0;
           if (r < 0 || (pfd[0].revents & POLLIN) == 0)
@@ -272,10 +277,9 @@ namespace ElnoNex
 
       public override void Close()
       {
+        int fd = Interlocked.Exchange(ref fd_, -1);
         lock (readLock_)
         {
-          int fd = fd_;
-          fd_ = -1;
           if (fd >= 0) close(fd);
         }
         base.Close();
