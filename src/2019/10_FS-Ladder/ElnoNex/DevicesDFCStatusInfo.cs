@@ -819,7 +819,9 @@ namespace ElnoNex
         catch (Exception)
         {
           rxBuffer_.DataLength = 0;
-          return ComTaskResult.OK;
+          if (ct_.IsCancellationRequested)
+            return ComTaskResult.CANCELED;
+          return ComTaskResult.SERIAL_PORT_ERROR;
         }
         finally
         {
