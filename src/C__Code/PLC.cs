@@ -122,7 +122,7 @@ namespace ElnoNex
         public static string GetPageHeaderAsString(int value)
         {
             if (Utils.IsInInterval(value, 1, PLC.PAGE_HEADERS_ARY_SIZE - 1)) {
-                return PLC.PAGE_HEADERS_ARY[value - 1];             
+                return PLC.PAGE_HEADERS_ARY[value];             
             }
             return PLC.PAGE_HEADERS_ARY[0];
         }
