@@ -77,7 +77,7 @@ namespace ElnoNex
 
     public static bool operator ==(SourceReferencePosition p1, SourceReferencePosition p2)
     {
-      return  p1.Row == p2.Row && p1.Col == p2.Col && p1.IsAllRungLadderPosition == p2.IsAllRungLadderPosition;
+      return  p1.Row == p2.Row && p1.Col == p2.Col && p1.Type == p2.Type;
     }
 
     public static bool operator !=(SourceReferencePosition p1, SourceReferencePosition p2)
