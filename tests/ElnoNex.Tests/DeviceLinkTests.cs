@@ -134,7 +134,7 @@ namespace ElnoNex.Tests
             {
                 dd = Connect(CB_ID, DeviceMonitorStatus.DEVICE_MONITOR_ERROR);
                 Assert.False(dd.MonitorIsActiveConnectionToSmartPLC);
-                Assert.Contains(DeviceManager.Logs, l => l.TextBrief.EN.Contains("can not communicate"));
+                WaitFor(() => DeviceManager.Logs.Any(l => l.TextBrief.EN.Contains("can not communicate")));   // logged right after the status is set
             }
             finally
             {

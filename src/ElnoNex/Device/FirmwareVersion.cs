@@ -76,7 +76,7 @@ namespace ElnoNex
                flag |= DeviceManagerMsg.VersionMessageFlag.NOTSUPPORTED; // 非対応
                flag |= DeviceManagerMsg.VersionMessageFlag.NOMONITOR;    // モニタ非対応
             }
-            else if (Subversion < 5) // v2.5未満は古い
+            else if (Version == 2 && Subversion < 5) // v2.5未満は古い
             {
                flag |= DeviceManagerMsg.VersionMessageFlag.NOMONITOR;    // モニタ非対応
             }
