@@ -276,8 +276,8 @@ namespace ElnoNex
                 
             Parallel.For( 0,  nThreads,  (int thrdIdx) => 
             {
-                int rowTo = thrdIdx == nThreads - 1 ? - 1 : ( thrdIdx + 1 ) * RowsPerThread - 1 ;
-                var pmp = new PLC_MnemonicProgram( mpText, mps.NewRange( thrdIdx * RowsPerThread, rowTo, false));
+                int rowTo = thrdIdx == nThreads - 1 ? mpRange.to : mpRange.from + ( thrdIdx + 1 ) * RowsPerThread - 1 ;
+                var pmp = new PLC_MnemonicProgram( mpText, mps.NewRange( mpRange.from + thrdIdx * RowsPerThread, rowTo, false));
                 cd[thrdIdx] = pmp;
                 return;
             }) ;
