@@ -300,7 +300,7 @@ namespace ElnoNex.UI
                 String text = TextDataToDisplay_;
                 if (DisplayMode_ == DisplayMode.TEXT_LINE && String.IsNullOrEmpty(text)) return;
                 int rows = (DisplayMode_ == DisplayMode.TEXT_DISPLAY) ? Rows_ : 1;
-                int charsPerRow = (DisplayMode_ == DisplayMode.TEXT_DISPLAY) ? CharsPerRow_ : UTILS.Utils.Limit(text.Length, 0, TextDisplayMaxChars_);
+                int charsPerRow = (DisplayMode_ == DisplayMode.TEXT_DISPLAY) ? CharsPerRow_ : (TextDisplayMaxChars_ < 0 ? text.Length : UTILS.Utils.Limit(text.Length, 0, TextDisplayMaxChars_));
                 PLC_DisplayUtils.DrawCHARsFromText(dc, text, charsPerRow, rows, FirstRowFirsCharTopLeftCorner_, CS);
             }
             else if (DisplayMode_ == DisplayMode.DATA8BIT)
