@@ -118,7 +118,7 @@ namespace ElnoNex.UI
 			double item2 = 0.0d;
 			try
 			{
-				item2 = System.Convert.ToDouble( parameterAsString.Substring( 1 ) );
+				item2 = System.Convert.ToDouble( parameterAsString.Substring( 1 ), CultureInfo.InvariantCulture );
 			}
 			catch
 			{
@@ -162,7 +162,7 @@ namespace ElnoNex.UI
 			double item2 = 0.0d;
 			try
 			{
-				item2 = System.Convert.ToDouble( parameterAsString.Substring( 1 ) );
+				item2 = System.Convert.ToDouble( parameterAsString.Substring( 1 ), CultureInfo.InvariantCulture );
 			}
 			catch
 			{
