@@ -635,7 +635,7 @@ namespace ElnoNex
             if (res == DialogResult.Yes)
             {
                 action_saveFile(false);
-                return true;
+                return !documentHasBeenChanged;
             }
             else if (res == DialogResult.No)
                 return true;
