@@ -420,6 +420,7 @@ namespace ElnoNex.UI
                         if (!(data.Count == 2 && file_id == rcv_FC12V.dirID && file_close)
                         && AppendReadDataToDirInfo(dcti, rcv_FC12V, file_id, ArraySeg<byte>.NewFromArraySegment(data, counter, data.Count - counter)) == false)
                         {
+                            ret = RetCode.FM_READ_FAILED;
                             IsReadError = true;
                             IsOperationInProgress = false;
                             return;
@@ -551,6 +552,7 @@ namespace ElnoNex.UI
 
                     if (ret_bytes < 0)
                     {
+                        ret = RetCode.FM_READ_FAILED;
                         IsReadError = true;
                         IsOperationInProgress = false;
                         return;
