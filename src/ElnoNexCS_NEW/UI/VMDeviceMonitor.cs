@@ -244,7 +244,7 @@ namespace ElnoNex.UI
                 {
                     if (taskProgramFromDeviceCompile_ != null)
                     {
-                        await taskProgramFromDeviceCompile_;
+                        try { await taskProgramFromDeviceCompile_; } catch (Exception ex) { DeviceManager.LogException(null, ex); }
                         taskProgramFromDeviceCompile_.Dispose();
                     }
 
