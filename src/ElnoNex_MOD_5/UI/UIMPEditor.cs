@@ -590,7 +590,7 @@ namespace ElnoNex.UI
         protected bool CursorMoveToEnd(ref TextPosition tpc, ref int monoCharIdx)
         {
             int posRow = mpTextUTF16_.Count - 1;
-            int newCharIdx = GetTextLengthOnCaretRow();
+            int newCharIdx = GetTextLengthOnRow(tpc.RowIdx);
             if (tpc.CharIdx < newCharIdx)
             {
                 tpc = tpc.NewCharIndex(newCharIdx);
@@ -633,7 +633,7 @@ namespace ElnoNex.UI
             }
             else
             {
-                int newCharIdx = GetTextLengthOnCaretRow();
+                int newCharIdx = GetTextLengthOnRow(tpc.RowIdx);
                 if (tpc.CharIdx < newCharIdx)
                     tpc = tpc.NewCharIndex(newCharIdx);
                 else return false;
