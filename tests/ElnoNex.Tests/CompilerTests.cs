@@ -41,6 +41,20 @@ namespace ElnoNex.Tests
             var mp = PLC_MnemonicProgram.CompileFromLadder(NewLadder());
             Assert.False(mp.HasErrors, mp.GetErrorsInString());
             Assert.Equal(new[] { "LD X0", "AND M1", "OUT Y0", "LD X1", "OR X2", "OUT Y1", "END" }, Lines(mp));
+
+            // X0 - X1 in parallel with X2 - X3: two series groups joined by ORL
+            var ldr = new Ladder();
+            Assert.Equal(RetCode.OK, ldr.InsertBlockRungs(0, false, out _, 3));
+            Assert.Equal(RetCode.OK, ldr.InsertInstruction(Ins("LD X0"), 0, 0));
+            Assert.Equal(RetCode.OK, ldr.InsertInstruction(Ins("LD X1"), 0, 1));
+            Assert.Equal(RetCode.OK, ldr.InsertInstruction(Ins("LD X2"), 1, 0));
+            Assert.Equal(RetCode.OK, ldr.InsertInstruction(Ins("LD X3"), 1, 1));
+            Assert.Equal(RetCode.OK, ldr.Wire(ElnoNex.Direction.VERTICAL, SetMode.SET, 0, 1));
+            Assert.Equal(RetCode.OK, ldr.WireHorizontal(0, new Range(2, 8)));
+            Assert.Equal(RetCode.OK, ldr.InsertInstruction(Ins("OUT Y0"), 0, 9));
+            Assert.Equal(RetCode.OK, ldr.WireHorizontal(2, new Range(0, 8)));
+            Assert.Equal(RetCode.OK, ldr.InsertInstruction(new PLC_Instruction(InsType.END), 2, 9));
+            Assert.Equal(new[] { "LD X0", "AND X1", "LD X2", "AND X3", "ORL", "OUT Y0", "END" }, Lines(PLC_MnemonicProgram.CompileFromLadder(ldr)));
         }
 
         [Fact]

@@ -334,7 +334,7 @@ namespace ElnoNex
             }
             else
             {
-                if ((gn.NodeTypesInGroup & (~NodeType.CONTACT)) == 0 || (gn.Mode == GroupingMode.AND && Mode == GroupingMode.OR && gn.isNearToOutputNodes_))
+                if ((gn.NodeTypesInGroup & (~NodeType.CONTACT)) != 0 || (gn.Mode == GroupingMode.AND && Mode == GroupingMode.OR && gn.isNearToOutputNodes_))
                     isNearToOutputNodes_ = true;
 
                 NodeTypesInGroup |= gn.NodeTypesInGroup;
