@@ -68,7 +68,7 @@ null, new CoerceValueCallback((DependencyObject d, object newValue) =>
         typeface, 12.0, Brushes.Black).Width == new FormattedText("I!.", CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
         typeface, 12.0, Brushes.Black).Width)
         return newValue;
-    return Default.FontMonoTypeface_;
+    return defaultUILSettings_ != null ? defaultUILSettings_.FontMonoTypeface_ : FontMonoTypeface_Property.GetMetadata(d).DefaultValue;
 }
 ))
 );
