@@ -53,10 +53,10 @@ namespace UTILS
             if (IR.IsValid && !this.Equals(IR))
             {
                 if (r.IsValueInRange(this.to))
-                    return new Range(this.from, IR.from);
+                    return new Range(this.from, IR.from - 1);
 
                 else
-                    return new Range(IR.to, this.to);
+                    return new Range(IR.to + 1, this.to);
             }
             else
                 return null;
