@@ -467,7 +467,7 @@ namespace UTILS
           if (i + 1 < str.Length) //jeste jsou nejake dalsi znaky
           {
             var c_ = str[1 + i];
-            if (c == '\r' || c == '\n') //jestlize ted maji oba znaky jako, pokud jsou jine ignoruji
+            if (c_ == '\r' || c_ == '\n') //jestlize ted maji oba znaky jako, pokud jsou jine ignoruji
             {
               if (c != c_) i++; //zde dokonce poslu dal
             }
@@ -947,7 +947,7 @@ namespace UTILS
 
         while (num < lenMin)
         {
-          if ((num%insertInc) == 0)
+          if (((num/3)%insertInc) == 0)
           {
             b[idxOfArrB++] = '\r';
             b[idxOfArrB++] = '\n';
@@ -994,7 +994,7 @@ namespace UTILS
         b[idxOfArrB++] = '=';
       }
 
-      return new string(b);
+      return new string(b, 0, idxOfArrB);
 
     }
 
