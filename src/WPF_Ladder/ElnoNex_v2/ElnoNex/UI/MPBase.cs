@@ -645,10 +645,10 @@ namespace ElnoNex.UI {
 							} else {
 								ft.SetForegroundBrush(cs.BrushTextIns, token.idxRange.from, token.idxRange.Length);
 							}
-							if (ins >= PLC_Instruction.InsType.MOV) {
+							if (ins == PLC_Instruction.InsType.invalid) {
 								ins = token.token.InsType_;
 							}
-							if (ins < PLC_Instruction.InsType.MOV && maxOps < 0) {
+							if (ins != PLC_Instruction.InsType.invalid && maxOps < 0) {
 								maxOps = PLC_Instruction.GetNumOfOperands(ins);
 							}
 						} else if (token.token.Type_ == PLC_MPLineToken.Type.OPERAND) {
