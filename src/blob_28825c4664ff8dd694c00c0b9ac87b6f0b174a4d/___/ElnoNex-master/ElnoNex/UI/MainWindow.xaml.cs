@@ -649,7 +649,8 @@ namespace ElnoNex.UI
                 {
                     mpe_.Close();
                 }
-                mpe_.ChangeMnemonicProgram(ProjectManager.AP.MPE);
+                else
+                    mpe_.ChangeMnemonicProgram(ProjectManager.AP.MPE);
             }
             if (null != wdm_ && !wdm_.IsClosed)
                 wdm_.SetNewLadderAndLabelManager(this.ladder, ladder.ProjectData?.olm);
