@@ -256,7 +256,7 @@ namespace ElnoNex
 					isNewRange = true;
 
 					// is no page selected? EXIT!
-					if (rRungRange.from == rRungRange.to)
+					if (numOfRung < rRungRange.from)
 					{
 						return;
 					}
@@ -321,6 +321,10 @@ namespace ElnoNex
 		public LadderFixedDocument(LadderDocumentPaginator ldp)
 		{
 			this.DocumentPaginator = ldp;
+			foreach (var pageContent in this.Pages)
+			{
+				base.Pages.Add(pageContent);
+			}
 		}
 
 		public DocumentPaginator DocumentPaginator { get; }
