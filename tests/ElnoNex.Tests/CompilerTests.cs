@@ -89,6 +89,7 @@ namespace ElnoNex.Tests
             Assert.Equal(0x41B1, ins.Oper1_.Value_);
             Assert.Equal(ins, PLC_Instruction.GetNewInstruction(new[] { ins.InsName(), ins.Oper1_.ToString(), ins.Oper2_.ToString() }));
             Assert.Equal(InsType.invalid, PLC_Instruction.GetNewInstruction(new[] { "FOO", "X0" }).Type_);
+            Assert.Equal(0x415C, PLC_Instruction.GetNewInstruction(new[] { "MOV", "#\"¥A\"", "DM0" }).Oper1_.Value_);   // ¥ is display code 0x5C, the code of '\'
         }
 
         [Fact]

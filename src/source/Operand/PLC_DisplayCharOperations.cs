@@ -101,6 +101,7 @@ namespace ElnoNex
 					sb.Append(IsDoubleQuotationMark(ch) ? '"' : ch);
 					continue;
 				}
+				bool escaped = isEsc;
 				isEsc = !isEsc && ch == '\\';
 				if (isEsc)
 				{
@@ -110,6 +111,8 @@ namespace ElnoNex
 				string conv = forward ? FromSmartPLC_DiplayCodeToString(ch.ToString(), false) : ToSmartPLC_DiplayCodeString(ch.ToString());
 				if (conv == null)
 					return null;
+				if (!forward && !escaped && conv == "\\")
+					sb.Append('\\');
 				sb.Append(conv);
 			}
 			return sb.ToString();
