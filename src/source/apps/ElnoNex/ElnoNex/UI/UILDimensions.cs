@@ -19,6 +19,10 @@ namespace ElnoNex.UI
 
         private static UILDimensions defaultUILDimensions_ = null;
 
+        private readonly double denominatorFontSize_;
+        private readonly double coefficientLineInner_;
+        private readonly double coefficientWireSide_;
+
         public UILDimensions(int sideLength,
                              double denominatorFontSize = DefaultDenominatorFontSize,
                              double coefficientLineInner = DefaultCoefficientLineInner,
@@ -30,6 +34,9 @@ namespace ElnoNex.UI
             if (denominatorFontSize < 1) denominatorFontSize = DefaultDenominatorFontSize;
             if (coefficientLineInner < 0.1 || coefficientLineInner >= 72) coefficientLineInner = DefaultCoefficientLineInner;
             if (coefficientWireSide < 0.1 || coefficientWireSide >= 72) coefficientWireSide = DefaultCoefficientLineSide;
+            denominatorFontSize_ = denominatorFontSize;
+            coefficientLineInner_ = coefficientLineInner;
+            coefficientWireSide_ = coefficientWireSide;
 
             //************************************************************************
             //-----------------------------------------------------------------------
@@ -99,7 +106,7 @@ namespace ElnoNex.UI
 
         public UILDimensions NewSide(int side)
         {
-            return new UILDimensions(side, (Side / FontSize), (LineGridThickness / UTILS.Utils.LimitMin(Side1to72, 1)), (WireSideThickness / UTILS.Utils.LimitMin(Side1to72, 1)));
+            return new UILDimensions(side, denominatorFontSize_, coefficientLineInner_, coefficientWireSide_);
         }
 
         public Size BlockSize { get; }
