@@ -520,8 +520,12 @@ namespace ElnoNex.UI
 				)
 				;
 
+			int oldNumberOfPages = NumberOfPages;
+			int oldActualPage = ActualPage;
 			NumberOfPages = ldp_.PageCount;
 			ActualPage = 1;
+			if(NumberOfPages == oldNumberOfPages && ActualPage == oldActualPage && ActualPage >= 1)
+				SetPageToCanvas();
 		}
 
 		protected void SetPageToCanvas()
