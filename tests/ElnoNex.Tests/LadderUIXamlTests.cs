@@ -18,7 +18,7 @@ namespace ElnoNex.Tests
             return File.ReadAllText(Path.Combine(root, Path.Combine(path)));
         }
 
-        static readonly string commandsCs_ = ReadSource("src", "UI_Core", "UIWorkspace", "UI", "Commands", "UILadderCommands.cs");
+        static readonly string commandsCs_ = ReadSource("src", "ElnoNex", "UI", "UILadderCommands.cs");
 
         // the instruction the CMDWithLadderIns field of UILadderCommands is made with
         static InsType CommandIns(string field) =>
@@ -29,7 +29,7 @@ namespace ElnoNex.Tests
         [Fact]
         public void EachPaletteButtonGivesTheInstructionOfItsLabel()
         {
-            string xaml = ReadSource("src", "ui", "UILdwInsPalette.xaml");
+            string xaml = ReadSource("src", "ElnoNex", "UI", "UILdwInsPalette.xaml");
 
             List<InsType> commands = Regex.Matches(commandsCs_, @"public static readonly CMDWithLadderIns (\w+);").Cast<Match>()
                 .Select(m => CommandIns(m.Groups[1].Value)).ToList();
@@ -50,7 +50,7 @@ namespace ElnoNex.Tests
         [Fact]
         public void EveryToolbarButtonHasTheCommandOfItsLabel()
         {
-            string xaml = ReadSource("src", "blob_28825c4664ff8dd694c00c0b9ac87b6f0b174a4d", "___", "ElnoNex-master", "ElnoNex", "UI", "WindowMain.xaml");
+            string xaml = ReadSource("src", "ElnoNex", "UI", "WindowMain.xaml");
 
             var buttons = Regex.Matches(xaml, @"<(?:Toggle)?Button [^>]*>").Cast<Match>().Select(m => m.Value).ToList();
             Assert.Equal(5 + 6 + 8 + 7 + 31, buttons.Count);
