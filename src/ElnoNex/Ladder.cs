@@ -50,7 +50,7 @@ namespace ElnoNex
         {
             isRecordingOn_ = false;
 
-            // ACH24459.31 undoActionRecords_ has to be killed before allRungs_, 
+            // undoActionRecords_ has to be killed before allRungs_,
             //     because when the blocks here are removed, undoActionRecords_ tries
             //     to cretate a copy of a block
             undoActionRecords_?.Clear();
@@ -83,7 +83,7 @@ namespace ElnoNex
             olm_ = null;
 
             DataUpdated?.Invoke(this, null);
-            DataUpdated?.RemoveAllEventSubscribers(); // ACH49792
+            DataUpdated?.RemoveAllEventSubscribers();
         }
 
         public List<byte> ToBin()
@@ -105,15 +105,15 @@ namespace ElnoNex
             int nOfStoredBlockRungs = 0;
             res.AddInt(-1);                        // offset of beginning of binary of rungs - do at the end!!!
 
-            res.Add(NUMBER_OF_COLUMNS);            // ACH24459 for when NUMBER_OF_COLUMNS changes in the future.
+            res.Add(NUMBER_OF_COLUMNS);            // for when NUMBER_OF_COLUMNS changes in the future.
 
             List<byte> subRes = sel_.ToBinNoItems();
             if (subRes == null) { return null; }
             res.AddRange(subRes);
 
-            if (!res.InsertInt(res.Count, 28)) { return null; } // ACH50088.10
+            if (!res.InsertInt(res.Count, 28)) { return null; }
 
-            for (int r = 0; r < allRungs_.Count; r++) // ACH45773.12 Start writing rungs<===
+            for (int r = 0; r < allRungs_.Count; r++) // Start writing rungs<===
             {
                 Rung rg = allRungs_[r];
                 if (rg == null)
@@ -129,7 +129,7 @@ namespace ElnoNex
 
                 if (rg.RungType_ == Rung.RungType.BLOCK)
                 { nOfStoredBlockRungs++; }
-            } // ACH45773.12   <=== Done writing rungs
+            } // <=== Done writing rungs
 
             if (!res.InsertInt(nOfStoredRungs, 20)) { return null; }
             if (!res.InsertInt(nOfStoredBlockRungs, 24)) { return null; }
@@ -153,7 +153,7 @@ namespace ElnoNex
 
         public BinDataType GetBinDataType() { return BinDataType.LADDER; }
 
-        public static Ladder NewFromBin(List<byte> binData, ref int index) // ACH51045
+        public static Ladder NewFromBin(List<byte> binData, ref int index)
         {
             if (binData == null || index < 0 || binData.Count <= index + 32 + 7) { return null; }
 
@@ -167,7 +167,7 @@ namespace ElnoNex
 
             int startIndOfBlRungData; 
                 if (!binData.GetInt(out startIndOfBlRungData, (index + 28)) || 
-                    startIndOfBlRungData < 0 || startIndOfBlRungData > len) { return null; }       // ACH50800
+                    startIndOfBlRungData < 0 || startIndOfBlRungData > len) { return null; }
 
             if (binData[index + 32] != NUMBER_OF_COLUMNS) { return null; }
 
@@ -181,7 +181,7 @@ namespace ElnoNex
             // ===> read allRungs_
 
             List<Rung> listOfRungDefaultsFromFile = new List<Rung>();
-            for (int ic = 0; ic < nOfSvdRungs; ic++) // ACH45773.12 nOfTskIn ->nOfSvdRungs
+            for (int ic = 0; ic < nOfSvdRungs; ic++)
             {
                 Rung tskIn = Rung.NewFromBin(binData, ref ioi);
                 if (tskIn == null) { return null; }
@@ -236,7 +236,7 @@ namespace ElnoNex
                     if (!DetectMBStepByStep(keepDta, br)) { return null; }
                     
                     if (BlockRungTypeWasZero)
-                    { res.opUM_.AddBlockListNotifyOnce(br.GetBlockList()); }  // ACH49839 Use ___NotifyOnce() Funtions
+                    { res.opUM_.AddBlockListNotifyOnce(br.GetBlockList()); }  // Use ___NotifyOnce() Funtions
 
                 }
                 else if (act.RungType_ == Rung.RungType.COMMENT)
@@ -250,15 +250,15 @@ namespace ElnoNex
                 { return null; }
             }
 
-            res.sel_.apc = sel.apc;                                      // ACH45773
-            res.MoveSelectCursorToPosition(sel.psc, sel.isModeRungs, false); // ACH45773
-            if (!res.sel_.HeaderEquals(sel)) { return null; }            // ACH50547
+            res.sel_.apc = sel.apc;
+            res.MoveSelectCursorToPosition(sel.psc, sel.isModeRungs, false);
+            if (!res.sel_.HeaderEquals(sel)) { return null; }
             index = ioi;
 
             return res;
         }
 
-        public static Ladder NewFromBin(List<byte> binData) // ACH50088.10
+        public static Ladder NewFromBin(List<byte> binData)
         {
             if (binData == null || binData.Count < 1) { return null; }
             var index = 0;
@@ -278,7 +278,7 @@ namespace ElnoNex
             for (int C = dmb.rMBcols.from; C <= dmb.rMBcols.to; C++)
             {
                 {
-                    Block b = br.GetBlock(C); // ACH46119.12 iC ->C
+                    Block b = br.GetBlock(C);
                     if (b == null) { return false; }
 
                     if (!DetectMBStepByStep(dmb, b))
@@ -293,16 +293,16 @@ namespace ElnoNex
             if (dmb?.ActMBblk == null || dmb.blkListForMB == null || blk == null)
             { return false;  }
 
-            if (!dmb.rMBcols.IsValueInRange(blk.Col_)) // ACH46119
+            if (!dmb.rMBcols.IsValueInRange(blk.Col_))
             { return true; }
 
-            int iCol = blk.Col_ - dmb.rMBcols.from; // ACH46119 blk.Idx_ ->blk.Col_ 
+            int iCol = blk.Col_ - dmb.rMBcols.from;
 
             if (blk.BlockType_ == Block.BlockType.MB)
             {
                 if (dmb.ActMBblk[iCol] == null)
                 {
-                    if (blk.BlockMBType_ != Block.BlockMBType.HEAD)   //ACH51148.10 HEAD ->.BlockHead_
+                    if (blk.BlockMBType_ != Block.BlockMBType.HEAD)
                     { return false; }
 
                     if (dmb.blkListForMB[iCol] != null)
@@ -317,23 +317,23 @@ namespace ElnoNex
                 }
                 else
                 {
-                    if (blk.BlockMBType_ == Block.BlockMBType.HEAD)    //ACH51148.10 HEAD ->.BlockHead_
+                    if (blk.BlockMBType_ == Block.BlockMBType.HEAD)
                     { return false; }
 
-                    if (dmb.blkListForMB[iCol] == null || dmb.blkListForMB[iCol].Count < 1) // ACH50547
+                    if (dmb.blkListForMB[iCol] == null || dmb.blkListForMB[iCol].Count < 1)
                     { return false; }
 
                     dmb.blkListForMB[iCol].Add(blk);
                     dmb.ActMBblk[iCol] = blk;
 
-                    if (blk.BlockMBType_ == Block.BlockMBType.TAIL) // ACH50899.10
+                    if (blk.BlockMBType_ == Block.BlockMBType.TAIL)
                     {
                         if (Block.MultiBlock.NewOnPresetBlocks(dmb.blkListForMB[iCol], dmb.blkListForMB[iCol][0].Ins_, CheckRows) == null)
                         { return false; }
 
                         dmb.blkListForMB[iCol] = null;
                         dmb.ActMBblk[iCol] = null;
-                        return true;  // ACH50547
+                        return true;
                     }
                 }
             }
@@ -363,7 +363,7 @@ namespace ElnoNex
             for (int i = uarList.Count - 1; i >= 0; i--)
             {
                 UndoActionRecord uar = uarList[i];
-                // ACH49737 if ACTION:PASTE Pasting CD at UAR.POS,
+                // if ACTION:PASTE Pasting CD at UAR.POS,
                 if (uar.type == UndoActionType.PASTE)
                 {
                     ret = PasteClipData(uar.cd, uar.pos);
@@ -413,7 +413,7 @@ namespace ElnoNex
 
 
 
-            if (ret == RetCode.OK) { DataUpdated?.Invoke(this, null); } // ACH27754
+            if (ret == RetCode.OK) { DataUpdated?.Invoke(this, null); }
             return ret;
         }
 
@@ -563,7 +563,7 @@ namespace ElnoNex
             sel_.psc = sel_.apc;
         }
 
-        public void MoveCursorToPosition(LadderPosition pos, bool doNotChangeIfInvalid, bool limitIRICSeparately) // ACH50153 
+        public void MoveCursorToPosition(LadderPosition pos, bool doNotChangeIfInvalid, bool limitIRICSeparately)
         {
             if (IsDead) { return; }
 
@@ -589,7 +589,7 @@ namespace ElnoNex
 
             if ((dir & Direction.LEFT) == Direction.LEFT) { MoveCursorPositionLeftRT(ref sel_.apc, rungt); }
             if ((dir & Direction.RIGHT) == Direction.RIGHT) { MoveCursorPositionRightRT(ref sel_.apc, rungt); }
-            if ((dir & Direction.UP) == Direction.UP) { MoveCursorPositionUpRT(ref sel_.apc, rungt, true); } // ACH51423
+            if ((dir & Direction.UP) == Direction.UP) { MoveCursorPositionUpRT(ref sel_.apc, rungt, true); }
             if ((dir & Direction.DOWN) == Direction.DOWN) { MoveCursorPositionDownRT(ref sel_.apc, rungt, true); }
 
             sel_.psc = sel_.apc;
@@ -635,7 +635,7 @@ namespace ElnoNex
             SetNewSelectCursorPositon(npsc, ref sel_, true, true);
         }
 
-        public void MoveSelectCursorToPosition(LadderPosition pos, bool preferRungMode, bool limitIRICSeparately) // ACH50143
+        public void MoveSelectCursorToPosition(LadderPosition pos, bool preferRungMode, bool limitIRICSeparately)
         {
             if (IsDead) { return; }
 
@@ -658,22 +658,22 @@ namespace ElnoNex
             {
                 MoveCursorPositionLeftRT(ref sel_.apc, Rung.RungType.BLOCK);
                 if (oldPos != sel_.apc) { /* sel_.apc.ic lies right to the needed wire */
-                    Wire(Direction.HORIZONTAL, sm); } // ACH27120
+                    Wire(Direction.HORIZONTAL, sm); }
             }
 
             if ((dir & Direction.RIGHT) == Direction.RIGHT)
             {
-                if (Wire(Direction.HORIZONTAL, sm) == RetCode.OK) // ACH27120
+                if (Wire(Direction.HORIZONTAL, sm) == RetCode.OK)
                 {
                     MoveCursorPositionRightRT(ref sel_.apc, Rung.RungType.BLOCK);
                 }
             }
 
-            if (sel_.apc.ic > 0) // ACH33181
+            if (sel_.apc.ic > 0)
             {
                 if ((dir & Direction.UP) == Direction.UP)
                 {
-                    MoveCursorPositionUpRT(ref sel_.apc, Rung.RungType.BLOCK, false); // ACH51423
+                    MoveCursorPositionUpRT(ref sel_.apc, Rung.RungType.BLOCK, false);
                     if (oldPos != sel_.apc) 
                     { Wire(Direction.VERTICAL, sm, sel_.apc.ir, sel_.apc.ic - 1); }
                 }
@@ -681,12 +681,12 @@ namespace ElnoNex
                 if ((dir & Direction.DOWN) == Direction.DOWN)
                 {
                     if (Wire(Direction.VERTICAL, sm, sel_.apc.ir, sel_.apc.ic - 1) == RetCode.OK)
-                    { MoveCursorPositionDownRT(ref sel_.apc, Rung.RungType.BLOCK, false); } // ACH51423
+                    { MoveCursorPositionDownRT(ref sel_.apc, Rung.RungType.BLOCK, false); }
                 }
             }
 
             sel_.psc = sel_.apc;
-            DataUpdated?.Invoke(this, null); // ACH26840 - consequence of ACH26703
+            DataUpdated?.Invoke(this, null);
         }
 
         public void SelectRungIdx(int idx)
@@ -747,7 +747,7 @@ namespace ElnoNex
             return RetCode.OK;
         }
 
-        public RetCode InsertBlockRung(out BlockRung br) // ACH48248
+        public RetCode InsertBlockRung(out BlockRung br)
         {
             br = null;
 
@@ -759,13 +759,13 @@ namespace ElnoNex
             {
                 if (brList == null || brList.Count != 1) { return RetCode.FAIL; }
                 br = brList[0];
-                DataUpdated?.Invoke(this, null); // ACH26517
+                DataUpdated?.Invoke(this, null);
             }
 
             return ret;
         }
 
-        public RetCode InsertCommentRung(out CommentRung cr) // ACH48248
+        public RetCode InsertCommentRung(out CommentRung cr)
         {
             cr = null;
 
@@ -777,7 +777,7 @@ namespace ElnoNex
             {
                 if (crList == null || crList.Count != 1) { return RetCode.FAIL; }
                 cr = crList[0];
-                DataUpdated?.Invoke(this, null); // ACH26517
+                DataUpdated?.Invoke(this, null);
             }
 
             return ret;
@@ -793,7 +793,7 @@ namespace ElnoNex
             RecUndoActionText(new LadderPosition(cr.Row_, 0), cr.Text_);
             cr.Text_ = text;
 
-            DataUpdated?.Invoke(this, null); // ACH26840 - consequence of ACH26703
+            DataUpdated?.Invoke(this, null);
 
             return RetCode.OK;
         }
@@ -803,7 +803,7 @@ namespace ElnoNex
             if (IsDead) { return RetCode.DEAD; }
 
             RetCode ret = InsertInstruction(ins, sel_.apc.ir, sel_.apc.ic, text);
-            if (ret == RetCode.OK) { DataUpdated?.Invoke(this, null); } // ACH26840 - consequence of ACH26703
+            if (ret == RetCode.OK) { DataUpdated?.Invoke(this, null); }
             return ret;
         }
 
@@ -812,7 +812,7 @@ namespace ElnoNex
             if (IsDead) { return RetCode.DEAD; }
 
             RetCode ret = InsertMultiblock(ins, nSpacer1, nSpacer2, sel_.apc.ir, sel_.apc.ic);
-            if (ret == RetCode.OK) { DataUpdated?.Invoke(this, null); } // ACH26840 - consequence of ACH26703
+            if (ret == RetCode.OK) { DataUpdated?.Invoke(this, null); }
             return ret;
         }
 
@@ -859,7 +859,7 @@ namespace ElnoNex
                                     {
                                         RecUndoActionPasteBlocksToBlockRung(br);
 
-                                        opUM_.RemoveBlockListNotifyOnce(br.GetBlockList());  // ACH49839 Use ___NotifyOnce() Funtions
+                                        opUM_.RemoveBlockListNotifyOnce(br.GetBlockList());  // Use ___NotifyOnce() Funtions
 
                                         br.DoEmpty();
                                     }
@@ -869,22 +869,22 @@ namespace ElnoNex
                     }
 
                     MoveCursorToRungIdx(newClIdx);
-                    if (ret == RetCode.OK) { DataUpdated?.Invoke(this, null); } // ACH26840 - consequence of ACH26703
+                    if (ret == RetCode.OK) { DataUpdated?.Invoke(this, null); }
                     return ret;
                 }
                 else
                 {
-                    RecUndoActionPasteSelection(sel_); // ACH26915
+                    RecUndoActionPasteSelection(sel_);
 
                     foreach (Block blk in sel_.blocks)
                     {
                         if (blk != null)
                         {
-                            opUM_.RemoveBlock(blk, true); // ACH49839A the oum has to be notified first
-                            blk.doEmpty(true, true); // ACH26233
+                            opUM_.RemoveBlock(blk, true); // the oum has to be notified first
+                            blk.doEmpty(true, true);
                         }
                     }
-                    if (ret == RetCode.OK) { DataUpdated?.Invoke(this, null); } // ACH26840 - consequence of ACH26703
+                    if (ret == RetCode.OK) { DataUpdated?.Invoke(this, null); }
                     return ret;
                 }
             }
@@ -892,13 +892,13 @@ namespace ElnoNex
             {
                 var ablk = RemoveBlockRungs ? null : GetBlock();
 
-                if (ablk != null)  // ACH50294
+                if (ablk != null)
                 {
                     RecUndoActionPasteBlock(ablk);
-                    opUM_.RemoveBlock(ablk, true); // ACH49839A the oum has to be notified first
+                    opUM_.RemoveBlock(ablk, true); // the oum has to be notified first
                     ablk.doEmpty(true, false);
 
-                    if (ret == RetCode.OK) { DataUpdated?.Invoke(this, null); } // ACH26229
+                    if (ret == RetCode.OK) { DataUpdated?.Invoke(this, null); }
                     return ret;
                 }
                 else
@@ -919,7 +919,7 @@ namespace ElnoNex
             if (IsDead) { return RetCode.DEAD; }
             if (cd == null || cd.binData_ == null) { return RetCode.INV_PARAM; }
             RetCode ret = PasteClipData(cd, sel_.apc);
-            if (ret == RetCode.OK) { DataUpdated?.Invoke(this, null); } // ACH26840 - consequence of ACH26703
+            if (ret == RetCode.OK) { DataUpdated?.Invoke(this, null); }
             return ret;
         }
 
@@ -930,11 +930,11 @@ namespace ElnoNex
             if (IsDead) { return RetCode.DEAD; }
             if (cd == null || cd.binData_ == null) { return RetCode.INV_PARAM; }
 
-            // ACH49923 Unselect here because in case they select the same
+            // Unselect here because in case they select the same
             //          stuff and then past a new block it is not immediately
             //          apparent that the block was pasted since they appear
             //          selected. Thus we unselect instead.
-            sel_.Clear(true); // ACH49964 
+            sel_.Clear(true);
 
             RetCode ret = RetCode.INV_PARAM;
             if (cd.dataType_ == BinDataType.BLOCK)
@@ -957,7 +957,7 @@ namespace ElnoNex
             return ret;
         }
 
-        public RetCode InsertBlockRungs(int toIdx, bool allowNotExactInsert, out List<BlockRung> brList, int nRungs = 1) // ACH48248
+        public RetCode InsertBlockRungs(int toIdx, bool allowNotExactInsert, out List<BlockRung> brList, int nRungs = 1)
         {
             brList = null;
             if (IsDead) { return RetCode.DEAD; }
@@ -966,13 +966,13 @@ namespace ElnoNex
 
             if (allRungs_.Count + nRungs > MAX_NUMBER_OF_RUNGS)
             {
-                if (allowNotExactInsert) { nRungs = MAX_NUMBER_OF_RUNGS - allRungs_.Count; } // ACH51423
+                if (allowNotExactInsert) { nRungs = MAX_NUMBER_OF_RUNGS - allRungs_.Count; }
                 else { return RetCode.RUNG_MAX; }
             }
 
-            if (nRungs < 1) { return RetCode.RUNG_MAX; } // ACH51423
+            if (nRungs < 1) { return RetCode.RUNG_MAX; }
 
-            sel_.Clear(true); // ACH49956 Simplify
+            sel_.Clear(true);
 
             if (toIdx < 0) { toIdx = 0; }
             if (toIdx > allRungs_.Count) { toIdx = allRungs_.Count; }
@@ -980,17 +980,17 @@ namespace ElnoNex
             int idxBR = FindBlockRungIdxFromAllRungIdx(toIdx, true, true);
             BlockRung[] newBRungs = new BlockRung[nRungs];
 
-            // ACH51148.10  Code to carry over the Wire right side down status in case of
+            // Code to carry over the Wire right side down status in case of
             //              of a single row inesrt.
 
             List<int> idxWireDownList = nRungs == 1 ? GetIsWireDownIdxList(idxBR - 1) : null;
 
-            for (int r = 0; r < newBRungs.Length; r++)          // ACH52101.9 inIdx ->toIdx
+            for (int r = 0; r < newBRungs.Length; r++)
             {
                 newBRungs[r] = new BlockRung(toIdx + r, idxBR + r);
             }
 
-            if (idxWireDownList != null) // ACH51148.10
+            if (idxWireDownList != null)
             {
                 List<Block> downSideBlocks = newBRungs[0].GetBlockList();
 
@@ -998,7 +998,7 @@ namespace ElnoNex
                 { downSideBlocks[iCol].IsWireRightSideDown_= true; }
             }
 
-            RecUndoActionDelete(new LadderPosition(toIdx, 0), nRungs); // ACH26915 
+            RecUndoActionDelete(new LadderPosition(toIdx, 0), nRungs);
 
             allRungs_.InsertRange(toIdx, newBRungs);
             updateIdxOfFollowingRungs(toIdx + nRungs);
@@ -1009,16 +1009,16 @@ namespace ElnoNex
 
             if (toIdx < 1)
             {
-                DataUpdated?.Invoke(this, null); // ACH26517                             
+                DataUpdated?.Invoke(this, null);
                 return RetCode.OK;
             }
-            // < ACH51423 multibock tail on first row check {
+            // < multibock tail on first row check {
 
             BlockRung prevBlkRng = AllRungs_[toIdx - 1] as BlockRung;
 
             if (prevBlkRng == null)
             {
-                DataUpdated?.Invoke(this, null); // ACH26517
+                DataUpdated?.Invoke(this, null);
                 return RetCode.OK;
             }
 
@@ -1047,13 +1047,13 @@ namespace ElnoNex
                     { return RetCode.INV_MB; }
                 }
             }
-            // < ACH51423 mutlibock tail on first row check }
+            // < mutlibock tail on first row check }
 
-            DataUpdated?.Invoke(this, null); // ACH26517
+            DataUpdated?.Invoke(this, null);
             return RetCode.OK;
         }
 
-        public RetCode InsertCommentRungs(int toIdx, bool allowNotExactInsert, out List<CommentRung> crList, int nRungs = 1, bool goBeforeMultiBlock = false) // ACH48248
+        public RetCode InsertCommentRungs(int toIdx, bool allowNotExactInsert, out List<CommentRung> crList, int nRungs = 1, bool goBeforeMultiBlock = false)
         {
             crList = null;
             if (IsDead) { return RetCode.DEAD; }
@@ -1062,18 +1062,18 @@ namespace ElnoNex
 
             if (allRungs_.Count + nRungs > MAX_NUMBER_OF_RUNGS)
             {
-                if (allowNotExactInsert) { nRungs = MAX_NUMBER_OF_RUNGS - allRungs_.Count; } // ACH51423
+                if (allowNotExactInsert) { nRungs = MAX_NUMBER_OF_RUNGS - allRungs_.Count; }
                 else { return RetCode.RUNG_MAX; }
             }
 
-            if (nRungs < 1) { return RetCode.RUNG_MAX; } // ACH51423
+            if (nRungs < 1) { return RetCode.RUNG_MAX; }
 
-            sel_.Clear(true); // ACH49956 Simplify
+            sel_.Clear(true);
 
             if (toIdx < 0) { toIdx = 0; }
             if (toIdx > allRungs_.Count) { toIdx = allRungs_.Count; }
 
-            // < ACH51423 comment rung cannot be inserted inside a multiblock {
+            // < comment rung cannot be inserted inside a multiblock {
 
             int aFtrPos = toIdx;
 
@@ -1093,7 +1093,7 @@ namespace ElnoNex
                     {
                         Block aftrBlk = anAftrBR.GetBlock(iAftr);
 
-                        if (aftrBlk != null && aftrBlk.IsMultiBlock_ && aftrBlk.BlockMBType_ != Block.BlockMBType.HEAD) // ACH51148.10 TAIL ->HEAD
+                        if (aftrBlk != null && aftrBlk.IsMultiBlock_ && aftrBlk.BlockMBType_ != Block.BlockMBType.HEAD)
                         {
                             if (!goBeforeMultiBlock)
                             { return RetCode.MB_IN_WAY; }
@@ -1121,7 +1121,7 @@ namespace ElnoNex
                 newCRungs[r] = new CommentRung(aFtrPos + r, idxCR + r, null);
             }
 
-            RecUndoActionDelete(new LadderPosition(aFtrPos, 0), nRungs); //ACH40517
+            RecUndoActionDelete(new LadderPosition(aFtrPos, 0), nRungs);
 
             allRungs_.InsertRange(aFtrPos, newCRungs);
             updateIdxOfFollowingRungs(aFtrPos + nRungs);
@@ -1129,11 +1129,11 @@ namespace ElnoNex
             updateCRIdxOfFollowingCommentRungs(idxCR + nRungs);
 
             crList = newCRungs.ToList();
-            DataUpdated?.Invoke(this, null); // ACH26517
+            DataUpdated?.Invoke(this, null);
             return RetCode.OK;
         }
 
-        public RetCode InsertRungs(List<Rung> rungList, int toIdx) // ACH49737 ACH48248
+        public RetCode InsertRungs(List<Rung> rungList, int toIdx)
         {
             if (IsDead) { return RetCode.DEAD; }
 
@@ -1145,14 +1145,14 @@ namespace ElnoNex
 
             if (allRungs_.Count + rungList.Count > MAX_NUMBER_OF_RUNGS) { return RetCode.RUNG_MAX; }
 
-            sel_.Clear(true); // ACH49956 Simplify
+            sel_.Clear(true);
 
-            if (toIdx < 0) { toIdx = 0; } // ACH48830.10
-            if (toIdx > allRungs_.Count) { toIdx = allRungs_.Count; } // ACH49956 < ->>
+            if (toIdx < 0) { toIdx = 0; }
+            if (toIdx > allRungs_.Count) { toIdx = allRungs_.Count; }
 
             if (toIdx < allRungs_.Count)
             {
-                // ACH51423 rungs cannot be inserted inside a multiblock
+                // rungs cannot be inserted inside a multiblock
                 BlockRung anAftrBR = AllRungs_[toIdx] as BlockRung;
 
                 if (anAftrBR != null)
@@ -1169,7 +1169,7 @@ namespace ElnoNex
                 }
             }
 
-            List<BlockRung> brinList = new List<BlockRung>(); //  ACH48830.10  ===>>>
+            List<BlockRung> brinList = new List<BlockRung>();
             List<CommentRung> crinList = new List<CommentRung>();
 
             for (int s = 0; s < rungList.Count; s++)
@@ -1198,21 +1198,21 @@ namespace ElnoNex
                 ? FindCommentRungIdxFromAllRungIdx(toIdx, true, true)
                 : -1;
 
-            RecUndoActionDelete(new LadderPosition(toIdx, 0), rungList.Count);  // ACH26915 
-            allRungs_.InsertRange(toIdx, rungList); // e ACH43010
-            updateIdxOfFollowingRungs(toIdx); // ACH48830.10
+            RecUndoActionDelete(new LadderPosition(toIdx, 0), rungList.Count);
+            allRungs_.InsertRange(toIdx, rungList);
+            updateIdxOfFollowingRungs(toIdx);
             if (idxBR >= 0)
             {
                 blockRungs_.InsertRange(idxBR, brinList);
                 updateBRIdxOfFollowingBlockRungs(idxBR);
-                opUM_.AddBlockRungListNotifyOnce(brinList); // ACH49839 Use ___NotifyOnce() Funtions
+                opUM_.AddBlockRungListNotifyOnce(brinList); // Use ___NotifyOnce() Funtions
             }
             if (idxCR >= 0)
             {
                 commentRungs_.InsertRange(idxCR, crinList);
                 updateCRIdxOfFollowingCommentRungs(idxCR);
             }
-            DataUpdated?.Invoke(this, null); // ACH26522
+            DataUpdated?.Invoke(this, null);
             return RetCode.OK;
         }
 
@@ -1223,7 +1223,7 @@ namespace ElnoNex
             if (ins == null || !ins.IsValid_) { return RetCode.INV_PARAM; }
 
             Block.BlockType blkTypWanted = PLC_Instruction.insInfo_[(int)ins.Type_].blkt;
-            if (blkTypWanted >= Block.BlockType.invalid)  // ACH51148.10 WIRE ->TWO_IN_COILS
+            if (blkTypWanted >= Block.BlockType.invalid)
             { return RetCode.INV_PARAM; }
 
             if (!(Block.blockInfo_[(int)blkTypWanted].vCols).IsValueInRange(col))
@@ -1236,7 +1236,7 @@ namespace ElnoNex
 
             if (blkTypWanted != Block.BlockType.MB)
             {
-                RecUndoActionPasteBlock(blk); // ACH26924
+                RecUndoActionPasteBlock(blk);
 
                 opUM_.RemoveBlock(blk, true);
 
@@ -1244,7 +1244,7 @@ namespace ElnoNex
 
                 opUM_.AddBlock(blk);
 
-                if (ret == 1) { DataUpdated?.Invoke(this, null); } // ACH26840 - consequence of ACH26703
+                if (ret == 1) { DataUpdated?.Invoke(this, null); }
                 return (RetCode)ret;
             }
 
@@ -1252,7 +1252,7 @@ namespace ElnoNex
 
             if (blk.IsMultiBlock_ && blk.Ins_ != null && blk.Ins_.Type_ == ins.Type_)
             {
-                RecUndoActionPasteBlock(blk); // ACH26924
+                RecUndoActionPasteBlock(blk);
 
                 opUM_.RemoveBlock(blk, true);
 
@@ -1260,12 +1260,12 @@ namespace ElnoNex
 
                 opUM_.AddBlock(blk);
 
-                if (ret == 1) { DataUpdated?.Invoke(this, null); } // ACH26840 - consequence of ACH26703
+                if (ret == 1) { DataUpdated?.Invoke(this, null); }
 
                 return (RetCode)ret;
             }
 
-            return InsertMultiblock(ins, 0, 0, idxRung, col); // ACH26821 Create new mb (and create missing rgs)
+            return InsertMultiblock(ins, 0, 0, idxRung, col); // Create new mb (and create missing rgs)
         }
 
         public RetCode InsertMultiblock(PLC_Instruction ins, int nSpacer1, int nSpacer2, int idxRung, int col)
@@ -1308,9 +1308,9 @@ namespace ElnoNex
                     int nOfNewRows = nBlocksToAdd + 1 - i; // not the i-th
                     if (noOfNewRows) // mulitblock blocks only removed once - only those for which there are rungs
                     {
-                        RecUndoActionPasteMBListBlock(mbPresetBlocks); // ACH26924
+                        RecUndoActionPasteMBListBlock(mbPresetBlocks);
 
-                        opUM_.RemoveBlockListNotifyOnce(mbPresetBlocks);  // ACH49839 Use ___NotifyOnce() Funtions
+                        opUM_.RemoveBlockListNotifyOnce(mbPresetBlocks);  // Use ___NotifyOnce() Funtions
                     }
 
                     noOfNewRows = false;
@@ -1328,16 +1328,16 @@ namespace ElnoNex
 
             if (noOfNewRows) // if all were removed, remove these too
             {
-                RecUndoActionPasteMBListBlock(mbPresetBlocks); // ACH26924
+                RecUndoActionPasteMBListBlock(mbPresetBlocks);
 
-                opUM_.RemoveBlockListNotifyOnce(mbPresetBlocks);  // ACH49839 Use ___NotifyOnce() Funtions
+                opUM_.RemoveBlockListNotifyOnce(mbPresetBlocks);  // Use ___NotifyOnce() Funtions
             }
 
             int ret = Block.MultiBlock.New(mbPresetBlocks, ins, idxOfMiddleBlk) != null ? 1 : -1;
 
-            opUM_.AddBlockListNotifyOnce(mbPresetBlocks);  // ACH49839 Use ___NotifyOnce() Funtions since these blocks are added newly
+            opUM_.AddBlockListNotifyOnce(mbPresetBlocks);  // Use ___NotifyOnce() Funtions since these blocks are added newly
 
-            if (ret == 1) { DataUpdated?.Invoke(this, null); } // ACH26840 - consequence of ACH26703
+            if (ret == 1) { DataUpdated?.Invoke(this, null); }
 
             return (RetCode)ret;
         }
@@ -1358,7 +1358,7 @@ namespace ElnoNex
                     Block blk = GetBlock(idxRung, col);
                     if (blk == null) { return RetCode.NO_BLOCK; }
 
-                    // ACH20516 Save undo inside
+                    // Save undo inside
                     RecUndoActionPasteBlock(blk);
 
                     RetCode ret = RetCode.OK;
@@ -1406,14 +1406,14 @@ namespace ElnoNex
                         }
                     }
 
-                    if (ret == RetCode.OK) { DataUpdated?.Invoke(this, null); } // ACH26840 - consequence of ACH26703
+                    if (ret == RetCode.OK) { DataUpdated?.Invoke(this, null); }
                     return ret;
             }
 
             return RetCode.INV_PARAM;
         }
 
-        public RetCode WireHorizontal(int idxRung, Range cols) // ACH51423 nOfCIdx ->cols
+        public RetCode WireHorizontal(int idxRung, Range cols)
         {
             if (IsDead) { return RetCode.DEAD; }
             if (idxRung < 0 || idxRung >= allRungs_.Count()) { return RetCode.INV_PARAM; }
@@ -1421,7 +1421,7 @@ namespace ElnoNex
 
             BlockRung br = allRungs_[idxRung] as BlockRung;
             if (br == null) { return RetCode.NO_BLOCK_RUNG; }
-            RecUndoActionPasteBlocksToBlockRung(br); // ACH26924
+            RecUndoActionPasteBlocksToBlockRung(br);
 
             for (int iC = cols.from; iC <= cols.to; iC++)
             {
@@ -1431,7 +1431,7 @@ namespace ElnoNex
                 if (!blkI.Modify(Block.BlockType.WIRE, null, blkI.Text_)) { return RetCode.FAIL; }
             }
 
-            DataUpdated?.Invoke(this, null); // ACH26840 - consequence of ACH26703
+            DataUpdated?.Invoke(this, null);
             return RetCode.OK;
         }
 
@@ -1530,12 +1530,12 @@ namespace ElnoNex
             if (idxBRFrom < 0) { idxBRFrom = 0; }
             if (idxBRFrom > idxBRMax) { return null; }
 
-            if (opUM_.LowestBlockRungIdxOfEND.IsInInterval(0, idxBRMax - 1)) // ACH50317
+            if (opUM_.LowestBlockRungIdxOfEND.IsInInterval(0, idxBRMax - 1))
             { idxBRMax = opUM_.LowestBlockRungIdxOfEND; }
 
             if (idxBRTo.IsNotInInterval(0, idxBRMax)) { idxBRTo = idxBRMax; }
 
-            List<Block> previousBlockList = idxBRFrom > 0  //  ACH50411
+            List<Block> previousBlockList = idxBRFrom > 0
                ? blockRungs_[idxBRFrom - 1]?.GetBlockList()
                : null;
 
@@ -1579,7 +1579,7 @@ namespace ElnoNex
 
             int idxTo = idxFrom + nRungsToRemove - 1;
 
-            RecUndoActionPasteRungs(new Range(idxFrom, idxTo)); // ACH26915
+            RecUndoActionPasteRungs(new Range(idxFrom, idxTo));
 
             int idxRem = FindBlockRungIdxFromAllRungIdx(idxFrom, true, false); if (idxRem >= 0 && idxRem < blockRungs_.Count && blockRungs_[idxRem].Row_ >= 0 && blockRungs_[idxRem].Row_ <= idxTo)
             {
@@ -1587,11 +1587,11 @@ namespace ElnoNex
                 if (idxRem2 < 0) { idxRem2 = idxRem; }
                 int nR = idxRem2 - idxRem + 1;
                 bool moreThanLimit = nR > 100;
-                if (!moreThanLimit)  // ACH49839 A problem with deleting so many things.
+                if (!moreThanLimit)  // A problem with deleting so many things.
                 { opUM_.RemoveBlockRungListNotifyOnce(blockRungs_.GetRange(idxRem, nR)); }
                 blockRungs_.RemoveRange(idxRem, idxRem2 - idxRem + 1);
                 updateBRIdxOfFollowingBlockRungs(idxRem);
-                if (moreThanLimit)  // ACH49839 Here's the workaround for deleteing multiple rungs
+                if (moreThanLimit)  // Here's the workaround for deleteing multiple rungs
                 { opUM_.DoMonitNotifyOnce(blockRungs_); }
             }
 
@@ -1612,11 +1612,11 @@ namespace ElnoNex
             allRungs_.RemoveRange(idxFrom, nRungsToRemove);
             updateIdxOfFollowingRungs(idxFrom);
 
-            DataUpdated?.Invoke(this, null); // ACH26840 - consequence of ACH26703
+            DataUpdated?.Invoke(this, null);
             return nOfRungs0 - allRungs_.Count;
         }
 
-        public bool IsPositionValid(LadderPosition pos) // ACH50004
+        public bool IsPositionValid(LadderPosition pos)
         {
             if (IsDead) { return false; }
             if (pos.ir < 0 || pos.ir >= allRungs_.Count) { return false; }
@@ -1649,7 +1649,7 @@ namespace ElnoNex
 
             public DetectMB_KeepDataBetweenSteps()
             {
-                this.rMBcols = Block.blockInfo_[9].vCols; // ACH51045
+                this.rMBcols = Block.blockInfo_[9].vCols;
                 int iLbl = this.rMBcols.Length;
                 ActMBblk = new Block[iLbl];
                 blkListForMB = new List<Block>[iLbl];
@@ -1744,7 +1744,7 @@ namespace ElnoNex
 
         protected void MoveCursorPositionLeft(ref LadderPosition cur)
         {
-            int act = cur; // ACH50004
+            int act = cur;
             int to = allRungs_ == null || allRungs_.Count < 1 ? 0 : allRungs_.Count * NUMBER_OF_COLUMNS - 1;
 
             if (act > to) { act = to; }
@@ -1797,7 +1797,7 @@ namespace ElnoNex
             if (blk != null && blk.IsMultiBlock_ && blk.MB_.Head_ != null)
             { cur = blk.MB_.Head_.Pos_; }
 
-            int ir = cur.ir; // ACH50004
+            int ir = cur.ir;
             int max = allRungs_ == null || allRungs_.Count < 1 ? min : allRungs_.Count - 1;
 
             if (ir > max) { ir = max; }
@@ -1816,7 +1816,7 @@ namespace ElnoNex
             { cur = blk.MB_.Tail_.Pos_; }
 
             int min = 0;
-            int ir = cur.ir; // ACH50004
+            int ir = cur.ir;
             int max = allRungs_ == null || allRungs_.Count < 1 ? min : allRungs_.Count - 1;
 
             if (ir < min) { ir = min; }
@@ -1834,7 +1834,7 @@ namespace ElnoNex
             {
                 cur.ic = IdxLastCol;
             }
-            else if (cur.ir < opUM_.LowestRungIdxOfEND) // ACH51045 ACH50317
+            else if (cur.ir < opUM_.LowestRungIdxOfEND)
             {
                 cur.ir = opUM_.LowestRungIdxOfEND;
             }
@@ -1853,7 +1853,7 @@ namespace ElnoNex
             {
                 cur.ic = 0;
             }
-            else if (cur.ir > opUM_.LowestRungIdxOfEND) // ACH50317
+            else if (cur.ir > opUM_.LowestRungIdxOfEND)
             {
                 cur.ir = opUM_.LowestRungIdxOfEND;
             }
@@ -1974,7 +1974,7 @@ namespace ElnoNex
             cur.ir = idxTmp;
         }
 
-        protected void MoveCursorPositionUpRT(ref LadderPosition cur, Rung.RungType rungt, bool jumpOverMB) // ACH51423
+        protected void MoveCursorPositionUpRT(ref LadderPosition cur, Rung.RungType rungt, bool jumpOverMB)
         {
             if (jumpOverMB && rungt == Rung.RungType.BLOCK)
             {
@@ -2052,7 +2052,7 @@ namespace ElnoNex
             bool incBlockRugsToMultiblock = true; // iterate until done
             int iBR = newRangeRows.from;
 
-            // ACH46363 extend the row range to whole multiblocks
+            // extend the row range to whole multiblocks
 
             for (bool chRows = true, firstR = true; chRows;)
             {
@@ -2068,7 +2068,7 @@ namespace ElnoNex
                         {
                             if (firstR)
                             {
-                                if (blc.BlockMBType_ != Block.BlockMBType.HEAD && blc.MB_.Head_ != null && blc.MB_.Head_.Row_ < iBR) // ACH50317
+                                if (blc.BlockMBType_ != Block.BlockMBType.HEAD && blc.MB_.Head_ != null && blc.MB_.Head_.Row_ < iBR)
                                 {
                                     iBR = blc.MB_.Head_.Row_;
                                     chRows = incBlockRugsToMultiblock;
@@ -2096,12 +2096,12 @@ namespace ElnoNex
                     else { newRangeRows.to = iBR; }
                 }
             }
-            // < ACH49641 Re-instate the test  ======================
+            // < Re-instate the test  ======================
             if (preferRungMode && newRangeCols.from == 0 && newRangeCols.to == IdxLastCol)
             {
                 newIsRungMode = true;
             }
-            // ACH49641 Re-instate the test  <======================
+            // Re-instate the test  <======================
             sel.psc = npSelCur;
 
             if (newRangeRows == sel.riRungs && newRangeCols == sel.riCols && newIsRungMode == sel.isModeRungs)
@@ -2151,7 +2151,7 @@ namespace ElnoNex
                 Block blk = br.GetBlock(pos.ic);
                 if (blk == null) { return RetCode.NO_BLOCK; }
 
-                RecUndoActionPasteBlock(blk); // ACH26924
+                RecUndoActionPasteBlock(blk);
 
                 opUM_.RemoveBlock(blk, true);
                 RetCode ret = blk.Modify(theBlk);
@@ -2166,7 +2166,7 @@ namespace ElnoNex
                 if (cr == null) { return RetCode.NO_COMMENT_RUNG; }
 
                 RecUndoActionText(new LadderPosition(cr.Row_, 0), cr.Text_);
-                cr.Text_ = theBlk.GetBlockComment(olm_);    // ACH30992
+                cr.Text_ = theBlk.GetBlockComment(olm_);
 
                 return RetCode.OK;
             }
@@ -2219,7 +2219,7 @@ namespace ElnoNex
                 if (ret != RetCode.OK) { return ret; }
 
                 sel_.rungs = csel.rungs;
-                sel_.apc = new LadderPosition(pos.ir, 0); // ACH50004
+                sel_.apc = new LadderPosition(pos.ir, 0);
                 sel_.isModeRungs = true;
                 sel_.psc = new LadderPosition(csel.psc.ir - csel.apc.ir + pos.ir, IdxLastCol);
             }
@@ -2231,7 +2231,7 @@ namespace ElnoNex
                 sel_.blocks = csel.blocks;
                 sel_.apc = pos;
                 sel_.isModeRungs = false;
-                sel_.psc = csel.BRC - csel.TLC + sel_.apc; // ACH48800
+                sel_.psc = csel.BRC - csel.TLC + sel_.apc;
             }
             sel_.riRungs = new Range(sel_.apc.ir, sel_.psc.ir);
             sel_.riCols = new Range(sel_.apc.ic, sel_.psc.ic);
@@ -2289,7 +2289,7 @@ namespace ElnoNex
 
                     Block bi0 = blockRungs_[idxBR + r]?.GetBlock(pos.ic + c);
 
-                    RecUndoActionPasteBlock(bi0); // ACH26924 
+                    RecUndoActionPasteBlock(bi0);
 
                     opUM_.RemoveBlock(bi0, true);
                     Block pb = blockRungs_[idxBR + r]?.SetBlock(pos.ic + c, bi);
@@ -2382,7 +2382,7 @@ namespace ElnoNex
             }
         }
 
-        protected bool IsPositionsSameMultiblock(LadderPosition x, LadderPosition y) // ACH26762
+        protected bool IsPositionsSameMultiblock(LadderPosition x, LadderPosition y)
         {
             Block blk1 = GetBlock(x.ir, x.ic);
             if (blk1 == null || !blk1.IsMultiBlock_) { return false; }
@@ -2424,7 +2424,7 @@ namespace ElnoNex
             }
         }
 
-        protected List<int> GetIsWireDownIdxList(int brIdx) // ACH51148.10
+        protected List<int> GetIsWireDownIdxList(int brIdx)
         {
             if (brIdx.IsNotInInterval(0, (blockRungs_?.Count ?? -1) - 1)) { return null; }
             return blockRungs_[brIdx]?.GetIsWireDownIdxList();
@@ -2432,8 +2432,8 @@ namespace ElnoNex
 
         private void updateIdxOfFollowingRungs(int idx)
         {
-            if (idx < 0) { idx = 0; } // ACH18331
-            for (int i = idx; i < allRungs_.Count; i++) // ACH48830.10 allRungs_.Count - 1; ->allRungs_.Count ;
+            if (idx < 0) { idx = 0; }
+            for (int i = idx; i < allRungs_.Count; i++)
             {
                 allRungs_[i].Row_ = i;
             }
