@@ -123,7 +123,6 @@ namespace ElnoNex.UI
             UIWindow window = Window.GetWindow(target) as UIWindow;
             if (IsEnableUpdater && updater_ == null)
             {
-                //<STEP 2>
                 // 親ウィンドウの UIWindow に登録する
                 // ウィンドウに登録していないなら親方向に ITUpdaterList を探す
                 haveUpdaterListObject_ = ((IHaveTUpdaterList)window) ?? FindParentWithUpdaterList(target);
@@ -138,7 +137,6 @@ namespace ElnoNex.UI
 
                     haveUpdaterListObject_?.AddToTUpdaterList(updater_);
                 }
-                //</STEP 2>
             }
 
             return (SettingManager.ActiveLanguage_ != Language.Japanese) ? EN : JP;

@@ -492,8 +492,8 @@ namespace ElnoNex.UI
 					rangeToPrint = new Range(printDialog_.PageRange.PageFrom - 1, printDialog_.PageRange.PageTo - 1);
 					break;
 				case PageRangeSelection.CurrentPage:
-					int dummy = ldp_.RequestedPagesToPrint.from + ActualPage - 1;
-					rangeToPrint = new Range(dummy, dummy);
+					int currentPage = ldp_.RequestedPagesToPrint.from + ActualPage - 1;
+					rangeToPrint = new Range(currentPage, currentPage);
 					break;
 				case PageRangeSelection.AllPages:
 					rangeToPrint = new Range(0, int.MaxValue);
