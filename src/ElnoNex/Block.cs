@@ -46,20 +46,20 @@ namespace ElnoNex
         }
 
         public static readonly Block.BlockInfo[] blockInfo_ = new Block.BlockInfo[]{ // Defines basic properties for all block types.  
-          new Block.BlockInfo() { blkt = Block.BlockType.EMPTY, vCols = new Range{ from = ((int) byte.MinValue), to = ((int) (sbyte) 9) }, vits = new PLC_Instruction.InsType[1], comment = new EnJpText("Empty", "空白") },
-          new Block.BlockInfo() { blkt = Block.BlockType.CL, vCols = new Range{ from = ((int) (sbyte) 9), to = ((int) (sbyte) 9) }, vits = new PLC_Instruction.InsType[1] { PLC_Instruction.InsType.OUT }, comment = new EnJpText("Coil", "出力コイル") },
-          new Block.BlockInfo() { blkt = Block.BlockType.CLB, vCols = new Range{ from = ((int) (sbyte) 9), to = ((int) (sbyte) 9) }, vits = new PLC_Instruction.InsType[1] { PLC_Instruction.InsType.OUB }, comment = new EnJpText("CoilBar", "反転出力コイル") },
-          new Block.BlockInfo() { blkt = Block.BlockType.CT, vCols = new Range{ from = ((int) byte.MinValue), to = ((int) (sbyte) 8) }, vits = new PLC_Instruction.InsType[3]{ PLC_Instruction.InsType.AND, PLC_Instruction.InsType.LD, PLC_Instruction.InsType.OR }, comment = new EnJpText("Contact", "入力接点") },
-          new Block.BlockInfo() { blkt = Block.BlockType.CTB, vCols = new Range{ from = ((int) byte.MinValue), to = ((int) (sbyte) 8) }, vits = new PLC_Instruction.InsType[3]{ PLC_Instruction.InsType.ANB, PLC_Instruction.InsType.LDB, PLC_Instruction.InsType.ORB }, comment = new EnJpText("ContactBar", "反転入力接点") },
-          new Block.BlockInfo() { blkt = Block.BlockType.FE, vCols = new Range{ from = ((int) byte.MinValue), to = ((int) (sbyte) 8) }, vits = new PLC_Instruction.InsType[3]{ PLC_Instruction.InsType.ANF, PLC_Instruction.InsType.LDF, PLC_Instruction.InsType.ORF }, comment = new EnJpText("FallingEdge", "立ち下がりエッジ接点") },
-          new Block.BlockInfo() { blkt = Block.BlockType.FEB, vCols = new Range{ from = ((int) byte.MinValue), to = ((int) (sbyte) 8) }, vits = new PLC_Instruction.InsType[3]{ PLC_Instruction.InsType.ANFB, PLC_Instruction.InsType.LDFB, PLC_Instruction.InsType.ORFB }, comment = new EnJpText("FallingEdgeBar", "反転立ち下がりエッジ接点") },
-          new Block.BlockInfo() { blkt = Block.BlockType.INS, vCols = new Range{ from = ((int) (sbyte) 1), to = ((int) (sbyte) 9) }, vits = new PLC_Instruction.InsType[6]{ PLC_Instruction.InsType.ADD, PLC_Instruction.InsType.DIV, PLC_Instruction.InsType.LDA, PLC_Instruction.InsType.MOV, PLC_Instruction.InsType.MUL, PLC_Instruction.InsType.SUB }, comment = new EnJpText("Instruction", "命令") },
-          new Block.BlockInfo() { blkt = Block.BlockType.ILC, vCols = new Range{ from = ((int) (sbyte) 9), to = ((int) (sbyte) 9) }, vits = new PLC_Instruction.InsType[14]{ PLC_Instruction.InsType.CMP, PLC_Instruction.InsType.CNT, PLC_Instruction.InsType.DEC, PLC_Instruction.InsType.DIFD, PLC_Instruction.InsType.DIFU, PLC_Instruction.InsType.INC, PLC_Instruction.InsType.PLS, PLC_Instruction.InsType.RES, PLC_Instruction.InsType.SET, PLC_Instruction.InsType.STA, PLC_Instruction.InsType.TMH, PLC_Instruction.InsType.TMI, PLC_Instruction.InsType.TMR, PLC_Instruction.InsType.TMS }, comment = new EnJpText("Instruction (Last Column Only)", "命令（最後の列のみ）") },
-          new Block.BlockInfo() { blkt = Block.BlockType.MB, vCols = new Range{ from = ((int) (sbyte) 9), to = ((int) (sbyte) 9) }, vits = new PLC_Instruction.InsType[2]{ PLC_Instruction.InsType.JOG, PLC_Instruction.InsType.KEEP}, comment = new EnJpText("Multi-block Instruction", "マルチブロック命令") },
-          new Block.BlockInfo() { blkt = Block.BlockType.RE, vCols = new Range{ from = ((int) byte.MinValue), to = ((int) (sbyte) 8) }, vits = new PLC_Instruction.InsType[3]{ PLC_Instruction.InsType.ANP, PLC_Instruction.InsType.LDP, PLC_Instruction.InsType.ORP }, comment = new EnJpText("RaisingEdge", "立ち上がりエッジ接点") },
-          new Block.BlockInfo() { blkt = Block.BlockType.REB, vCols = new Range{ from = ((int) byte.MinValue), to = ((int) (sbyte) 8) }, vits = new PLC_Instruction.InsType[3]{ PLC_Instruction.InsType.ANPB, PLC_Instruction.InsType.LDPB, PLC_Instruction.InsType.ORPB }, comment = new EnJpText("RaisingEdgeBar", "反転立ち上がりエッジ接点") },
-          new Block.BlockInfo() { blkt = Block.BlockType.WIRE, vCols = new Range{ from = ((int) byte.MinValue), to = ((int) (sbyte) 9) }, comment = new EnJpText("Wire", "電線") },
-          new Block.BlockInfo() { blkt = Block.BlockType.END, vCols = new Range{ from = ((int) (sbyte) 9), to = ((int) (sbyte) 9) }, vits = new PLC_Instruction.InsType[1] { PLC_Instruction.InsType.END }, comment = new EnJpText("End of program", "プログラムの終了") }
+          new Block.BlockInfo() { blkt = Block.BlockType.EMPTY, vCols = new Range{ from = 0, to = Ladder.IdxLastCol }, vits = new PLC_Instruction.InsType[1], comment = new EnJpText("Empty", "空白") },
+          new Block.BlockInfo() { blkt = Block.BlockType.CL, vCols = new Range{ from = Ladder.IdxLastCol, to = Ladder.IdxLastCol }, vits = new PLC_Instruction.InsType[1] { PLC_Instruction.InsType.OUT }, comment = new EnJpText("Coil", "出力コイル") },
+          new Block.BlockInfo() { blkt = Block.BlockType.CLB, vCols = new Range{ from = Ladder.IdxLastCol, to = Ladder.IdxLastCol }, vits = new PLC_Instruction.InsType[1] { PLC_Instruction.InsType.OUB }, comment = new EnJpText("CoilBar", "反転出力コイル") },
+          new Block.BlockInfo() { blkt = Block.BlockType.CT, vCols = new Range{ from = 0, to = 8 }, vits = new PLC_Instruction.InsType[3]{ PLC_Instruction.InsType.AND, PLC_Instruction.InsType.LD, PLC_Instruction.InsType.OR }, comment = new EnJpText("Contact", "入力接点") },
+          new Block.BlockInfo() { blkt = Block.BlockType.CTB, vCols = new Range{ from = 0, to = 8 }, vits = new PLC_Instruction.InsType[3]{ PLC_Instruction.InsType.ANB, PLC_Instruction.InsType.LDB, PLC_Instruction.InsType.ORB }, comment = new EnJpText("ContactBar", "反転入力接点") },
+          new Block.BlockInfo() { blkt = Block.BlockType.FE, vCols = new Range{ from = 0, to = 8 }, vits = new PLC_Instruction.InsType[3]{ PLC_Instruction.InsType.ANF, PLC_Instruction.InsType.LDF, PLC_Instruction.InsType.ORF }, comment = new EnJpText("FallingEdge", "立ち下がりエッジ接点") },
+          new Block.BlockInfo() { blkt = Block.BlockType.FEB, vCols = new Range{ from = 0, to = 8 }, vits = new PLC_Instruction.InsType[3]{ PLC_Instruction.InsType.ANFB, PLC_Instruction.InsType.LDFB, PLC_Instruction.InsType.ORFB }, comment = new EnJpText("FallingEdgeBar", "反転立ち下がりエッジ接点") },
+          new Block.BlockInfo() { blkt = Block.BlockType.INS, vCols = new Range{ from = 1, to = Ladder.IdxLastCol }, vits = new PLC_Instruction.InsType[6]{ PLC_Instruction.InsType.ADD, PLC_Instruction.InsType.DIV, PLC_Instruction.InsType.LDA, PLC_Instruction.InsType.MOV, PLC_Instruction.InsType.MUL, PLC_Instruction.InsType.SUB }, comment = new EnJpText("Instruction", "命令") },
+          new Block.BlockInfo() { blkt = Block.BlockType.ILC, vCols = new Range{ from = Ladder.IdxLastCol, to = Ladder.IdxLastCol }, vits = new PLC_Instruction.InsType[14]{ PLC_Instruction.InsType.CMP, PLC_Instruction.InsType.CNT, PLC_Instruction.InsType.DEC, PLC_Instruction.InsType.DIFD, PLC_Instruction.InsType.DIFU, PLC_Instruction.InsType.INC, PLC_Instruction.InsType.PLS, PLC_Instruction.InsType.RES, PLC_Instruction.InsType.SET, PLC_Instruction.InsType.STA, PLC_Instruction.InsType.TMH, PLC_Instruction.InsType.TMI, PLC_Instruction.InsType.TMR, PLC_Instruction.InsType.TMS }, comment = new EnJpText("Instruction (Last Column Only)", "命令（最後の列のみ）") },
+          new Block.BlockInfo() { blkt = Block.BlockType.MB, vCols = new Range{ from = Ladder.IdxLastCol, to = Ladder.IdxLastCol }, vits = new PLC_Instruction.InsType[2]{ PLC_Instruction.InsType.JOG, PLC_Instruction.InsType.KEEP}, comment = new EnJpText("Multi-block Instruction", "マルチブロック命令") },
+          new Block.BlockInfo() { blkt = Block.BlockType.RE, vCols = new Range{ from = 0, to = 8 }, vits = new PLC_Instruction.InsType[3]{ PLC_Instruction.InsType.ANP, PLC_Instruction.InsType.LDP, PLC_Instruction.InsType.ORP }, comment = new EnJpText("RaisingEdge", "立ち上がりエッジ接点") },
+          new Block.BlockInfo() { blkt = Block.BlockType.REB, vCols = new Range{ from = 0, to = 8 }, vits = new PLC_Instruction.InsType[3]{ PLC_Instruction.InsType.ANPB, PLC_Instruction.InsType.LDPB, PLC_Instruction.InsType.ORPB }, comment = new EnJpText("RaisingEdgeBar", "反転立ち上がりエッジ接点") },
+          new Block.BlockInfo() { blkt = Block.BlockType.WIRE, vCols = new Range{ from = 0, to = Ladder.IdxLastCol }, comment = new EnJpText("Wire", "電線") },
+          new Block.BlockInfo() { blkt = Block.BlockType.END, vCols = new Range{ from = Ladder.IdxLastCol, to = Ladder.IdxLastCol }, vits = new PLC_Instruction.InsType[1] { PLC_Instruction.InsType.END }, comment = new EnJpText("End of program", "プログラムの終了") }
         };
 
         protected BlockRung rung_;
@@ -90,7 +90,7 @@ namespace ElnoNex
                 rung_ = br,
                 ins_ = ins,
                 mb_ = null,
-                wireRightSideDown_ = (hasWireRightSideDown && col < 9),
+                wireRightSideDown_ = (hasWireRightSideDown && col < Ladder.IdxLastCol),
                 blkMBt_ = BlockMBType.SPACER,
                 selected_ = false,
             };
@@ -212,7 +212,7 @@ namespace ElnoNex
             flags = binData[index + 2];
             bool hasText = (flags & 4) == 4;
             bool selected_from = (flags & 2) == 2;
-            bool wire_down_from = (flags & 1) == 1 && col_from < 9;
+            bool wire_down_from = (flags & 1) == 1 && col_from < Ladder.IdxLastCol;
             string txt_from = null;
             int i1 = index + 3;
             if (hasText)
@@ -407,7 +407,7 @@ namespace ElnoNex
 				return wireRightSideDown_;
 			}
 			set {
-				wireRightSideDown_ = (value && col_ < 9);
+				wireRightSideDown_ = (value && col_ < Ladder.IdxLastCol);
 			}
 		}
 
@@ -455,7 +455,7 @@ namespace ElnoNex
 			blkt_ = blk.blkt_;
 			ins_ = blk.ins_;
 			text_ = blk.text_;
-            wireRightSideDown_ = (blk.wireRightSideDown_ && col_ < 9);
+            wireRightSideDown_ = (blk.wireRightSideDown_ && col_ < Ladder.IdxLastCol);
             return RetCode.OK;
 		}
 

@@ -156,7 +156,7 @@ namespace ElnoNex
 
             if (binData == null || binData.Count <= index + 5)
                 return null;
-            if (!Utils.GetPosition(binData, out sel.apc, index) || sel.apc.ir < 0 || sel.apc.ic > 10)
+            if (!Utils.GetPosition(binData, out sel.apc, index) || sel.apc.ir < 0 || sel.apc.ic > Ladder.NUMBER_OF_COLUMNS)
                 return null;
             sel.psc = sel.apc;
 
@@ -173,7 +173,7 @@ namespace ElnoNex
             // position (5) + two ints (8) + two column bytes (2)
             if (binData.Count <= pos + 14)
                 return null;
-            if (!Utils.GetPosition(binData, out sel.psc, pos) || sel.psc.ir < 0 || sel.psc.ic > 10)
+            if (!Utils.GetPosition(binData, out sel.psc, pos) || sel.psc.ir < 0 || sel.psc.ic > Ladder.NUMBER_OF_COLUMNS)
                 return null;
             pos += 5;
             if (!Utils.GetInt(binData, out sel.riRungs.from, pos) || sel.riRungs.from < 0)
