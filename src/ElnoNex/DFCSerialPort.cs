@@ -7,7 +7,7 @@ using System.Threading;
 namespace ElnoNex
 {
   /// <summary>
-  /// The serial port that DFC opens (DevicesDFCStatusInfo.cs uses it under the name SerialPort).
+  /// The serial port that DFC opens (DFC.cs uses it under the name SerialPort).
   /// Windows: a System.IO.Ports.SerialPort with DFC's settings; every call goes to it.
   /// Unix (Mono, where the tests run): Mono's SerialPort throws NotImplementedException for DiscardNull and
   /// ReceivedBytesThreshold and cannot open a pseudo terminal (the link to the PLC stand-in) because it sets
