@@ -650,7 +650,9 @@ namespace ElnoNex.UI
                     mpe_.Close();
                 }
                 else
+                {
                     mpe_.ChangeMnemonicProgram(ProjectManager.AP.MPE);
+                }
             }
             if (null != wdm_ && !wdm_.IsClosed)
                 wdm_.SetNewLadderAndLabelManager(this.ladder, ladder.ProjectData?.olm);
