@@ -663,12 +663,9 @@ namespace ElnoNex
             while (crCnt < sbList_.Count  && (!string.IsNullOrEmpty(sbList_[crCnt].name_) && sbList_[crCnt].name_.IndexOf("Comment") == 0))
             {
               CommentRow newCr = tmpBlock.insertRowComment(sbList_[crCnt].comment_ ?? "", forceOriginalCommentRowName ? sbList_[crCnt].name_ : "", null);
-              if (newCr != null)
-              {
-                if (crCnt == 0 && multiSelectionTopCursorWasOnCommentRow_)
-                  firstBlockChanged = newCr;
-                ++crCnt;
-              }
+              if (newCr != null && crCnt == 0 && multiSelectionTopCursorWasOnCommentRow_)
+                firstBlockChanged = newCr;
+              ++crCnt;
             }            
 
             for (int col = blockCol; col <= colLast; ++col)
