@@ -175,8 +175,8 @@ namespace ElnoNex
         this.device_ = null;
         this.progress_ = null;
         this.progressReport_ = null;
-        UTILS.ClassUtils.RemoveAllEventSubscribers<RxTxIndicationEventArgs>(this.RxTxIndicationEvent);
-        UTILS.ClassUtils.RemoveAllEventSubscribers<DisconnectedEventArgs>(this.DisconnectedEvent);
+        UTILS.ClassUtils.RemoveAllEventSubscribers<RxTxIndicationEventArgs>(ref this.RxTxIndicationEvent);
+        UTILS.ClassUtils.RemoveAllEventSubscribers<DisconnectedEventArgs>(ref this.DisconnectedEvent);
       }
     }
 

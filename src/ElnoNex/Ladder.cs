@@ -83,7 +83,7 @@ namespace ElnoNex
             olm_ = null;
 
             DataUpdated?.Invoke(this, null);
-            DataUpdated?.RemoveAllEventSubscribers();
+            ClassUtils.RemoveAllEventSubscribers(ref DataUpdated);
         }
 
         public List<byte> ToBin()

@@ -70,7 +70,7 @@ namespace UTILS
         // を実行すると、eventHandler == handlerではなく、
         // !eventHandler.GetInvocationList().Any() == true となる前提の解消法として
         // eventHandler -= handler とすれば eventHandler.GetInvocationList().Any()でEventHandlerがなくなる前提
-        public static void RemoveAllEventSubscribers(this PropertyChangedEventHandler eh)
+        public static void RemoveAllEventSubscribers(ref PropertyChangedEventHandler eh)
         {
             var subscribersArray = eh?.GetInvocationList();
             if (null != subscribersArray)
@@ -82,7 +82,7 @@ namespace UTILS
             }
         }
 
-        public static void RemoveAllEventSubscribers(this NotifyCollectionChangedEventHandler eh)
+        public static void RemoveAllEventSubscribers(ref NotifyCollectionChangedEventHandler eh)
         {
             var subscribersArray = eh?.GetInvocationList();
             if (null != subscribersArray)
@@ -94,7 +94,7 @@ namespace UTILS
             }
         }
 
-        public static void RemoveAllEventSubscribers(this EventHandler eh)
+        public static void RemoveAllEventSubscribers(ref EventHandler eh)
         {
             var subscribersArray = eh?.GetInvocationList();
             if (null != subscribersArray)
@@ -106,7 +106,7 @@ namespace UTILS
             }
         }
 
-        public static void RemoveAllEventSubscribers<T>(this EventHandler<T> eh)
+        public static void RemoveAllEventSubscribers<T>(ref EventHandler<T> eh)
         {
             var subscribersArray = eh?.GetInvocationList();
             if (null != subscribersArray)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using ElnoNex;
 using UTILS;
 using Xunit;
@@ -207,8 +208,12 @@ namespace ElnoNex.Tests
 
             ProjectManager.AP.MPE.InsertLineBreak();
             Assert.True(ProjectManager.HasUnsavedChanges);
+            Ladder old = ProjectManager.AP.ldr;
+            old.DataUpdated += (s, e) => { };   // a view still listening to the ladder that is replaced
             ProjectManager.New();
             Assert.False(ProjectManager.HasUnsavedChanges);
+            // the replaced ladder lets go of its listeners
+            Assert.Null(typeof(Ladder).GetField(nameof(Ladder.DataUpdated), BindingFlags.Instance | BindingFlags.NonPublic).GetValue(old));
         }
 
         [Fact]

@@ -64,7 +64,7 @@ namespace ElnoNex.UI
             base.OnClosed(e);
             BindingOperations.ClearAllBindings(cbColorSchemeLadder);
             BindingOperations.ClearAllBindings(this);
-            ClassUtils.RemoveAllEventSubscribers(AskUILadderRefreshEvent);
+            ClassUtils.RemoveAllEventSubscribers(ref AskUILadderRefreshEvent);
 		}
 
         private void CollectionViewSource_Filter(object sender, FilterEventArgs e)
