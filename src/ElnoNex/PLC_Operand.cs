@@ -216,7 +216,7 @@ namespace ElnoNex
 					isPrevCharEscChar = (!isPrevCharEscChar && digit == '\\');
 					if (isPrevCharEscChar)
 						continue;
-					if (weight > 3)
+					if (weight > 3 || digit > 0xFF)
 						return null;
 					accum |= (uint)(token[i] << ((int)weight++ * 8));
 					continue;

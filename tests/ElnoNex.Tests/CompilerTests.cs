@@ -90,6 +90,7 @@ namespace ElnoNex.Tests
             Assert.Equal(ins, PLC_Instruction.GetNewInstruction(new[] { ins.InsName(), ins.Oper1_.ToString(), ins.Oper2_.ToString() }));
             Assert.Equal(InsType.invalid, PLC_Instruction.GetNewInstruction(new[] { "FOO", "X0" }).Type_);
             Assert.Equal(0x415C, PLC_Instruction.GetNewInstruction(new[] { "MOV", "#\"¥A\"", "DM0" }).Oper1_.Value_);   // ¥ is display code 0x5C, the code of '\'
+            Assert.Null(PLC_Operand.GetNewOperand("#\"ｱ\""));   // a display code is one byte: text has to be turned into codes first
         }
 
         [Fact]

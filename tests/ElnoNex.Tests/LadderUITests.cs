@@ -31,6 +31,10 @@ namespace ElnoNex.Tests
             rows[0].Label = "Delay 5";
             rows[0].IsValueAndLabelLocked = true;
             Assert.Equal("Delay 5", olm.GetOpLabel(new PLC_Operand(PLC_Operand.OpType.T, 5)));
+
+            // a display character typed between quotes is its display code
+            rows[1].Value = "#\"ｱ\"";
+            Assert.True(rows[1].GetOperand(out PLC_Operand n) && n.Value_ == 0xB1);
         }
     }
 }

@@ -46,7 +46,7 @@ namespace ElnoNex.UI
                 value = value ?? "";
                 if (value == value_) return;
                 value_ = value;
-                PLC_Operand op = PLC_Operand.GetNewOperand(value_);
+                PLC_Operand op = PLC_Operand.GetNewOperand(PLC_DisplayCharOperations.ToSmartPLC_DiplayCodeStringFromOperandString(value_, false));
                 bool isNewOperand = !PLC_Operand.Equals(op, operand_);
                 operand_ = op;
                 OnPropertyChanged(nameof(Value));
